@@ -1,0 +1,8 @@
+namespace BraneNia.Cli {
+    using global::System.Text.Json.Serialization;
+
+    [JsonSerializable(typeof(global::ExplorerTableMetadataReader.TableMetadata))]
+    internal sealed partial class DataverseMetadataJson : JsonSerializerContext
+    {
+    }
+}

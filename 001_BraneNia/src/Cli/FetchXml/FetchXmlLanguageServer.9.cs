@@ -1,0 +1,42 @@
+using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
+using System.Collections.Concurrent;
+using System.IO.Pipes;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using BraneNia;
+using BraneNia.Connections;
+using BraneNia.FetchXml;
+using BraneNia.Logging;
+
+namespace BraneNia.Cli.FetchXml;
+
+internal sealed partial class FetchXmlLanguageServer {
+	[JsonSourceGenerationOptions(
+		PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+		PropertyNameCaseInsensitive = true,
+		DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+	[JsonSerializable(typeof(int))]
+	[JsonSerializable(typeof(CommonErrorData))]
+	[JsonSerializable(typeof(RequestId))]
+	[JsonSerializable(typeof(InitializeResult))]
+	[JsonSerializable(typeof(JsonElement))]
+	[JsonSerializable(typeof(OpenDocument))]
+	[JsonSerializable(typeof(ChangeDocument))]
+	[JsonSerializable(typeof(CloseDocument))]
+	[JsonSerializable(typeof(DiagnosticNotification))]
+	[JsonSerializable(typeof(CompletionRequest))]
+	[JsonSerializable(typeof(DocumentRequest))]
+	[JsonSerializable(typeof(CompletionItem[]))]
+	[JsonSerializable(typeof(EnvironmentSelection))]
+	[JsonSerializable(typeof(RelationshipRequest))]
+	[JsonSerializable(typeof(FetchXmlRelationshipChoice[]))]
+	[JsonSerializable(typeof(FetchXmlLanguageServer.FoldingRange[]))]
+	[JsonSerializable(typeof(FetchXmlLanguageServer.FormattingRequest))]
+	[JsonSerializable(typeof(FetchXmlLanguageServer.RangeFormattingRequest))]
+	[JsonSerializable(typeof(TextEdit[]))]
+	[JsonSerializable(typeof(HoverResult))]
+	internal sealed partial class FetchXmlProtocolJson : JsonSerializerContext;
+}

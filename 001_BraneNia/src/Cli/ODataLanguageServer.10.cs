@@ -1,0 +1,13 @@
+namespace BraneNia.Cli
+{
+    internal sealed partial class ODataLanguageServer
+    {
+        public sealed partial record DocumentEdit;
+
+        public sealed record PrepareRenameResult(Range Range, string Placeholder);
+
+        internal sealed record DiagnosticsNotification(string Uri, Diagnostic[] Diagnostics, int? Version = null);
+
+        internal sealed record MessageNotification(int Type, string Message);
+    }
+}

@@ -1,0 +1,58 @@
+using System.Collections.Concurrent;
+using System.IO.Pipes;
+using System.Net.Http;
+using Microsoft.VisualStudio.Threading;
+using Newtonsoft.Json.Linq;
+using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using BraneNia.Http.Settings;
+using BraneNia.Meta.Model;
+using BraneNia.Meta.Parsing;
+using BraneNia.WebApi;
+using BraneNia.WebApi.Results;
+using BraneNia.WebView;
+
+namespace BraneNia.Cli
+{
+    internal sealed partial class ODataLanguageServer
+    {
+        [JsonSerializable(typeof(InitializeRequest))]
+        [JsonSerializable(typeof(InitializeResult))]
+        [JsonSerializable(typeof(RenameOptions))]
+        [JsonSerializable(typeof(bool))]
+        [JsonSerializable(typeof(string))]
+        [JsonSerializable(typeof(EnvironmentSelection))]
+        [JsonSerializable(typeof(OpenDocument))]
+        [JsonSerializable(typeof(ChangeDocument))]
+        [JsonSerializable(typeof(DocumentRequest))]
+        [JsonSerializable(typeof(FormattingRequest))]
+        [JsonSerializable(typeof(CompletionRequest))]
+        [JsonSerializable(typeof(CompletionList))]
+        [JsonSerializable(typeof(CompletionItem[]))]
+        [JsonSerializable(typeof(HoverResult))]
+        [JsonSerializable(typeof(SignatureHelpResult))]
+        [JsonSerializable(typeof(object[]))]
+        [JsonSerializable(typeof(SymbolInformation))]
+        [JsonSerializable(typeof(DocumentSymbol))]
+        [JsonSerializable(typeof(FoldingRange[]))]
+        [JsonSerializable(typeof(CodeActionRequest))]
+        [JsonSerializable(typeof(CodeAction[]))]
+        [JsonSerializable(typeof(RenameRequest))]
+        [JsonSerializable(typeof(PrepareRenameResult))]
+        [JsonSerializable(typeof(WorkspaceEdit))]
+        [JsonSerializable(typeof(TextEdit[]))]
+        [JsonSerializable(typeof(DiagnosticsNotification))]
+        [JsonSerializable(typeof(MessageNotification))]
+        [JsonSerializable(typeof(CommonErrorData))]
+        [JsonSerializable(typeof(RequestId))]
+        [JsonSourceGenerationOptions(
+            PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+            PropertyNameCaseInsensitive = true,
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+        internal sealed partial class ProtocolJson : JsonSerializerContext
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace BraneNia.OData;
+
+internal enum ODataCompletionKind
+{
+	DocumentVariable,
+	EnvironmentVariable,
+	BuiltInVariable,
+	NamedRequest,
+	ResponseMember
+}

@@ -1,0 +1,7 @@
+namespace BraneNia.Environments;
+
+internal sealed record ExplorerKey(
+	string? LogicalName,
+	string? SchemaName,
+	string? DisplayName,
+	string[]? KeyAttributes);

@@ -1,0 +1,3 @@
+namespace BraneNia.OData;
+
+internal sealed class ODataUndefinedVariableException(string message) : FormatException(message);
