@@ -41,7 +41,7 @@ public sealed class MsalAppTokenProvider : IEnvironmentAccessTokenProvider
             string? assertion = _kind == AppCredentialKind.Federated ? await ReadFederatedAssertionAsync(cancellationToken).ConfigureAwait(false) : null;
             IConfidentialClientApplication app = _kind switch
             {
-                AppCredentialKind.Federated => builder.WithClientAssertion(_ => Task.FromResult(assertion!)).Build(),
+                AppCredentialKind.Federated => builder.WithClientAssertion((AssertionRequestOptions _) => Task.FromResult(assertion!)).Build(),
                 AppCredentialKind.Certificate => builder.WithCertificate(certificate!).Build(),
                 AppCredentialKind.ClientSecret => builder.WithClientSecret(_credential).Build(),
                 _ => throw new ArgumentOutOfRangeException("kind"),

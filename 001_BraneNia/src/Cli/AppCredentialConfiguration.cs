@@ -35,7 +35,7 @@ namespace BraneNia.Cli
                 ? ReadSecret(reference, readEnvironment, readWindowsCredential)
                 : profile.CertificateStorePath ?? readEnvironment(credentialName);
             if (string.IsNullOrWhiteSpace(credential))
-                throw new MissingAppCredentialException(new(AppSecretSource.Environment, credentialName));
+                throw new MissingAppCredentialException(new(AppSecretSource.EnvironmentVariable, credentialName));
             string? passwordCredential = profile.Kind != AppCredentialKind.Certificate ? null
                 : reference is null
                     ? readEnvironment(profile.Credentials + "_CLIENT_CERTIFICATE_PASSWORD")
@@ -66,7 +66,7 @@ namespace BraneNia.Cli
             AppSecretReference reference, Func<string, string?> readEnvironment, Func<string, string?> readWindowsCredential)
         {
             string? value;
-            if (reference.Source == AppSecretSource.Environment)
+            if (reference.Source == AppSecretSource.EnvironmentVariable)
             {
                 value = readEnvironment(reference.Name);
                 return string.IsNullOrWhiteSpace(value) ? throw new MissingAppCredentialException(reference) : value;

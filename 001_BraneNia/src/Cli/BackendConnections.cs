@@ -49,7 +49,7 @@ namespace BraneNia.Cli
 
         public async Task<HttpResponseMessage> SendAsync(
             EnvironmentProfile profile, HttpRequestMessage request, CancellationToken cancellationToken,
-            string expectedPrincipal, Func<Task>? readyToSend)
+            string? expectedPrincipal = null, Func<Task>? readyToSend = null)
         {
             var response = await new DataverseWebApi(_http, this)
                 .SendAsync(profile, request, cancellationToken, expectedPrincipal, readyToSend);

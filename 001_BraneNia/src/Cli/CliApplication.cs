@@ -14,7 +14,7 @@ internal sealed record CliCommand(
     CliOption[] Options,
     Func<CommandContext, Task> Execute);
 
-internal sealed record CliOption(string Name, string? ValueLabel, bool Required = true)
+internal sealed record CliOption(string Name, string? ValueLabel = null, bool Required = false)
 {
     public override string ToString()
     {
@@ -38,7 +38,7 @@ internal sealed class CliApplication
     private string version;
     private CliGroup[] groups;
 
-    public CliApplication(string version, CliGroup[] groups)
+    public CliApplication(string version, params CliGroup[] groups)
     {
         this.version = version;
         this.groups = groups;
