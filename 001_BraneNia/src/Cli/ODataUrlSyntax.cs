@@ -1,4 +1,67 @@
 namespace BraneNia.Cli;
+
+/// <summary>
+/// The parsed form of a Dataverse Web API URL: where its path starts, its segments, its query
+/// options and the errors the parser found.
+/// </summary>
+internal sealed class ODataUrlSyntax
+{
+    public ODataUrlSyntax(int pathStart, IReadOnlyList<ODataPathSegment> path, IReadOnlyList<ODataQueryOption> query,
+        IReadOnlyList<ODataUrlError> errors)
+    {
+        PathStart = pathStart;
+        Path = path;
+        Query = query;
+        Errors = errors;
+    }
+
+    /// <summary>
+    /// The index just after scheme and authority, or 0 for a relative URL.
+    /// </summary>
+    public int PathStart { get; }
+
+    public IReadOnlyList<ODataPathSegment> Path { get; }
+
+    public IReadOnlyList<ODataQueryOption> Query { get; }
+
+    public IReadOnlyList<ODataUrlError> Errors { get; }
+
+    /// <summary>
+    /// Parses a URL.
+    /// </summary>
+    /// <param name="text">The URL text.</param>
+    /// <returns>The syntax.</returns>
+    public static ODataUrlSyntax Parse(string text) => new ODataUrlParser(text).Parse();
+
+    /// <summary>
+    /// Compares percent-decoded text with an expected name, ordinally, so %24select equals $select.
+    /// </summary>
+    public static bool TextEquals(ReadOnlySpan<char> text, string expected)
+    {
+        var index = 0;
+        foreach (var character in expected)
+        {
+            if (index >= text.Length || ODataUrlLexer.ReadCharacter(text, index, out var width) != character) return false;
+            index += width;
+        }
+        return index == text.Length;
+    }
+
+    /// <summary>
+    /// Returns the index just after <c>scheme://authority</c> of an absolute URL, or 0.
+    /// </summary>
+    public static int FindPathStart(ReadOnlySpan<char> text)
+    {
+        var index = 0;
+        while (index < text.Length && (char.IsAsciiLetter(text[index]) ||
+            index > 0 && (char.IsAsciiDigit(text[index]) || text[index] is '+' or '-' or '.')))
+            index++;
+        if (index == 0 || !text[index..].StartsWith("://")) return 0;
+        index += 3;
+        while (index < text.Length && text[index] is not ('/' or '?' or '#')) index++;
+        return index;
+    }
+}
 /// <summary>
 /// Describes the kind of an OData URL expression.
 /// </summary>

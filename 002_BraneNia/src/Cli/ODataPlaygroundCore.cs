@@ -2,8 +2,6 @@ using System;
 
 namespace BraneNia.Cli
 {
-    internal readonly record struct ODataToken(ODataTokenKind Kind, UrlSpan Span, bool IsEncoded = false, bool IsClosed = true);
-
     internal ref struct ODataUrlLexer
     {
         private readonly ReadOnlySpan<char> source;
