@@ -22,7 +22,7 @@ public sealed class DataverseWebApi
         Func<Task>? readyToSend = null)
     {
         var original = request.RequestUri;
-        if (original is null || original.IsAbsoluteUri)
+        if (original is null || original.IsAbsoluteUri && !original.OriginalString.StartsWith('/'))
             throw new ConnectionConfigurationException("Use a relative Dataverse Web API request path.");
 
         request.RequestUri = ResolveTarget(profile, original.OriginalString);

@@ -163,6 +163,6 @@ public sealed class MsalAppTokenProvider : IEnvironmentAccessTokenProvider
     private static ConnectionConfigurationException InvalidStorePath()
         => new(@"Use Cert:\CurrentUser\My\<thumbprint> or Cert:\LocalMachine\My\<thumbprint> with a 40-digit hexadecimal thumbprint.");
 
-    private sealed class MsalHttpClientFactory(HttpClient client) : IMsalHttpClientFactory
+    internal sealed class MsalHttpClientFactory(HttpClient client) : IMsalHttpClientFactory
     { public HttpClient GetHttpClient() => client; }
 }

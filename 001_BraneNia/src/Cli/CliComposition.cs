@@ -134,10 +134,10 @@ internal sealed class CliComposition : IDisposable
         var tenantId = profile.UserAuthentication?.TenantId ?? AppCredentialConfiguration.ReadId("BRANENIA_TENANT_ID");
         var authDirectory = cacheDirectory ?? Path.Combine(dataDirectory.Value, "auth");
         return tenantId is { } id
-            ? new MsalEnvironmentAuthentication(new(clientId, id), authDirectory)
+            ? new MsalEnvironmentAuthentication(new(clientId, id), authDirectory, http.Value)
             : new TenantDiscoveringAuthentication(
                 http.Value, authDirectory, clientId,
-                id => new MsalEnvironmentAuthentication(new(clientId, id), authDirectory));
+                id => new MsalEnvironmentAuthentication(new(clientId, id), authDirectory, http.Value));
     }
 
     private async Task<WhoAmIResult> TestProfileAsync(
