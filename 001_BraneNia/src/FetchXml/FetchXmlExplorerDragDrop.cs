@@ -41,7 +41,7 @@ namespace BraneNia.FetchXml;
 [Name("FetchXmlExplorerDropHandlerProvider")]
 [ContentType("BraneNia.FetchXmlLsp")]
 [DropFormat("BraneNia.DataverseExplorer.FetchXml")]
-[Order(Before = PredefinedDragAndDropHandlerNames.DefaultTextDropHandler)]
+[Order(Before = "DefaultTextDropHandler")]
 internal sealed class FetchXmlExplorerDropHandlerProvider : IDropHandlerProvider
 {
     class Handler : IDropHandler
@@ -132,7 +132,7 @@ internal sealed class FetchXmlExplorerDropHandlerProvider : IDropHandlerProvider
                 // Copy is returned at once and the edit happens later, so the drop reports success
                 // even if the lookup fails. FileAndForget reports failures under the given event
                 // name.
-                _ = tasks.RunAsync(() => DropRelatedTableAsync(
+                tasks.RunAsync(() => DropRelatedTableAsync(
                     position.Snapshot,
                     source,
                     target,
@@ -326,19 +326,3 @@ internal sealed class FetchXmlExplorerDropHandlerProvider : IDropHandlerProvider
             EditorOperations!.GetEditorOperations(view),
             LanguageClient!);
 }
-
-/// <summary>
-/// Server-discovered Dataverse relationship, in FetchXML link order: outer link first.
-/// </summary>
-internal sealed record FetchXmlRelationshipLink(
-    [property: JsonPropertyName("table")] string Table,
-    [property: JsonPropertyName("from")] string From,
-    [property: JsonPropertyName("to")] string To,
-    [property: JsonPropertyName("child")] FetchXmlRelationshipLink? Child = null);
-
-/// <summary>
-/// One relationship route and its display label.
-/// </summary>
-internal sealed record FetchXmlRelationshipChoice(
-    [property: JsonPropertyName("label")] string Label,
-    [property: JsonPropertyName("link")] FetchXmlRelationshipLink Link);

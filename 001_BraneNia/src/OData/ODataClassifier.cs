@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel.Composition;
 using System.Collections.Generic;
+using Microsoft.VisualStudio.Language.StandardClassification;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 
@@ -17,34 +18,34 @@ internal sealed class ODataClassifier : IClassifier {
 
 	public ODataClassifier(ITextBuffer buffer, IClassificationTypeRegistryService registry) {
 		types = new Dictionary<ODataSyntaxKind, IClassificationType>() {
-			[ODataSyntaxKind.Annotation] = registry.GetClassificationType(PredefinedClassificationTypeNames.PreprocessorKeyword),
+			[ODataSyntaxKind.Heading] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
 			[ODataSyntaxKind.Comment] = registry.GetClassificationType(PredefinedClassificationTypeNames.Comment),
-			[ODataSyntaxKind.HttpRequest] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
+			[ODataSyntaxKind.NameDirective] = registry.GetClassificationType(PredefinedClassificationTypeNames.PreprocessorKeyword),
+			[ODataSyntaxKind.IfDirective] = registry.GetClassificationType(PredefinedClassificationTypeNames.PreprocessorKeyword),
+			[ODataSyntaxKind.AssertDirective] = registry.GetClassificationType(PredefinedClassificationTypeNames.PreprocessorKeyword),
+			[ODataSyntaxKind.VariableDeclaration] = registry.GetClassificationType(PredefinedClassificationTypeNames.SymbolDefinition),
+			[ODataSyntaxKind.VariableReference] = registry.GetClassificationType(PredefinedClassificationTypeNames.SymbolReference),
 			[ODataSyntaxKind.HttpMethod] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
-			[ODataSyntaxKind.HttpProtocol] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
-			[ODataSyntaxKind.HttpHeaderName] = registry.GetClassificationType(PredefinedClassificationTypeNames.SymbolDefinition),
-			[ODataSyntaxKind.HttpHeaderValue] = registry.GetClassificationType(PredefinedClassificationTypeNames.MarkupAttribute),
-			[ODataSyntaxKind.HttpBody] = registry.GetClassificationType(PredefinedClassificationTypeNames.MarkupNode),
-			[ODataSyntaxKind.Text] = registry.GetClassificationType(PredefinedClassificationTypeNames.Text),
-			[ODataSyntaxKind.Type] = registry.GetClassificationType(PredefinedClassificationTypeNames.Type),
-			[ODataSyntaxKind.Keyword] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
-			[ODataSyntaxKind.Literal] = registry.GetClassificationType(PredefinedClassificationTypeNames.Literal),
+			[ODataSyntaxKind.RequestTarget] = registry.GetClassificationType(PredefinedClassificationTypeNames.Text),
+			[ODataSyntaxKind.HttpVersion] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
+			[ODataSyntaxKind.HeaderName] = registry.GetClassificationType(PredefinedClassificationTypeNames.SymbolDefinition),
+			[ODataSyntaxKind.HeaderValue] = registry.GetClassificationType(PredefinedClassificationTypeNames.MarkupAttribute),
 			[ODataSyntaxKind.JsonProperty] = registry.GetClassificationType("JSON Property Name")
 				?? registry.GetClassificationType("json - property name")
 				?? registry.GetClassificationType(PredefinedClassificationTypeNames.MarkupAttribute),
-			[ODataSyntaxKind.String] = registry.GetClassificationType(PredefinedClassificationTypeNames.String),
-			[ODataSyntaxKind.StringEscape] = registry.GetClassificationType("string escape character") 
+			[ODataSyntaxKind.JsonString] = registry.GetClassificationType(PredefinedClassificationTypeNames.String),
+			[ODataSyntaxKind.JsonEscape] = registry.GetClassificationType("string escape character") 
 				?? registry.GetClassificationType(PredefinedClassificationTypeNames.String),
-			[ODataSyntaxKind.Number] = registry.GetClassificationType(PredefinedClassificationTypeNames.Number),
-			[ODataSyntaxKind.ODataOption] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
-			[ODataSyntaxKind.ODataOptionValue] = registry.GetClassificationType(PredefinedClassificationTypeNames.Operator),
-			[ODataSyntaxKind.ODataEntity] = registry.GetClassificationType(PredefinedClassificationTypeNames.Type),
-			[ODataSyntaxKind.ODataFunction] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
-			[ODataSyntaxKind.ODataFunctionAttribute] = registry.GetClassificationType(PredefinedClassificationTypeNames.MarkupAttribute),
-			[ODataSyntaxKind.ODataFunctionValue] = registry.GetClassificationType(PredefinedClassificationTypeNames.String),
-			[ODataSyntaxKind.ODataGuid] = registry.GetClassificationType(PredefinedClassificationTypeNames.Number),
-			[ODataSyntaxKind.FetchXml] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
-			[ODataSyntaxKind.FetchXmlAttribute] = registry.GetClassificationType(PredefinedClassificationTypeNames.Operator),
+			[ODataSyntaxKind.JsonNumber] = registry.GetClassificationType(PredefinedClassificationTypeNames.Number),
+			[ODataSyntaxKind.JsonKeyword] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
+			[ODataSyntaxKind.JsonPunctuation] = registry.GetClassificationType(PredefinedClassificationTypeNames.Operator),
+			[ODataSyntaxKind.UrlPath] = registry.GetClassificationType(PredefinedClassificationTypeNames.Type),
+			[ODataSyntaxKind.UrlKeyword] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
+			[ODataSyntaxKind.UrlFunction] = registry.GetClassificationType(PredefinedClassificationTypeNames.Keyword),
+			[ODataSyntaxKind.UrlString] = registry.GetClassificationType(PredefinedClassificationTypeNames.String),
+			[ODataSyntaxKind.UrlNumber] = registry.GetClassificationType(PredefinedClassificationTypeNames.Number),
+			[ODataSyntaxKind.UrlOperator] = registry.GetClassificationType(PredefinedClassificationTypeNames.Operator),
+			[ODataSyntaxKind.UrlPunctuation] = registry.GetClassificationType(PredefinedClassificationTypeNames.Operator),
 		};
 		buffer.Changed += Changed;
 	}

@@ -71,10 +71,10 @@ namespace BraneNia.OData
             {
                 (ImageElement icon, ImmutableArray<CompletionFilter> filters) = entry.Kind switch
                 {
-                    ODataCompletionKind.Document => DocumentVariables,
-                    ODataCompletionKind.Environment => EnvironmentVariables,
-                    ODataCompletionKind.BuiltIn => BuiltInVariables,
-                    ODataCompletionKind.Request => NamedRequests,
+                    ODataCompletionKind.DocumentVariable => DocumentVariables,
+                    ODataCompletionKind.EnvironmentVariable => EnvironmentVariables,
+                    ODataCompletionKind.BuiltInVariable => BuiltInVariables,
+                    ODataCompletionKind.NamedRequest => NamedRequests,
                     _ => ResponseMembers,
                 };
                 var completion = new CompletionItem(entry.Text, this, icon, filters);
@@ -104,7 +104,7 @@ namespace BraneNia.OData
             int offset = position - line.Start.Position;
             qualifier = "";
             if (ODataCompletion.TryGetCapturedSpan(text, offset, out int start, out int length, out _, out _)
-                || ODataCompletion.TryGetSpan(text, offset, ref start, ref length, ref qualifier))
+                || ODataCompletion.TryGetSpan(text, offset, out start, out length, out qualifier))
             {
                 span = new SnapshotSpan(point.Snapshot, line.Start.Position + start, length);
                 return true;

@@ -82,8 +82,8 @@ sealed class ODataRemoteExecution : IDisposable
 		// shows the unavailable message.
 		runConnection = UseConnection();
 		// Errors are handled inside MonitorAsync, so the task is not awaited.
-		_ = ThreadHelper.JoinableTaskFactory.RunAsync(() => MonitorAsync(runConnection, snapshot, runId, single?.Line))
-			.FileAndForget("BraneNia/OData/Run");
+		ThreadHelper.JoinableTaskFactory.RunAsync(() => MonitorAsync(
+			runConnection, snapshot, runId, single?.Line)).FileAndForget("BraneNia/OData/Run");
 		return true;
 	}
 

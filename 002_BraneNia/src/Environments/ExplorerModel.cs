@@ -6,5 +6,4 @@ namespace BraneNia.Environments
 	internal sealed record ExplorerSolution(Guid SolutionId, string FriendlyName, string UniqueName);
 	internal sealed record ExplorerTableMetadata(ExplorerColumn[] Columns, ExplorerRelation[] Relations, ExplorerKey[] Keys);
 	internal sealed record ExplorerTableChildren(ExplorerTableMetadata Metadata, ExplorerForm[] Forms, ExplorerView[] Views);
-	internal sealed record ExplorerForm(Guid? FormId, string Name, string Description, int? Type, int? FormActivationState, int? FormPresentation, bool? IsDefault, DateTimeOffset? PublishedOn, string UniqueName);
 }
