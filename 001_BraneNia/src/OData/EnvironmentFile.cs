@@ -17,6 +17,9 @@ using System.Threading;
 
 namespace BraneNia.OData;
 
+/// <summary>How an environment-file update ended.</summary>
+internal enum ODataEnvironmentFileUpdateKind { Updated, AlreadyPresent, Conflict, Failed }
+
 internal readonly record struct ODataEnvironmentFileUpdate(ODataEnvironmentFileUpdateKind Kind, string Path, string Error);
 
 internal static class ODataEnvironmentFile

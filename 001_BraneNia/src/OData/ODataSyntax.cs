@@ -62,7 +62,7 @@ internal static class ODataSyntax
         }
         var scanner = new ODataUrlLexer(previous.AsSpan(), 0);
         ODataToken last = scanner.Next(), beforeLast = default;
-        for (ODataToken token = scanner.Next(); token.Kind != ODataTokenKind.None; token = scanner.Next())
+        for (ODataToken token = scanner.Next(); token.Kind != ODataTokenKind.End; token = scanner.Next())
         {
             beforeLast = last;
             last = token;
@@ -283,7 +283,7 @@ internal static class ODataSyntax
     {
         var lexer = new ODataUrlLexer(source, 0);
         ODataToken next;
-        for (ODataToken token = lexer.Next(); token.Kind != ODataTokenKind.None; token = next)
+        for (ODataToken token = lexer.Next(); token.Kind != ODataTokenKind.End; token = next)
         {
             next = lexer.Next();
             ReadOnlySpan<char> span = source.Slice(token.Span.Start, token.Span.End - token.Span.Start);
@@ -402,7 +402,7 @@ internal static class ODataSyntax
         add(current, end - current, ODataSyntaxKind.JsonString);
     }
 
-    private static bool IsHeaderName(string value)
+    internal static bool IsHeaderName(string value)
     {
         foreach (char c in value)
             if (!(c >= 'A' && c <= 'Z' || c >= 'a' && c <= 'z' || c >= '0' && c <= '9'

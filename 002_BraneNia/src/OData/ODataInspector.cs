@@ -28,8 +28,8 @@ internal static class ODataInspector {
         token.ThrowIfCancellationRequested();
         if (ODataBuiltInVariables.All.TryGetValue(expression, out (Func<string> Value, string Description) dynamicVariable)) {
             return new(
-                Display: $"Dynamic variable {expression}",
-                Text: $"{dynamicVariable.Description} Hover does not evaluate it.") { IsValue = false };
+                Source: $"Dynamic variable {expression}",
+                Preview: $"{dynamicVariable.Description} Hover does not evaluate it.") { IsValue = false };
         }
 
         bool isValue = true;
@@ -45,7 +45,7 @@ internal static class ODataInspector {
             if (declared || profile) {
                 value = document.EffectiveVariables[expression];
                 if (!ODataDocument.Variable.IsMatch(value)) {
-                    return new(Display: name, Text: Bound(value!));
+                    return new(Source: name, Preview: Bound(value!));
                 }
 
                 IReadOnlyCollection<string> dependencies = document.GetDynamicDependencies(expression, token);
@@ -57,7 +57,7 @@ internal static class ODataInspector {
                         expansion = $"Expansion unavailable: {ex.Message} Declaration: {value}";
                         isValue = false;
                     }
-                    return new(Display: name, Text: Bound(expansion)) {
+                    return new(Source: name, Preview: Bound(expansion)) {
                         IsValue = isValue,
                         Description = Bound($"Depends on {string.Join(", ", dependencies)}; evaluated for each occurrence when sending, not on hover.")
                     };
@@ -65,20 +65,20 @@ internal static class ODataInspector {
 
                 string expanded = document.ExpandForInspection("{{" + expression + "}}");
                 expanded = ODataDocument.Variable.Replace(expanded, match => ReferenceValue(match.Groups[1].Value.Trim()));
-                return new(Display: name, Text: Bound(expanded)) { IsValue = isValue };
+                return new(Source: name, Preview: Bound(expanded)) { IsValue = isValue };
             }
 
             if (!expression.Contains(".response")) {
-                return new(Display: $"Unknown variable {expression}", Text: "Define a document variable or provide it in the selected environment profile.") { IsValue = false };
+                return new(Source: $"Unknown variable {expression}", Preview: "Define a document variable or provide it in the selected environment profile.") { IsValue = false };
             }
 
-            return new(Display: name, Text: ReferenceValue(expression)) { IsValue = isValue };
+            return new(Source: name, Preview: ReferenceValue(expression)) { IsValue = isValue };
         } catch (FormatException ex) {
-            return new(Display: name, Text: Bound(ex.Message)) { IsValue = false };
+            return new(Source: name, Preview: Bound(ex.Message)) { IsValue = false };
         } catch (IOException) {
-            return new(Display: name, Text: "The captured response body could not be read. Send the named request again.") { IsValue = false };
+            return new(Source: name, Preview: "The captured response body could not be read. Send the named request again.") { IsValue = false };
         } catch (UnauthorizedAccessException) {
-            return new(Display: name, Text: "The captured response body could not be read. Send the named request again.") { IsValue = false };
+            return new(Source: name, Preview: "The captured response body could not be read. Send the named request again.") { IsValue = false };
         }
 
         string ReferenceValue(string reference) {
