@@ -65,8 +65,8 @@ internal sealed record FetchXmlExplorerDropEdit(int Start, int Length, string Te
                 continue;
             switch (node.Kind)
             {
-                case SyntaxKind.XmlProlog:
-                case SyntaxKind.Comment:
+                case SyntaxKind.XmlDeclaration:
+                case SyntaxKind.XmlComment:
                 case SyntaxKind.XmlCDataSection:
                     return null;
                 default:

@@ -29,7 +29,7 @@ internal static List<(TextSpan Span, string Text)> Format(XmlDocumentSyntax docu
 
    bool IsStructural(SyntaxNode node)
       => node is XmlElementSyntax or XmlEmptyElementSyntax or XmlCommentSyntax
-         or { Kind: SyntaxKind.AmbiguousTextSyntax };
+         or { Kind: SyntaxKind.XmlProcessingInstruction };
 
    void AddEdit(int start, int end, int depth, bool leading = false)
    {

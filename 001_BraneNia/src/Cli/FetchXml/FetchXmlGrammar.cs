@@ -135,7 +135,7 @@ internal static class FetchXmlGrammar
         {
             FetchXmlDocument.AddDiagnostic(
                 diagnostics,
-                root.RootSyntax?.NameNode ?? root.Eof,
+                (SyntaxNode?)root.RootSyntax?.NameNode ?? root.Eof,
                 "FX001",
                 "Expected a fetch root element.");
             return;
@@ -314,7 +314,7 @@ internal static class FetchXmlGrammar
             : "inner, outer, exists, in, or matchfirstrowusingcrossapply";
         FetchXmlDocument.AddDiagnostic(
             diagnostics,
-            attribute?.ValueNode ?? element.NameNode,
+            (SyntaxNode?)attribute?.ValueNode ?? element.NameNode,
             "FX005",
             $"Expected link-type {expected}.");
     }
