@@ -1,4 +1,5 @@
 namespace BraneNia.Cli;
+
 /// <summary>
 /// Describes the kind of an OData URL expression.
 /// </summary>
