@@ -14,7 +14,7 @@ internal sealed record CliCommand(
     CliOption[] Options,
     Func<CommandContext, Task> Execute);
 
-internal sealed record CliOption(string Name, string? ValueLabel = null, bool Required = false)
+internal sealed record CliOption(string Name, string? ValueLabel = null, bool Required = false, bool Repeatable = false)
 {
     public override string ToString()
     {
@@ -28,9 +28,14 @@ internal sealed record CommandContext(
     IReadOnlyDictionary<string, string> Options,
     TextWriter Output,
     TextWriter Error,
-    CancellationToken CancellationToken)
+    CancellationToken CancellationToken,
+    IReadOnlyDictionary<string, List<string>>? RepeatedOptions = null)
 {
     public Task WriteLineAsync(string value) => Output.WriteLineAsync(value.AsMemory(), CancellationToken);
+
+    /// <summary>Every value given for a repeatable option, in command-line order; empty when it was not given.</summary>
+    public IReadOnlyList<string> GetRepeatedValues(string name) =>
+        RepeatedOptions?.GetValueOrDefault(name) ?? (IReadOnlyList<string>)[];
 }
 
 internal sealed class CliApplication
@@ -113,6 +118,7 @@ internal sealed class CliApplication
     private static CommandContext Parse(CliCommand command, ReadOnlySpan<string> args, TextWriter output, TextWriter error, CancellationToken cancellationToken)
     {
         var options = new Dictionary<string, string>(StringComparer.Ordinal);
+        var repeated = new Dictionary<string, List<string>>(StringComparer.Ordinal);
         string? argument = null;
 
         for (var index = 0; index < args.Length; index++)
@@ -135,7 +141,13 @@ internal sealed class CliApplication
                 value = args[index];
             }
 
-            if (!options.TryAdd(option.Name, value)) throw new ConnectionConfigurationException($"Specify {option.Name} once.");
+            if (option.Repeatable)
+            {
+                options.TryAdd(option.Name, value);
+                if (!repeated.TryGetValue(option.Name, out var values)) repeated.Add(option.Name, values = []);
+                values.Add(value);
+            }
+            else if (!options.TryAdd(option.Name, value)) throw new ConnectionConfigurationException($"Specify {option.Name} once.");
         }
 
         if (command.Argument is not null && argument is null) throw new ConnectionConfigurationException($"Provide <{command.Argument}>.");
@@ -143,7 +155,7 @@ internal sealed class CliApplication
             if (option.Required && !options.ContainsKey(option.Name))
                 throw new ConnectionConfigurationException($"Specify {option.Name}.");
 
-        return new CommandContext(argument, options, output, error, cancellationToken);
+        return new CommandContext(argument, options, output, error, cancellationToken, repeated);
     }
 
     private string RootHelp()

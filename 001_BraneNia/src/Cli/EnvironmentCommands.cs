@@ -200,16 +200,20 @@ internal sealed class EnvironmentCommands(
                 "This profile uses app-only authentication. Run env whoami to test its credentials.");
     }
 
-    private async Task<EnvironmentProfile> FindProfileAsync(
-        CommandContext context, string? explicitName = null)
+    private Task<EnvironmentProfile> FindProfileAsync(
+        CommandContext context, string? explicitName = null) => FindProfileAsync(profiles.Value, context, explicitName);
+
+    /// <summary>The named profile, else the one in --environment, else the current one.</summary>
+    internal static async Task<EnvironmentProfile> FindProfileAsync(
+        IEnvironmentProfileStore store, CommandContext context, string? explicitName = null)
     {
         var selected = explicitName
             ?? context.Options.GetValueOrDefault("--environment")
-            ?? await profiles.Value.GetCurrentNameAsync(context.CancellationToken);
+            ?? await store.GetCurrentNameAsync(context.CancellationToken);
         if (selected is null)
             throw new ConnectionConfigurationException("No current environment. Run 'branenia env use <name>' or specify --environment.");
         var name = EnvironmentProfile.ValidateName(selected);
-        var profile = await profiles.Value.FindAsync(name, context.CancellationToken);
+        var profile = await store.FindAsync(name, context.CancellationToken);
         return profile ?? throw new ConnectionConfigurationException("Environment '" + name + "' does not exist. Run 'branenia env list'.");
     }
 }
