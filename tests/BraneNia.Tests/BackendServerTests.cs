@@ -91,8 +91,8 @@ public sealed class BackendServerTests : IDisposable
         {
             ["importSource"] = source, ["profiles"] = new JsonArray(Profile("dev", "https://vs.crm.example.test"), Profile("qa")),
         });
-        var events = await ServeAsync(null, Request("import", 1, new() { ["profiles"] = new JsonArray(Profile("dev")) }), Import(2));
-        var imported = Single(events, 2, "catalog");
+        await ServeAsync(null, Request("import", 1, new() { ["profiles"] = new JsonArray(Profile("dev")) }));
+        var imported = Single(await ServeAsync(null, Import(2)), 2, "catalog");
         Assert.Equal(["dev → dev VS"], imported["renamedProfiles"]!.AsArray().Select(item => (string)item!));
         Assert.Equal(["dev", "dev VS", "qa"], Names(imported));
         Assert.Empty(Single(await ServeAsync(null, Import(3)), 3, "catalog")["renamedProfiles"]!.AsArray());
@@ -101,10 +101,8 @@ public sealed class BackendServerTests : IDisposable
     [Fact]
     public async Task RenameKeepsTheCurrentSelection()
     {
-        var events = await ServeAsync(null,
-            Request("import", 1, new() { ["profiles"] = new JsonArray(Profile("dev")), ["current"] = "dev" }),
-            Request("rename", 2, new() { ["environment"] = "dev", ["newName"] = "test" }));
-        var renamed = Single(events, 2, "catalog");
+        await ServeAsync(null, Request("import", 1, new() { ["profiles"] = new JsonArray(Profile("dev")), ["current"] = "dev" }));
+        var renamed = Single(await ServeAsync(null, Request("rename", 2, new() { ["environment"] = "dev", ["newName"] = "test" })), 2, "catalog");
         Assert.Equal(["test"], Names(renamed));
         Assert.Equal("test", (string?)renamed["catalog"]!["current"]);
     }
