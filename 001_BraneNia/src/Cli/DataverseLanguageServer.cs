@@ -15,7 +15,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using StreamJsonRpc;
 using StreamJsonRpc.Protocol;
-using BraneNia.Cli.FetchXml;
 
 namespace BraneNia.Cli;
 

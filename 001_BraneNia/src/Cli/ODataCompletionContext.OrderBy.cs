@@ -157,7 +157,7 @@ internal readonly record struct ODataOrderByCompletion(
         return [];
     }
 
-    static ODataExpression? SortExpression(ODataExpression? item, string text)
+    internal static ODataExpression? SortExpression(ODataExpression? item, string text)
     {
         return item is { Kind: ODataExpressionKind.Unary, Left: { } operand }
         && (ODataUrlSyntax.TextEquals(item.Head.Slice(text), "asc") || ODataUrlSyntax.TextEquals(item.Head.Slice(text), "desc"))

@@ -76,7 +76,7 @@ internal static class ODataExplorerDropPlanner
       syntax, text, organization, out int root, out _) ||
       root >= syntax.Path.Count)
       return Array.Empty<ODataExplorerDropEdit>();
-    var binder = new ODataSchemaBinding(schema, text, null, true);
+    var binder = new ODataSchemaBinding(schema, text, null);
     // The URL path is bound first, then the expand segments leading to the scope, giving the
     // resource the drop lands in. A value from either bind call, a non-entity type, or an unknown
     // dragged entity set ends the drop with no edits.
@@ -144,7 +144,7 @@ internal static class ODataExplorerDropPlanner
         // collection navigation on a single-valued owner, targeting the key's entity type.
         if (root == syntax.Path.Count - 1
           ? !ODataUrlSyntax.TextEquals(name, drop.EntitySet)
-          : new ODataSchemaBinding(schema, drop.Target, null, true).BindPath(syntax, root, syntax.Path.Count - 1, out var result).HasValue ||
+          : new ODataSchemaBinding(schema, drop.Target, null).BindPath(syntax, root, syntax.Path.Count - 1, out var result).HasValue ||
             result is not { IsCollection: false, Type: var owner } ||
             schema.GetShape(owner) is not { } ownerShape ||
             !ODataSchemaBinding.TryFindNavigation(ownerShape.NavigationProperties, name, out var navigation) ||
@@ -395,7 +395,7 @@ internal static class ODataExplorerDropPlanner
     option.Expressions?.Any(item =>
     {
       var sortExpression = ODataOrderByCompletion.SortExpression(item, text);
-      return sortExpression.Kind == ODataExpressionKind.Path &&
+      return sortExpression.Kind == ODataExpressionKind.Name &&
         Matches(sortExpression.Head, text, name);
     }) ?? false;
 

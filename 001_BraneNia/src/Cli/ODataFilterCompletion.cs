@@ -323,9 +323,9 @@ internal readonly record struct ODataFilterCompletion(ODataUrlSyntax Syntax, int
 			var lexer = new ODataUrlLexer(gap, 0);
 			var token = lexer.Next();
 			UrlSpan value;
-			if (token.Kind == ODataTokenKind.Eof) {
+			if (token.Kind == ODataTokenKind.End) {
 				value = new UrlSpan(offset, offset);
-			} else if (token.Kind == ODataTokenKind.Word && token.Span.ContainsCaret(offset - expression.Span.End) && lexer.Next().Kind == ODataTokenKind.Eof) {
+			} else if (token.Kind == ODataTokenKind.Word && token.Span.ContainsCaret(offset - expression.Span.End) && lexer.Next().Kind == ODataTokenKind.End) {
 				value = new UrlSpan(expression.Span.End + token.Span.Start, expression.Span.End + token.Span.End);
 			} else {
 				return [];

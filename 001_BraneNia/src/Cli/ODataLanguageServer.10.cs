@@ -2,7 +2,6 @@ namespace BraneNia.Cli
 {
     internal sealed partial class ODataLanguageServer
     {
-        public sealed partial record DocumentEdit;
 
         public sealed record PrepareRenameResult(Range Range, string Placeholder);
 

@@ -49,7 +49,7 @@ internal sealed partial class ODataLanguageServer
             if (finding is null && ODataOperationCompletion.IsGet(target.Method))
                 finding = ODataOperationDiagnostics.CheckFunctions(
                     schema, source.Syntax, source.Text, serviceRoot);
-            if (finding is null && this.pr is not null)
+            if (finding is null && this.alternateKeys is not null)
             {
                 var validation = ODataAlternateKeyValidation.Find(
                     source.Syntax, source.Text, serviceRoot, schema);
@@ -94,7 +94,7 @@ internal sealed partial class ODataLanguageServer
         var diagnostics = document.SemanticDiagnostics.Length == 0
             ? document.SyntaxDiagnostics
             : [.. document.SyntaxDiagnostics, .. document.SemanticDiagnostics];
-        return this.pp.NotifyWithParameterObjectAsync(
+        return this.rpc.NotifyWithParameterObjectAsync(
             "textDocument/publishDiagnostics",
             new DiagnosticsNotification(uri, diagnostics,
                 document.Version));
@@ -113,28 +113,28 @@ internal sealed partial class ODataLanguageServer
         var segment = source.Syntax.Path[pathIndex].Name;
         if (ContainsToken(segment, offset) &&
             schema.TryGetResource(segment.Slice(source.Text), out var resource))
-            return new(segment, $"{segment.Slice(source.Text)}\n{resource.DisplayType}");
+            return new(target.Map(segment), new("plaintext", $"{segment.Slice(source.Text)}\n{resource.DisplayType}"));
         if (FindMember(schema, source, pathIndex, offset) is { } member)
         {
-            var memberName = Uri.UnescapeDataString(member.Attribute.Slice(source.Text).ToString());
+            var memberName = Uri.UnescapeDataString(member.Span.Slice(source.Text).ToString());
             if (ODataSchemaBinding.TryFindNavigation(member.Shape.NavigationProperties,
                     memberName.AsSpan(), out var navigation))
-                return new(member.Attribute,
-                    $"{memberName}\nRelated table: {new DataverseODataSchema.Resource(navigation.TargetType, navigation.IsCollection).DisplayType}");
+                return new(target.Map(member.Span), new("plaintext",
+                    $"{memberName}\nRelated table: {new DataverseODataSchema.Resource(navigation.TargetType, navigation.IsCollection).DisplayType}"));
             if (ODataSchemaBinding.FindColumn(member.Shape.Columns, memberName.AsSpan()) is { } column)
             {
                 var attribute = DataverseChoiceColumn.FromWireName(member.Shape.Name, memberName);
                 DataverseColumnDetails? details = null;
-                if (this.pt is not null && attribute is { } attributeName &&
+                if (this.columnDetails is not null && attribute is { } attributeName &&
                     member.Shape.IsEntity)
                 {
-                    var load = this.pt.GetOrLoad((selected, attributeName));
+                    var load = this.columnDetails.GetOrLoad((selected, attributeName));
                     details = load.Value;
                     if (details is null && load.Pending is { } pending)
                         try
                         {
                             await pending.WaitAsync(TimeSpan.FromMilliseconds(400), cancellationToken);
-                            details = this.pt.GetOrLoad((selected, attributeName)).Value;
+                            details = this.columnDetails.GetOrLoad((selected, attributeName)).Value;
                         }
                         catch (TimeoutException) { }
                     if (this.environment != selected ||
@@ -178,10 +178,10 @@ internal sealed partial class ODataLanguageServer
                     });
                 if (!string.IsNullOrWhiteSpace(details?.Description))
                     lines.Add("\n" + details.Description);
-                return new(member.Attribute, string.Join("\n", lines));
+                return new(target.Map(member.Span), new("plaintext", string.Join("\n", lines)));
             }
         }
-        if (this.ps is not null && FindWord(source.Text, offset) is { } literal)
+        if (this.choices is not null && FindWord(source.Text, offset) is { } literal)
         {
             if (int.TryParse(literal.Slice(source.Text), out _))
             {
@@ -193,7 +193,7 @@ internal sealed partial class ODataLanguageServer
                             string.Equals(item.NewText,
                                 literal.Slice(source.Text).ToString(), StringComparison.Ordinal));
                     if (choice.Name is not null)
-                        return new(literal, $"{choice.Name} ({choice.NewText})");
+                        return new(target.Map(literal), new("plaintext", $"{choice.Name} ({choice.NewText})"));
                 }
             }
         }
@@ -366,11 +366,15 @@ internal sealed partial class ODataLanguageServer
         }
         return result.ToArray();
 
-        void Fix(string title, Range range, string text) => result.Add(new(title, new()
+        void Fix(string title, Range range, string text) => result.Add(new(title, "quickfix", new()
         {
-            DocumentChanges = [new(request.TextDocument.Uri, document.Version, [new(range, text)])],
-        }, []));
+            DocumentChanges = [new(new(request.TextDocument.Uri, document.Version), [new(range, text)])],
+        }));
     }
+
+    [JsonRpcMethod("branenia/odata/explorerDrop", UseSingleObjectParameterDeserialization = true)]
+    public BraneNia.OData.ODataExplorerDropEdit[]? ExplorerDrop(BraneNia.OData.ODataExplorerDrop drop) =>
+        ODataExplorerDropPlanner.Plan(drop, this.schema!, this.environment?.OrganizationUrl!);
 
     private bool TryGetOpenDocument(DocumentIdentifier identifier,
         out OpenSnapshot document) =>

@@ -17,8 +17,8 @@ namespace BraneNia.Cli;
 internal sealed partial class ODataLanguageServer
 {
     public static async Task RunAsync(
-        Stream output,
         Stream input,
+        Stream output,
         CancellationToken cancellationToken,
         Func<ODataEnvironment, CancellationToken, Task<DataverseODataSchema>> loadMetadata,
         Func<ODataEnvironment, CancellationToken, Task<DataverseAlternateKeys>>? loadAlternateKeys = null,

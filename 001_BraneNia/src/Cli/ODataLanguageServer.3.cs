@@ -4,7 +4,6 @@ using System.Collections.Frozen;
 using Newtonsoft.Json;
 using StreamJsonRpc;
 using BraneNia.OData;
-using BraneNia.Environments.Model.Resources;
 
 namespace BraneNia.Cli;
 
@@ -52,7 +51,7 @@ internal sealed partial class ODataLanguageServer
     private static UrlSpan? FindWord(string text, int offset)
     {
         ODataUrlLexer lexer = new(text.AsSpan(), 0);
-        for (ODataToken token = lexer.Next(); token.Kind is not ODataTokenKind.Eof && token.Span.Start <= offset; token = lexer.Next())
+        for (ODataToken token = lexer.Next(); token.Kind is not ODataTokenKind.End && token.Span.Start <= offset; token = lexer.Next())
             if (token.Kind is ODataTokenKind.Word && ContainsToken(token.Span, offset)) return token.Span;
         return null;
     }

@@ -6,7 +6,7 @@ using BraneNia.OData;
 
 internal sealed partial class ODataLanguageServer
 {
-    private readonly record struct RequestTarget(
+    private sealed record RequestTarget(
         ODataTargetPart Part,
         ODataTargetPart[] Parts,
         string? Method,

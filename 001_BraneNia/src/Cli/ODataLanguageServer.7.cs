@@ -31,7 +31,6 @@ internal sealed partial class ODataLanguageServer
 
 	public sealed record CodeActionOptions(string[] CodeActionKinds);
 
-	public sealed partial record WorkspaceEditCapabilities(bool DocumentChanges = true);
 
 	internal sealed partial record CompletionList(bool IsIncomplete, CompletionItem[] Items, CompletionDefaults? ItemDefaults = null);
 }

@@ -1,7 +1,6 @@
 namespace BraneNia.Cli;
 
 internal sealed partial class ODataLanguageServer {
-	internal sealed record CompletionList(bool IsIncomplete, CompletionItem[] Items, CompletionDefaults ItemDefaults);
 	internal sealed record CompletionDefaults(Range EditRange);
 	internal sealed record CompletionItem(string Label, string Detail, int Kind, int InsertTextFormat, string FilterText, string[] CommitCharacters, CompletionData Data, TextEdit TextEdit);
 	internal sealed record CompletionData(string BraneniaSymbol);

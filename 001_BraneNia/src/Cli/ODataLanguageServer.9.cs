@@ -2,7 +2,6 @@ namespace BraneNia.Cli;
 
 internal sealed partial class ODataLanguageServer
 {
-  public sealed record Signature(string Label, SignatureParameter[] Parameters, int ActiveParameter);
   public sealed record SignatureParameter(string Label);
   public readonly record struct FoldingRange(int StartLine, int EndLine, string Kind);
   internal sealed record SymbolLocation(string Uri, Range Range);

@@ -114,7 +114,7 @@ internal sealed partial class ODataLanguageServer
         }
         var state = selected is null
             ? default(ODataMetadataCache<ODataEnvironment, DataverseODataSchema>.Snapshot)
-            : metadata.GetOrLoad(selected, autoSignIn: !environmentChanged);
+            : metadata.GetOrLoad(selected, retryFailure: !environmentChanged);
         ObserveLoad(state.Pending);
         return UpdateSchemaAsync(state.Value, environmentChanged);
     }
@@ -282,7 +282,7 @@ internal sealed partial class ODataLanguageServer
                         available,
                         query,
                         offset,
-                        column => choices.GetOrLoad((selected, column), autoSignIn: false).Value,
+                        column => choices.GetOrLoad((selected, column), retryFailure: false).Value,
                         null);
         CompletionItem[] items = ToWireItems(
             semanticCompletions,
@@ -417,12 +417,14 @@ internal sealed partial class ODataLanguageServer
             null,
             null,
             (line, start, length, message) => diagnostics.Add(
-                new(new(new(line, start), new(line, start + length)), 1, $"BraneNia ({message})")),
+                new(new(new(line, start), new(line, start + length)), $"BraneNia ({message})", 1)),
             (line, method, query, parts) =>
             {
                 string url = string.Join("",
                     ODataQueryRewriter.RewriteRaw(query, new(), previous?.Text, parts));
-                targets[line] = new(url, parts, parts[0], query);
+                ODataUrlSyntax syntax = ODataUrlSyntax.Parse(url);
+                RequestSource source = new(url, syntax, ODataUrlValidation.FindError(url, syntax));
+                foreach (ODataTargetPart part in parts) targets[part.Line] = new(part, parts, method, source);
             });
         var bodies = new List<ActionBody>();
         foreach (ODataRequest request in document.Requests)
@@ -435,7 +437,7 @@ internal sealed partial class ODataLanguageServer
                     request.Line, target.Part.Column));
             }
         }
-        RequestSection[] sections = document.Requests.Select(request => new RequestSection(request.Line, request.EndLine)).ToArray();
+        RequestSection[] sections = document.Requests.Select(request => new RequestSection(request.Name, request.Method, request.StartLine, request.Line, request.EndLine)).ToArray();
         OpenSnapshot result = new(version, text, targets, [.. diagnostics], [.. bodies], sections);
         result.SemanticDiagnostics = BindDiagnostics(result);
         documents[uri] = result;
@@ -448,6 +450,17 @@ internal sealed partial class ODataLanguageServer
         ObserveLoad(state.Pending, true);
         return state;
     }
+
+    private void ObserveLoad(Task? pending, bool keys = false)
+    {
+        if (pending is null || pending == (keys ? observedKeyLoad : observedLoad)) return;
+        if (keys) observedKeyLoad = pending;
+        else observedLoad = pending;
+        _ = ObserveAsync(pending, keys);
+    }
+
+    private DataverseChoiceOptions GetChoiceOptions(DataverseChoiceColumn column) =>
+        environment is { } selected ? choices?.GetOrLoad((selected, column)).Value : null;
 
     private async Task ObserveAsync(Task pending, bool keys)
     {

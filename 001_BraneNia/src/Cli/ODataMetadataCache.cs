@@ -79,8 +79,15 @@ internal sealed class ODataMetadataCache<TKey, T>
         {
             using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime);
             cancellation.CancelAfter(TimeSpan.FromSeconds(60));
-            var value = await load(key, cancellation.Token).ConfigureAwait(false);
-            return new Result(value, false, time.GetUtcNow());
+            try
+            {
+                var value = await load(key, cancellation.Token).ConfigureAwait(false);
+                return new Result(value, false, time.GetUtcNow());
+            }
+            catch (BraneNia.Connections.SignInRequiredException)
+            {
+                return new Result(null!, true, time.GetUtcNow());
+            }
         }), previous, now);
 
     /// <summary>An immutable view of the last completed schema and an optional background replacement.</summary>

@@ -57,6 +57,8 @@ internal sealed partial class ODataLanguageServer
 
     [JsonSerializable(typeof(DiagnosticsNotification))]
     [JsonSerializable(typeof(MessageNotification))]
+    [JsonSerializable(typeof(BraneNia.OData.ODataExplorerDrop))]
+    [JsonSerializable(typeof(BraneNia.OData.ODataExplorerDropEdit[]))]
     internal sealed partial class ProtocolJson : JsonSerializerContext;
 
     #endregion
