@@ -205,10 +205,10 @@ readonly record struct ODataActionBodyCompletion(
         var path = Path;
         if (path is not { Length: > 0 })
         {
-            return PropertyItems(ODataOperationCompletion.FindParameters(schema, bound, receiver, UsedNames, Prefix));
+            return PropertyItems(ODataOperationCompletion.FindParameters(schema, bound, receiver, UsedNames, Prefix, false));
         }
         var rootNames = RootNames ?? [];
-        var types = ODataParameterValues.Signatures(schema, bound, receiver).Where(operation => ODataParameterValues.AcceptsNames(operation, rootNames)).SelectMany(operation => operation.Parameters)
+        var types = ODataParameterValues.Signatures(schema, bound, receiver, false).Where(operation => ODataParameterValues.AcceptsNames(operation, rootNames)).SelectMany(operation => operation.Parameters)
             .Where(parameter => parameter.Name == path[0].Name).Select(parameter => parameter.Type);
         // A discriminator's value completes the concrete types of its object.
         var descent = IsValue && path.Length > 1 && path[^1].Name == Discriminator

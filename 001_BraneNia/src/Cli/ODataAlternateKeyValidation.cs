@@ -35,12 +35,12 @@ internal sealed record ODataAlternateKeyValidation(string EntitySet, UrlSpan Spa
             if (expression is not
                 {
                     Kind: ODataExpressionKind.NamedArgument,
-                    Left.Kind: ODataExpressionKind.Path,
+                    Left.Kind: ODataExpressionKind.Name,
                     Right: not null
                 } ||
-                (value.Kind != ODataExpressionKind.String &&
-                 value.Kind != ODataExpressionKind.Number &&
-                 value.Kind != ODataExpressionKind.Word))
+                (value.Kind != ODataExpressionKind.Literal &&
+                 value.Kind != ODataExpressionKind.Literal &&
+                 value.Kind != ODataExpressionKind.Name))
             {
                 keyed = false;
                 break;

@@ -65,9 +65,9 @@ internal readonly record struct ODataOrderByCompletion(
                 && offset <= item.Span.Start
                 && new ODataUrlLexer(text.AsSpan(), offset).Next().Span.Start == item.Span.Start)
                 return Context(new(offset, offset), null, expression);
-            if (item.Kind is ODataExpressionKind.Term && item.Head.ContainsCaret(offset))
+            if (item.Kind is ODataExpressionKind.Name && item.Head.ContainsCaret(offset))
                 return Context(item.Head, null, expression);
-            if (item is { Kind: ODataExpressionKind.Member, Left: { } receiver, Right: { Kind: ODataExpressionKind.Term or ODataExpressionKind.Missing } right }
+            if (item is { Kind: ODataExpressionKind.Member, Left: { } receiver, Right: { Kind: ODataExpressionKind.Name or ODataExpressionKind.Missing } right }
                 && offset >= item.Head.End
                 && offset <= right.Head.End)
                 return Context(offset < right.Head.Start ? new(offset, offset) : right.Head, receiver, expression);
@@ -76,7 +76,7 @@ internal readonly record struct ODataOrderByCompletion(
 
         ODataCompletionContext Context(UrlSpan replacement, ODataExpression? receiver, ODataExpression activeTerm)
         {
-            return new(replacement, OrderBy: new(syntax, rootIndex, expansion, receiver, expressions, activeTerm));
+            return new(replacement, null, OrderBy: new(syntax, rootIndex, expansion, receiver, expressions, activeTerm));
         }
     }
 
@@ -118,7 +118,7 @@ internal readonly record struct ODataOrderByCompletion(
                 member = actual;
             else if (receiver is not null)
                 continue;
-            if (member.Kind is ODataExpressionKind.Term)
+            if (member.Kind is ODataExpressionKind.Name)
                 (result ??= new(StringComparer.OrdinalIgnoreCase)).Add(Uri.UnescapeDataString(member.Head.Slice(text).ToString()));
         }
 

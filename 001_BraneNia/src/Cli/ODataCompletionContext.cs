@@ -50,7 +50,7 @@ readonly record struct ODataCompletionContext(
             if (Expansion is { Length: > 0 } expansion)
             {
                 binding = new ODataSchemaBinding(schema, target);
-                if (binding.BindSegments(expansion, 0, expansion.Length, ref boundType) is not null)
+                if (binding.Value.BindSegments(expansion, 0, expansion.Length, ref boundType) is not null)
                     return [];
             }
 

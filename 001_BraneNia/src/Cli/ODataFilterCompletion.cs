@@ -153,7 +153,7 @@ internal readonly record struct ODataFilterCompletion(ODataUrlSyntax Syntax, int
 				var prefix = Decode(text.AsSpan(value.Start, this.offset - value.Start));
 
 				if (operand.Type == "Edm.Boolean" || schema.GetEnum(operand.Type) is not null) {
-					return ODataParameterValues.Complete(schema, new(operand.Type), prefix.ToString(), value, false);
+					return ODataParameterValues.Complete(schema, [operand.Type], prefix.ToString(), value, false);
 				}
 
 				if (operand.Type == "Edm.Int32" && getChoices is not null && FindChoiceColumn(left, scope, depth + 1) is { } column && getChoices(column) is { } choices) {
@@ -422,7 +422,7 @@ internal readonly record struct ODataFilterCompletion(ODataUrlSyntax Syntax, int
 				operand = property;
 			}
 
-			if (operand is not { Kind: ODataExpressionKind.Name, } || receiver is not { IsCollection: false } || schema.GetShape(receiver.Type) is not { IsEntity: true, } entity) {
+			if (operand is not { Kind: ODataExpressionKind.Name, } || receiver is not { IsCollection: false } || schema.GetShape(receiver.Value.Type) is not { IsEntity: true, } entity) {
 				return null;
 			}
 

@@ -65,10 +65,10 @@ internal readonly record struct ODataOperationCompletion(
         if (current.Arguments is not { } arguments || !arguments.ContainsCaret(offset) || current.ArgumentExpressions is not { } expressions)
             return null;
         foreach (var argument in expressions)
-            if (argument is { Kind: ODataExpressionKind.NamedArgument, Left.Kind: ODataExpressionKind.PathSegment })
+            if (argument is { Kind: ODataExpressionKind.NamedArgument, Left.Kind: ODataExpressionKind.Name })
             {
                 var right = argument.Right;
-                if (right is not null && right.Kind is ODataExpressionKind.PathSegment or ODataExpressionKind.Literal or ODataExpressionKind.Missing
+                if (right is not null && right.Kind is ODataExpressionKind.Name or ODataExpressionKind.Literal or ODataExpressionKind.Missing
                     && offset >= argument.Head.End && offset <= right.Span.End)
                 {
                     var span = offset >= right.Span.Start ? right.Span : new(offset, right.Span.End);

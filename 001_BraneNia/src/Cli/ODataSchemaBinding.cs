@@ -58,9 +58,9 @@ internal readonly struct ODataSchemaBinding
       }
       else
       {
-         DataverseODataSchema.Operation[] imports = _schema.GetOperations(name, bound: true);
+         DataverseODataSchema.Operation[] imports = _schema.GetOperations(name, serviceRoot: true);
          if (imports.Length == 0)
-            return Error(segment.Name, name.IndexOf('.') >= 0 && _schema.GetOperations(name, bound: false).Length > 0 ? "This operation cannot be called at the service root." : "Unknown entity set, singleton, or operation import.");
+            return Error(segment.Name, name.IndexOf('.') >= 0 && _schema.GetOperations(name, serviceRoot: false).Length > 0 ? "This operation cannot be called at the service root." : "Unknown entity set, singleton, or operation import.");
          if (BindOperation(segment, imports, null, out resource) is ODataUrlError error)
             return error;
       }
@@ -122,14 +122,14 @@ internal readonly struct ODataSchemaBinding
             return null;
          }
 
-         DataverseODataSchema.Operation[] bound = _schema.GetOperations(name, bound: false);
+         DataverseODataSchema.Operation[] bound = _schema.GetOperations(name, serviceRoot: false);
          if (bound.Length > 0)
          {
             cast = false;
             return BindOperation(segment, bound, current, out result);
          }
       }
-      else if (_schema.GetOperations(name, bound: true).Length > 0)
+      else if (_schema.GetOperations(name, serviceRoot: true).Length > 0)
          return Error(segment.Name, "An operation import can only be called at the service root.");
 
       cast = false;
@@ -161,7 +161,7 @@ internal readonly struct ODataSchemaBinding
       if (!resource.IsCollection)
          return Error(arguments, "A key can only be applied to an entity collection.");
 
-      resource.IsCollection = false;
+      resource = resource with { IsCollection = false };
       DataverseODataSchema.EntityShape? shape = _schema.GetShape(resource.Type);
       if (shape is not { IsEntity: true } || segment.ArgumentExpressions is not { Length: > 0 } expressions)
          return null;
@@ -322,7 +322,7 @@ internal readonly struct ODataSchemaBinding
                foreach (ODataExpression expression in expressions)
                {
                   DataverseODataSchema.Resource orderedResource = resource;
-                  orderedResource.IsCollection = false;
+                  orderedResource = orderedResource with { IsCollection = false };
                   if (BindExpression(orderedResource, expression, depth + 1, out _) is ODataUrlError error)
                      return error;
                }
