@@ -46,7 +46,7 @@ namespace BraneNia.OData
         /// Selects a single scalar value from a captured response for guard evaluation.
         /// </summary>
         internal static JToken SelectScalar(string expression,
-            Func<string, ODataCapturedResponse> resolver, Action<ODataCapturedResponse> onCaptureUsed,
+            Func<string, ODataCapturedResponse?> resolver, Action<ODataCapturedResponse> onCaptureUsed,
             CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
@@ -97,7 +97,7 @@ namespace BraneNia.OData
             return selected;
         }
         internal static string SubstituteGuard(string text,
-            Func<string, ODataCapturedResponse> resolver, Action<ODataCapturedResponse> onCaptureUsed,
+            Func<string, ODataCapturedResponse?> resolver, Action<ODataCapturedResponse> onCaptureUsed,
             CancellationToken token)
         {
             var result = new StringBuilder();
@@ -128,7 +128,7 @@ namespace BraneNia.OData
         /// </param>
         /// <param name="cancellationToken">Cancellation supplied by the caller (e.g. the send timeout).</param>
         public static string Substitute(string text, bool json,
-            Func<string, ODataCapturedResponse> resolver, Action<ODataCapturedResponse> onCaptureUsed,
+            Func<string, ODataCapturedResponse?> resolver, Action<ODataCapturedResponse> onCaptureUsed,
             bool target = false, CancellationToken cancellationToken = default(CancellationToken))
         {
             var builder = new StringBuilder();
