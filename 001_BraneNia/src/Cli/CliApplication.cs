@@ -77,7 +77,7 @@ internal sealed class CliApplication
         {
             return await FailAsync(error, exception.Message, 2);
         }
-        catch (ConnectionException exception)
+        catch (Exception exception) when (exception is ConnectionException or FetchXml.FetchXmlRowCountException)
         {
             return await FailAsync(error, exception.Message, 1);
         }

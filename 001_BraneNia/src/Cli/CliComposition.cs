@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using BraneNia.Cli.FetchXml;
 using BraneNia.Connections;
 
 namespace BraneNia.Cli;
@@ -55,6 +56,10 @@ internal sealed class CliComposition : IDisposable
                 "Work with OData request documents.",
                 [new CliCommand("lsp", "Run the OData language server over standard I/O.", null,
                     [new CliOption("--stdio", null, true)], ServeODataAsync)]),
+            new CliGroup(
+                "fetchxml",
+                "Work with FetchXML query documents.",
+                [new FetchXmlRunCommand(profiles, new(() => new(http.Value, profile => CreateAuthentication(profile)))).Command]),
             new CliGroup("backend", "Host the local editor backend.",
                 [new CliCommand("serve", "Run the versioned standard-I/O backend protocol.", null, [], ServeAsync)]));
     }
