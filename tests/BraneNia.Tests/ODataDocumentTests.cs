@@ -129,7 +129,11 @@ public sealed class ODataDocumentTests
                     $select=fullname,emailaddress1;
                     $filter=statecode eq 0
                 )
-                &$filter=statecode eq 0 and revenue gt 1000000 and name ne null
+                &$filter=statecode eq 0
+                    and revenue gt 1000000
+                    and name ne null
+                    and address1_city eq 'Seattle'
+                    and (telephone1 ne null or fax ne null)
                 &$top={{top}}
             """, output);
         Assert.Equal(ODataSample.LongTarget, ODataDocument.Parse("GET " + output).Requests.Single().Target);

@@ -7,7 +7,8 @@ internal static class ODataSample
 
     public const string LongTarget = "/api/data/v9.2/accounts?$select=name,accountnumber,telephone1,emailaddress1,address1_city"
         + "&$expand=primarycontactid($select=fullname,emailaddress1;$filter=statecode eq 0)"
-        + "&$filter=statecode eq 0 and revenue gt 1000000 and name ne null&$top={{top}}";
+        + "&$filter=statecode eq 0 and revenue gt 1000000 and name ne null and address1_city eq 'Seattle' and (telephone1 ne null or fax ne null)"
+        + "&$top={{top}}";
 
     public const string Text = """
         @filterCity = address1_city eq '{{city}}'
