@@ -34,7 +34,7 @@ namespace BraneNia.OData
         {
             // Offsets where each line begins; \r\n is tried first so a CRLF pair counts once, e.g.
             // "a\r\nb" gives [0, 3].
-            LineStarts lineStarts = [0, .. from Match in Regex.Matches(text, "\r\n|\r|\n")
+            LineStarts lineStarts = [0, .. from Match in Regex.Matches(text, "\r\n|\r|\n").Cast<Match>()
                 select Match.Index + Match.Length ];
 
             List<ODataDiagnostic> diagnostics = [];
