@@ -171,7 +171,7 @@ internal sealed class ODataLanguageClient : ILanguageClient,
          var environment = selected is { IsValid: true } ? selected : null;
          await connection.NotifyWithParameterObjectAsync(
             "branenia/odata/setEnvironment",
-            new { identifier = environment?.Name, url = environment?.Url })
+            new { name = environment?.Name, organizationUrl = environment?.Url })
          .ConfigureAwait(false);
       }
       catch (Exception e) when (e is InvalidOperationException or ConnectionLostException)
