@@ -234,7 +234,12 @@ internal sealed class BackendServer(
         return EmitAsync(new(id, Kinds.Error)
         {
             Code = code,
-            Message = code == Codes.Malformed ? "Send one JSON request object per line." : exception.Message,
+            Message = code switch
+            {
+                Codes.Malformed => "Send one JSON request object per line.",
+                Codes.Cancelled => "Cancelled.",
+                _ => exception.Message,
+            },
             Environment = environment,
             CredentialReference = (exception as MissingAppCredentialException)?.Reference,
         });
