@@ -1,6 +1,7 @@
 // Stand-in for the Dataverse Web API and Microsoft Entra sign-in, used only for local runs and tests (see README).
-// /api/data/v9.2/...: bearer check (401 with the tenant challenge), WhoAmI, then records and metadata.
+// /api/data/v9.2/...: bearer check (401 with the tenant challenge), then WhoAmI, $metadata, EntityDefinitions, $batch and records.
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.WebUtilities;
 
 namespace DataverseStandIn;
 
@@ -11,32 +12,77 @@ public static class Dataverse
     public static void Map(WebApplication app, Store store)
     {
         app.Map(Root + "/{**path}", (Delegate)((HttpContext context) => HandleAsync(context, store)));
-        app.MapFallback((Delegate)((HttpContext context) => ErrorResult(404, "0x80060888", $"Resource not found for the segment '{context.Request.Path}'.")));
+        app.MapFallback((Delegate)((HttpContext context) => Write(context, Error(Records.NotFound($"Resource not found for the segment '{context.Request.Path}'.")))));
     }
 
-    private static async Task<IResult> HandleAsync(HttpContext context, Store store)
+    private static async Task HandleAsync(HttpContext context, Store store)
     {
-        var request = context.Request;
-        string host = request.Host.Host.ToLowerInvariant();
-        var caller = Caller(request, host);
+        var http = context.Request;
+        string host = http.Host.Host.ToLowerInvariant();
+        var caller = Caller(http, host);
         if (caller is null)
         {
             context.Response.Headers.WWWAuthenticate =
                 $"Bearer authorization_uri=https://{Entra.Hosts[0]}/{store.TenantId}/oauth2/authorize, resource_id=https://{host}/";
-            return Results.StatusCode(401);
+            context.Response.StatusCode = 401;
+            return;
         }
-        context.Response.Headers["OData-Version"] = "4.0";
-        string path = request.Path.Value![Root.Length..].Trim('/');
-        if (path is "WhoAmI" or "WhoAmI()" && HttpMethods.IsGet(request.Method))
-            return Json(new JsonObject
+        string body = await new StreamReader(http.Body).ReadToEndAsync();
+        var request = new ApiRequest(http.Method, http.Path.Value![Root.Length..].Trim('/'),
+            http.Query.ToDictionary(pair => pair.Key, pair => pair.Value.ToString()),
+            http.Headers["Prefer"].ToString(), http.Headers.IfMatch.ToString(), http.Headers.IfNoneMatch.ToString(), body, host, caller);
+        if (request.Path == "$batch" && HttpMethods.IsPost(http.Method))
+        {
+            await Batch.WriteAsync(context, store, request, http.ContentType ?? "");
+            return;
+        }
+        await Write(context, Dispatch(store, request));
+    }
+
+    public static ApiResponse Dispatch(Store store, ApiRequest request)
+    {
+        lock (store.Gate)
+        {
+            try
             {
-                ["@odata.context"] = $"https://{host}{Root}/$metadata#Microsoft.Dynamics.CRM.WhoAmIResponse",
-                ["BusinessUnitId"] = store.BusinessUnitId.ToString(),
-                ["UserId"] = caller["oid"]!.ToString(),
-                ["OrganizationId"] = Store.Derive("organization:" + host).ToString(),
-            });
-        await Task.CompletedTask;
-        return ErrorResult(404, "0x80060888", $"Resource not found for the segment '{path.Split('/', '(')[0]}'.");
+                if (request.Path is "WhoAmI" or "WhoAmI()" && request.Method == "GET")
+                    return new(200, new JsonObject
+                    {
+                        ["@odata.context"] = $"https://{request.Host}{Root}/$metadata#Microsoft.Dynamics.CRM.WhoAmIResponse",
+                        ["BusinessUnitId"] = store.BusinessUnitId.ToString(),
+                        ["UserId"] = request.Caller["oid"]!.ToString(),
+                        ["OrganizationId"] = Store.Derive("organization:" + request.Host).ToString(),
+                    });
+                if (request.Path == "" && request.Method == "GET")
+                    return new(200, new JsonObject
+                    {
+                        ["@odata.context"] = $"https://{request.Host}{Root}/$metadata",
+                        ["value"] = new JsonArray(store.Tables.Select(table => (JsonNode)new JsonObject { ["name"] = table.EntitySetName, ["kind"] = "EntitySet", ["url"] = table.EntitySetName }).ToArray()),
+                    });
+                return Records.Handle(store, request);
+            }
+            catch (ApiException e) { return Error(e); }
+            catch (Exception e) when (e is FormatException or System.Text.Json.JsonException or InvalidOperationException)
+            {
+                return Error(new ApiException(400, "0x80048d19", e.Message));
+            }
+        }
+    }
+
+    private static ApiResponse Error(ApiException e) => new(e.Status, new JsonObject { ["error"] = new JsonObject { ["code"] = e.Code, ["message"] = e.Message } });
+
+    private static readonly System.Text.Json.JsonSerializerOptions Relaxed = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+    public static string Text(JsonNode body) => body.ToJsonString(Relaxed);
+
+    public static Task Write(HttpContext context, ApiResponse response)
+    {
+        context.Response.StatusCode = response.Status;
+        context.Response.Headers["OData-Version"] = "4.0";
+        foreach (var (name, value) in response.Headers ?? []) context.Response.Headers[name] = value;
+        if (response.Body is null) return Task.CompletedTask;
+        context.Response.ContentType = response.Body is JsonValue ? "application/xml" : "application/json; odata.metadata=minimal";
+        return context.Response.WriteAsync(response.Body is JsonValue text ? text.GetValue<string>() : Text(response.Body));
     }
 
     // The claims of a bearer token that is meant for this host and not expired; null otherwise.
@@ -49,10 +95,4 @@ public static class Dataverse
         string audience = claims["aud"]?.ToString().TrimEnd('/').ToLowerInvariant() ?? "";
         return audience == "https://" + host ? claims : null;
     }
-
-    public static IResult Json(JsonNode body, int status = 200)
-        => Results.Text(body.ToJsonString(), "application/json; odata.metadata=minimal", statusCode: status);
-
-    public static IResult ErrorResult(int status, string code, string message)
-        => Json(new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } }, status);
 }
