@@ -59,6 +59,8 @@ public static class Dataverse
                         ["@odata.context"] = $"https://{request.Host}{Root}/$metadata",
                         ["value"] = new JsonArray(store.Tables.Select(table => (JsonNode)new JsonObject { ["name"] = table.EntitySetName, ["kind"] = "EntitySet", ["url"] = table.EntitySetName }).ToArray()),
                     });
+                if (request.Path == "$metadata" && request.Method == "GET") return new(200, JsonValue.Create(Metadata.Csdl(store)));
+                if (request.Path.StartsWith("EntityDefinitions", StringComparison.Ordinal) && request.Method == "GET") return Metadata.Definitions(store, request);
                 return Records.Handle(store, request);
             }
             catch (ApiException e) { return Error(e); }

@@ -7,6 +7,8 @@ namespace DataverseStandIn;
 // Single: a lookup of Owner pointing at Target. Else a collection: rows of Target whose Lookup points at the row, or linked through Link.
 public sealed record Nav(string Name, Table Owner, Table Target, bool Single, Column? Lookup, ManyToMany? Link, bool IsEntity1)
 {
+    public string Relationship => Link?.SchemaName ?? Lookup!.Relationship ?? $"{(Single ? Owner : Target).LogicalName}_{Lookup.LogicalName}";
+
     public IEnumerable<JsonObject> Related(JsonObject row)
     {
         var id = Owner.Attribute(Owner.PrimaryIdAttribute)!.Coerce(Store.Raw(row[Owner.PrimaryIdAttribute]));
