@@ -425,6 +425,8 @@ internal sealed partial class ODataLanguageServer
                 ODataUrlSyntax syntax = ODataUrlSyntax.Parse(url);
                 RequestSource source = new(url, syntax, ODataUrlValidation.FindError(url, syntax));
                 foreach (ODataTargetPart part in parts) targets[part.Line] = new(part, parts, method, source);
+                foreach (ODataUrlError error in syntax.Errors.Append(source.Validation ?? default).Where(error => error.Message is not null))
+                    diagnostics.Add(new(targets[parts[0].Line].Map(error.Span), $"BraneNia ({error.Message})", 1));
             });
         var bodies = new List<ActionBody>();
         foreach (ODataRequest request in document.Requests)
