@@ -110,6 +110,21 @@ public sealed class ODataDocumentTests
     }
 
     [Fact]
+    public void ParsesAndEvaluatesAssertionComparisons()
+    {
+        var status = ODataAssertionComparison.Parse("status == 200");
+        Assert.Equal(("status", "==", "200"), (status.Left, status.Operator, status.Right));
+        Assert.Equal("!=", ODataAssertionComparison.Parse("body.$.value[0]['a==b'] != {{accounts.response.body.$.x}}").Operator);
+        Assert.Throws<FormatException>(() => ODataAssertionComparison.Parse("headers.x == 1"));
+        Assert.Throws<FormatException>(() => ODataAssertionComparison.Parse("status == [1]"));
+        bool Compare(string actual, string op, string expected) => ODataGuardComparison.Evaluate(new("a", op, "e"),
+            operand => ODataGuardComparison.Scalar(operand == "a" ? actual : expected));
+        Assert.True(Compare("1.50e1", "==", "15"));
+        Assert.True(Compare("\"15\"", "!=", "15"));
+        Assert.False(Compare("null", "!=", "null"));
+    }
+
+    [Fact]
     public void InspectsVariables()
     {
         var document = Parse(ODataSample.Text, out _);

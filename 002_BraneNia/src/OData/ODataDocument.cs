@@ -70,8 +70,8 @@ namespace BraneNia.OData
 
         public void SetEnvironmentVariables(IReadOnlyDictionary<string, string> values)
         {
-            environmentVariables = new Dictionary<string, string>(values.ToDictionary(pair => pair.Key, pair => pair.Value), StringComparer.Ordinal);
-            effectiveVariables = new Dictionary<string, string>(values.ToDictionary(pair => pair.Key, pair => pair.Value), StringComparer.Ordinal);
+            environmentVariables = values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
+            effectiveVariables = values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
             foreach (var pair in variables) effectiveVariables[pair.Key] = pair.Value;
         }
 
