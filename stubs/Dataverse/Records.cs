@@ -38,6 +38,8 @@ public static partial class Records
                 var single = Shape(store, table, row, request.Query, request);
                 single.Insert(0, "@odata.context", $"https://{request.Host}{Dataverse.Root}/$metadata#{table.EntitySetName}/$entity");
                 return new(200, single);
+            case "GET" when request.Query.TryGetValue("fetchXml", out var fetchXml):
+                return FetchXml.Run(store, table, fetchXml, request);
             case "GET": return Collection(store, table, table.Records, request);
             case "POST" when key is null:
                 var created = new JsonObject();
