@@ -12,6 +12,7 @@ public sealed class EnvironmentCommandTests : IDisposable
     {
         Assert.Contains("env|environment", (await cli.RunAsync()).Output);
         Assert.Equal("1.0.0", (await cli.RunAsync("--version")).Output.Trim());
+        Assert.Contains("odata", (await cli.RunAsync("--help")).Output);
         Assert.Contains("Actions:", (await cli.RunAsync("env", "--help")).Output);
         Assert.StartsWith("Usage: branenia env add <name> --url <url> [--auth", (await cli.RunAsync("env", "add", "--help")).Output);
     }

@@ -1,26 +1,36 @@
 using BraneNia.Cli;
-using BraneNia.Connections;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BraneNia.Tests;
 
-/// <summary>Runs the program's application as its start joins it, in a fresh BRANENIA_HOME.</summary>
-internal sealed class TestCli : IDisposable
+/// <summary>Runs the program's application as its start joins it (CliComposition), in a fresh BRANENIA_HOME.</summary>
+internal class TestCli : IDisposable
 {
+    private readonly Dictionary<string, string?> saved = [];
+
     public string Home { get; } = Directory.CreateTempSubdirectory("branenia-").FullName;
+
+    /// <summary>Sets an environment variable for this test; Dispose restores it.</summary>
+    public void Set(string name, string? value)
+    {
+        saved.TryAdd(name, Environment.GetEnvironmentVariable(name));
+        Environment.SetEnvironmentVariable(name, value);
+    }
 
     public async Task<(int Code, string Output, string Error)> RunAsync(params string[] args)
     {
+        Set("BRANENIA_HOME", Home);
         var output = new StringWriter();
         var error = new StringWriter();
-        var store = new Lazy<IEnvironmentProfileStore>(() => new FileEnvironmentProfileStore(Path.Combine(Home, "profiles")));
-        var environments = new EnvironmentCommands(store,
-            _ => throw new NotSupportedException(), _ => throw new NotSupportedException(),
-            _ => throw new NotSupportedException(), (_, _, _) => throw new NotSupportedException());
-        var code = await new CliApplication("1.0.0", environments.Group).RunAsync(args, output, error, CancellationToken.None);
+        using var composition = new CliComposition();
+        var code = await composition.CreateApplication().RunAsync(args, output, error, CancellationToken.None);
         return (code, output.ToString(), error.ToString());
     }
 
-    public void Dispose() => Directory.Delete(Home, true);
+    public void Dispose()
+    {
+        foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
+        Directory.Delete(Home, true);
+    }
 }
