@@ -36,11 +36,6 @@ public static class FetchXml
         if ((string?)fetch.Attribute("distinct") == "true") shaped = shaped.DistinctBy(row => row.ToJsonString()).ToList();
 
         var result = new JsonObject { ["@odata.context"] = $"https://{request.Host}{Dataverse.Root}/$metadata#{table.EntitySetName}" };
-        if ((string?)fetch.Attribute("returntotalrecordcount") == "true")
-        {
-            result["@Microsoft.Dynamics.CRM.totalrecordcount"] = shaped.Count;
-            result["@Microsoft.Dynamics.CRM.totalrecordcountlimitexceeded"] = false;
-        }
         List<JsonObject> page;
         if (fetch.Attribute("top") is { } top) page = shaped.Take((int)top).ToList();
         else

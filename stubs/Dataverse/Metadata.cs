@@ -111,7 +111,7 @@ public static class Metadata
             ["Attributes"] = new JsonArray(table.Attributes.Select(column => (JsonNode)Attribute(table, column)).ToArray()),
             ["Keys"] = new JsonArray(table.Keys.Select(key => (JsonNode)new JsonObject
             {
-                ["MetadataId"] = Store.Derive("key:" + key.LogicalName).ToString(), ["LogicalName"] = key.LogicalName,
+                ["LogicalName"] = key.LogicalName,
                 ["SchemaName"] = key.SchemaName ?? Column.Pascal(key.LogicalName), ["EntityLogicalName"] = table.LogicalName,
                 ["KeyAttributes"] = new JsonArray(key.KeyAttributes.Select(name => (JsonNode)name!).ToArray()), ["EntityKeyIndexStatus"] = "Active", ["DisplayName"] = Label(key.DisplayName),
             }).ToArray()),
@@ -122,10 +122,9 @@ public static class Metadata
                 var (one, two) = nav.IsEntity1 ? (nav.Owner, nav.Target) : (nav.Target, nav.Owner);
                 return (JsonNode)new JsonObject
                 {
-                    ["MetadataId"] = Store.Derive("relationship:" + nav.Relationship).ToString(), ["SchemaName"] = nav.Relationship, ["RelationshipType"] = "ManyToManyRelationship",
+                    ["SchemaName"] = nav.Relationship,
                     ["Entity1LogicalName"] = one.LogicalName, ["Entity2LogicalName"] = two.LogicalName, ["IntersectEntityName"] = nav.Link!.IntersectEntityName,
                     ["Entity1IntersectAttribute"] = one.PrimaryIdAttribute, ["Entity2IntersectAttribute"] = two.PrimaryIdAttribute,
-                    ["Entity1NavigationPropertyName"] = nav.Relationship, ["Entity2NavigationPropertyName"] = nav.Relationship,
                 };
             }).ToArray()),
         };
@@ -136,10 +135,9 @@ public static class Metadata
         var (referenced, referencing) = nav.Single ? (nav.Target, nav.Owner) : (nav.Owner, nav.Target);
         return (JsonNode)new JsonObject
         {
-            ["MetadataId"] = Store.Derive("relationship:" + nav.Relationship).ToString(), ["SchemaName"] = nav.Relationship, ["RelationshipType"] = "OneToManyRelationship",
+            ["SchemaName"] = nav.Relationship,
             ["ReferencedEntity"] = referenced.LogicalName, ["ReferencedAttribute"] = referenced.PrimaryIdAttribute,
             ["ReferencingEntity"] = referencing.LogicalName, ["ReferencingAttribute"] = nav.Lookup!.LogicalName,
-            ["ReferencedEntityNavigationPropertyName"] = nav.Relationship, ["ReferencingEntityNavigationPropertyName"] = nav.Lookup.LogicalName,
         };
     }).ToArray());
 
@@ -164,7 +162,6 @@ public static class Metadata
         {
             var set = new JsonObject
             {
-                ["MetadataId"] = Store.Derive($"optionset:{column.GlobalOptionSet ?? table.LogicalName + "_" + column.LogicalName}").ToString(),
                 ["Name"] = column.GlobalOptionSet ?? $"{table.LogicalName}_{column.LogicalName}", ["IsGlobal"] = column.GlobalOptionSet is not null, ["OptionSetType"] = column.AttributeType,
                 ["Options"] = new JsonArray(options.Select(option => (JsonNode)new JsonObject { ["Value"] = int.Parse(option.Key), ["Label"] = Label(option.Value) }).ToArray()),
             };

@@ -24,14 +24,7 @@ public static partial class Records
         var table = store.BySet(name) ?? throw NotFound($"Resource not found for the segment '{name}'.");
         var row = key is null ? null : FindByKey(table, key) is { } found ? found
             : request.Method == "PATCH" && request.IfMatch != "*" ? null : throw Missing(table, key);
-        if (segments.Length > 1)
-        {
-            var nav = Navigation.Find(store, table, segments[1]) ?? throw NotFound($"Resource not found for the segment '{segments[1]}'.");
-            if (row is null || request.Method != "GET") throw new ApiException(405, "0x80060888", "Only GET is served on a navigation property of a row.");
-            var related = nav.Related(row).ToList();
-            if (nav.Single) return related.Count == 0 ? new(204, null) : new(200, Shape(store, nav.Target, related[0], request.Query, request));
-            return Collection(store, nav.Target, related, request);
-        }
+        if (segments.Length > 1) throw NotFound($"Resource not found for the segment '{segments[1]}'.");
         switch (request.Method)
         {
             case "GET" when row is not null:
@@ -75,7 +68,8 @@ public static partial class Records
     {
         if (create)
         {
-            foreach (var (name, value) in KeyValues(table, key ?? Guid.NewGuid().ToString())) row[name] = value?.ToString();
+            foreach (var (name, value) in key is null ? [] : KeyValues(table, key)) row[name] = value?.ToString();
+            row[table.PrimaryIdAttribute] ??= Guid.NewGuid().ToString();
             if (table.Attribute("createdon") is not null) row["createdon"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
         }
         foreach (var (property, value) in body)

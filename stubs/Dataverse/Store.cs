@@ -10,7 +10,7 @@ namespace DataverseStandIn;
 
 public sealed class Store
 {
-    private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true, IncludeFields = true };
     private long _version = 1000;
 
     public Guid TenantId { get; private init; }
@@ -95,18 +95,18 @@ public sealed class Store
 
 public sealed class Table
 {
-    public string LogicalName { get; set; } = "";
-    public string EntitySetName { get; set; } = "";
-    public string? SchemaName { get; set; }
-    public string? DisplayName { get; set; }
-    public string? Description { get; set; }
-    public string PrimaryIdAttribute { get; set; } = "";
-    public string PrimaryNameAttribute { get; set; } = "";
-    public bool IsCustomEntity { get; set; }
-    public List<Column> Attributes { get; set; } = [];
-    public List<Key> Keys { get; set; } = [];
-    public List<ManyToMany> ManyToMany { get; set; } = [];
-    public List<JsonObject> Records { get; set; } = [];
+    public string LogicalName = "";
+    public string EntitySetName = "";
+    public string? SchemaName;
+    public string? DisplayName;
+    public string? Description;
+    public string PrimaryIdAttribute = "";
+    public string PrimaryNameAttribute = "";
+    public bool IsCustomEntity;
+    public List<Column> Attributes = [];
+    public List<Key> Keys = [];
+    public List<ManyToMany> ManyToMany = [];
+    public List<JsonObject> Records = [];
 
     public string Schema => SchemaName ?? Column.Pascal(LogicalName);
     public Column? Attribute(string logicalName) => Attributes.Find(column => column.LogicalName == logicalName);
@@ -117,20 +117,20 @@ public sealed class Table
 
 public sealed class Column
 {
-    public string LogicalName { get; set; } = "";
-    public string? SchemaName { get; set; }
-    public string AttributeType { get; set; } = "String";
-    public string? DisplayName { get; set; }
-    public string? Description { get; set; }
-    public string RequiredLevel { get; set; } = "None";
-    public bool IsValidForCreate { get; set; } = true;
-    public bool IsValidForUpdate { get; set; } = true;
-    public bool IsCustomAttribute { get; set; }
-    public int? MaxLength { get; set; }
-    public Dictionary<string, string>? Options { get; set; }
-    public string? GlobalOptionSet { get; set; }
-    public string[]? Targets { get; set; }
-    public string? Relationship { get; set; }
+    public string LogicalName = "";
+    public string? SchemaName;
+    public string AttributeType = "String";
+    public string? DisplayName;
+    public string? Description;
+    public string RequiredLevel = "None";
+    public bool IsValidForCreate = true;
+    public bool IsValidForUpdate = true;
+    public bool IsCustomAttribute;
+    public int? MaxLength;
+    public Dictionary<string, string>? Options;
+    public string? GlobalOptionSet;
+    public string[]? Targets;
+    public string? Relationship;
 
     public bool IsLookup => AttributeType is "Lookup" or "Customer" or "Owner";
     public string Wire => IsLookup ? $"_{LogicalName}_value" : LogicalName;
@@ -167,17 +167,17 @@ public sealed class Column
 
 public sealed class Key
 {
-    public string LogicalName { get; set; } = "";
-    public string? SchemaName { get; set; }
-    public string? DisplayName { get; set; }
-    public string[] KeyAttributes { get; set; } = [];
+    public string LogicalName = "";
+    public string? SchemaName;
+    public string? DisplayName;
+    public string[] KeyAttributes = [];
 }
 
 public sealed class ManyToMany
 {
-    public string SchemaName { get; set; } = "";
-    public string Entity2LogicalName { get; set; } = "";
-    public string IntersectEntityName { get; set; } = "";
+    public string SchemaName = "";
+    public string Entity2LogicalName = "";
+    public string IntersectEntityName = "";
     // Pairs of (this table's id, the other table's id).
-    public List<Guid[]> Pairs { get; set; } = [];
+    public List<Guid[]> Pairs = [];
 }

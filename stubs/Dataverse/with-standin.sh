@@ -8,12 +8,12 @@ here="$(cd "$(dirname "$0")" && pwd)"
 dll="$(ls -t "$here"/bin/*/net10.0/dataverse-standin.dll 2>/dev/null | head -n 1)"
 [ -n "$dll" ] || { echo "with-standin: build the stand-in first (dotnet build)" >&2; exit 1; }
 work="$(mktemp -d)"
-dotnet "$dll" 0 "$work/ca.pem" >"$work/settings" 2>"$work/log" &
+dotnet "$dll" 0 "$work/ca.pem" >"$work/settings" &
 pid=$!
 stop() { kill "$pid" 2>/dev/null; wait "$pid" 2>/dev/null; rm -rf "$work"; }
 for _ in $(seq 1 300); do
   grep -q '^SSL_CERT_FILE=' "$work/settings" 2>/dev/null && break
-  kill -0 "$pid" 2>/dev/null || { cat "$work/log" >&2; stop; echo "with-standin: the stand-in did not start" >&2; exit 1; }
+  kill -0 "$pid" 2>/dev/null || { stop; echo "with-standin: the stand-in did not start" >&2; exit 1; }
   sleep 0.1
 done
 grep -q '^SSL_CERT_FILE=' "$work/settings" || { stop; echo "with-standin: the stand-in did not get ready" >&2; exit 1; }
