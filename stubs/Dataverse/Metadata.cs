@@ -106,7 +106,7 @@ public static class Metadata
         {
             ["MetadataId"] = Store.Derive("entity:" + table.LogicalName).ToString(),
             ["LogicalName"] = table.LogicalName, ["SchemaName"] = table.Schema, ["EntitySetName"] = table.EntitySetName,
-            ["PrimaryIdAttribute"] = table.PrimaryIdAttribute, ["PrimaryNameAttribute"] = table.PrimaryNameAttribute, ["IsCustomEntity"] = table.IsCustomEntity,
+            ["PrimaryIdAttribute"] = table.PrimaryIdAttribute, ["PrimaryNameAttribute"] = table.PrimaryNameAttribute, ["IsCustomEntity"] = table.IsCustomEntity, ["TableType"] = "Standard",
             ["DisplayName"] = Label(table.DisplayName), ["Description"] = Label(table.Description),
             ["Attributes"] = new JsonArray(table.Attributes.Select(column => (JsonNode)Attribute(table, column)).ToArray()),
             ["Keys"] = new JsonArray(table.Keys.Select(key => (JsonNode)new JsonObject
