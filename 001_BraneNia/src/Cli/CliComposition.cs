@@ -55,6 +55,11 @@ internal sealed class CliComposition : IDisposable
                 "Work with OData request documents.",
                 [new CliCommand("lsp", "Run the OData language server over standard I/O.", null,
                     [new CliOption("--stdio", null, true)], ServeODataAsync)]),
+            new CliGroup(
+                "fetchxml",
+                "Work with FetchXML query documents.",
+                [new CliCommand("lsp", "Run the FetchXML language server over standard I/O.", null,
+                    [new CliOption("--stdio", null, true)], ServeFetchXmlAsync)]),
             new CliGroup("backend", "Host the local editor backend.",
                 [new CliCommand("serve", "Run the versioned standard-I/O backend protocol.", null, [], ServeAsync)]));
     }
@@ -108,6 +113,17 @@ internal sealed class CliComposition : IDisposable
                     + "?$select=DisplayName,Description,SchemaName,AttributeType,RequiredLevel"
                     + ",IsValidForCreate,IsValidForUpdate",
                 "application/json", DataverseColumnDetails.ReadAsync, token));
+    }
+
+    private async Task ServeFetchXmlAsync(CommandContext context)
+    {
+        using var input = Console.OpenStandardInput();
+        var output = Console.OpenStandardOutput();
+        await using var _ = output;
+        await FetchXml.FetchXmlLanguageServer.RunAsync(input, output,
+            new Lazy<IEnvironmentProfileStore>(CreateProfileStore),
+            new Lazy<BackendConnections>(() => new(http.Value, profile => CreateAuthentication(profile))),
+            context.CancellationToken);
     }
 
     private async Task ServeAsync(CommandContext context)

@@ -31,7 +31,7 @@ internal readonly record struct DataverseChoiceColumn(string Table, string Colum
 /// <summary>
 /// Enumerated choice values read from one Dataverse metadata document.
 /// </summary>
-internal sealed class DataverseChoiceOptions
+internal sealed partial class DataverseChoiceOptions
 {
     private readonly Option[] options;
 

@@ -1,7 +1,7 @@
 namespace BraneNia.Cli {
     using global::System.Text.Json.Serialization;
 
-    [JsonSerializable(typeof(global::ExplorerTableMetadataReader.TableMetadata))]
+    [JsonSerializable(typeof(ExplorerTableMetadataReader.TableMetadata))]
     internal sealed partial class DataverseMetadataJson : JsonSerializerContext
     {
     }

@@ -7,7 +7,8 @@
  * and then choose grammar or metadata answers by the token's kind. The last published diagnostics
  * list is the only field written after construction.
  */
-using FetchXmlLanguageServer;
+using static BraneNia.Cli.FetchXml.FetchXmlLanguageServer;
+using Range = BraneNia.Cli.FetchXml.FetchXmlLanguageServer.Range;
 using Microsoft.Language.Xml;
 using System.Linq;
 using BraneNia.FetchXml;

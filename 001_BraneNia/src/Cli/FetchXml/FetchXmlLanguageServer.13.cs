@@ -79,8 +79,8 @@ namespace BraneNia.Cli.FetchXml
             // tuple keys keep each environment and table pair separate.
             var server = new FetchXmlLanguageServer(rpc, synchronizationContext,
                 loadTables is null ? null : new ODataMetadataCache<ODataEnvironment, HashSet<string>>(loadTables, source.Token, null, 8),
-                loadTable is null ? null : new ODataMetadataCache<(ODataEnvironment Environment, string Plural), ExplorerTableMetadata>((key, token) => loadTable(key.Environment, key.Plural, token), source.Token, null, 128),
-                loadChoices is null ? null : new ODataMetadataCache<(ODataEnvironment Environment, DataverseChoiceColumn Column, string LogicalName), DataverseChoiceOptions>((key, token) => loadChoices(key.Environment, key.Column, key.LogicalName, token), source.Token, null, 128));
+                loadTable is null ? null : new ODataMetadataCache<(ODataEnvironment Environment, string LogicalName), ExplorerTableMetadata>((key, token) => loadTable(key.Environment, key.LogicalName, token), source.Token, null, 128),
+                loadChoices is null ? null : new ODataMetadataCache<(ODataEnvironment Environment, DataverseChoiceColumn Column, string MetadataType), DataverseChoiceOptions>((key, token) => loadChoices(key.Environment, key.Column, key.MetadataType, token), source.Token, null, 128));
 
             // The target is registered before listening begins, so no message arrives without a
             // handler.

@@ -61,7 +61,7 @@ internal sealed partial class FetchXmlLanguageServer
         string? FilterText = null) { }
 
     public sealed partial record EnvironmentSelection(
-        string Name,
-        string OrganizationUrl);
+        string? Name,
+        string? OrganizationUrl);
     #endregion Records
 }
