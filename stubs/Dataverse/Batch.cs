@@ -13,7 +13,7 @@ public static class Batch
         string boundary = MediaTypeHeaderValue.TryParse(contentType, out var type) ? HeaderUtilities.RemoveQuotes(type.Boundary).ToString() : "";
         if (boundary.Length == 0)
         {
-            await Dataverse.Write(context, new(400, new System.Text.Json.Nodes.JsonObject { ["error"] = new System.Text.Json.Nodes.JsonObject { ["code"] = "0x80048d19", ["message"] = "A $batch request needs a multipart/mixed body with a boundary." } }));
+            await Dataverse.Write(context, Dataverse.Error(new(400, "0x80048d19", "A $batch request needs a multipart/mixed body with a boundary.")));
             return;
         }
         var answer = new StringBuilder();

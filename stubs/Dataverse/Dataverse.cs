@@ -53,12 +53,6 @@ public static class Dataverse
                         ["UserId"] = request.Caller["oid"]!.ToString(),
                         ["OrganizationId"] = Store.Derive("organization:" + request.Host).ToString(),
                     });
-                if (request.Path == "" && request.Method == "GET")
-                    return new(200, new JsonObject
-                    {
-                        ["@odata.context"] = $"https://{request.Host}{Root}/$metadata",
-                        ["value"] = new JsonArray(store.Tables.Select(table => (JsonNode)new JsonObject { ["name"] = table.EntitySetName, ["kind"] = "EntitySet", ["url"] = table.EntitySetName }).ToArray()),
-                    });
                 if (request.Path == "$metadata" && request.Method == "GET") return new(200, JsonValue.Create(Metadata.Csdl(store)));
                 if (request.Path.StartsWith("EntityDefinitions", StringComparison.Ordinal) && request.Method == "GET") return Metadata.Definitions(store, request);
                 return Records.Handle(store, request);
@@ -71,7 +65,7 @@ public static class Dataverse
         }
     }
 
-    private static ApiResponse Error(ApiException e) => new(e.Status, new JsonObject { ["error"] = new JsonObject { ["code"] = e.Code, ["message"] = e.Message } });
+    public static ApiResponse Error(ApiException e) => new(e.Status, new JsonObject { ["error"] = new JsonObject { ["code"] = e.Code, ["message"] = e.Message } });
 
     private static readonly System.Text.Json.JsonSerializerOptions Relaxed = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 

@@ -72,7 +72,7 @@ public static partial class Records
             row[table.PrimaryIdAttribute] ??= Guid.NewGuid().ToString();
             if (table.Attribute("createdon") is not null) row["createdon"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
         }
-        foreach (var (property, value) in body)
+        foreach (var (property, value) in body.Where(pair => !pair.Key.Contains('@') || pair.Key.EndsWith("@odata.bind", StringComparison.Ordinal)))
         {
             Column? column;
             JsonNode? stored;
