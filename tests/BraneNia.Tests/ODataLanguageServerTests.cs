@@ -214,9 +214,13 @@ public sealed class ODataLanguageServerTests
     {
         await using var lsp = await LspClient.StartAsync(environment: true, signInRequired: true);
         await lsp.OpenAsync($"GET {Root}accounts?$select=", _ => true);
-        await lsp.CompleteAsync($"GET {Root}accounts?$select=", 0, Root.Length + 21);
-        var notice = await lsp.NotificationAsync("window/showMessage");
-        Assert.StartsWith("Sign in to the selected BraneNia environment", (string?)notice["message"]);
+        // The notice comes with the first completion after the failed load has finished.
+        var notice = await Until(async () =>
+        {
+            await lsp.CompleteAsync($"GET {Root}accounts?$select=", 0, Root.Length + 21);
+            return lsp.Received("window/showMessage");
+        }, message => message is not null);
+        Assert.StartsWith("Sign in to the selected BraneNia environment", (string?)notice!["message"]);
     }
 
     /// <summary>Asks again, as an editor does for an incomplete answer, while metadata loads.</summary>
@@ -336,7 +340,11 @@ public sealed class ODataLanguageServerTests
 
         public Task NotifyAsync(string method, object? parameters) => SendAsync(new { jsonrpc = "2.0", method, @params = parameters });
 
-        public async Task<JsonNode> NotificationAsync(string method) => (await NextAsync(message => (string?)message["method"] == method))["params"]!;
+        public JsonNode? Received(string method)
+        {
+            lock (received)
+                return received.Find(message => (string?)message["method"] == method)?["params"];
+        }
 
         private async Task<JsonNode> CallAsync(string method, object? parameters)
         {
