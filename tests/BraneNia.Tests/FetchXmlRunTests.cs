@@ -1,12 +1,11 @@
-using BraneNia.Cli;
-using BraneNia.Cli.FetchXml;
-using BraneNia.Connections;
-
 namespace BraneNia.Tests;
 
-/// <summary>`branenia fetchxml run` with an app-only profile; the Dataverse calls need the stand-in (with-standin.sh).</summary>
+/// <summary>`branenia fetchxml run` with an app-only profile against the Dataverse stand-in (with-standin.sh).</summary>
 public sealed class FetchXmlRunTests : IDisposable
 {
+    private const string Url = "https://contoso.crm.example.test";
+
+    // Accounts with revenue of at least {{minimum}} in state {{state}}, by name, with their primary contact.
     private const string Query = """
         <fetch>
           <entity name="account">
@@ -14,8 +13,8 @@ public sealed class FetchXmlRunTests : IDisposable
             <attribute name="revenue" />
             <order attribute="name" />
             <filter>
-              <condition attribute="name" operator="like" value="{{prefix}}%" />
-              <condition attribute="revenue" operator="ge" value="{{minimum:0}}" />
+              <condition attribute="revenue" operator="ge" value="{{minimum}}" />
+              <condition attribute="statecode" operator="eq" value="{{state}}" />
             </filter>
             <link-entity name="contact" from="contactid" to="primarycontactid" alias="c" link-type="outer">
               <attribute name="fullname" />
@@ -24,30 +23,35 @@ public sealed class FetchXmlRunTests : IDisposable
         </fetch>
         """;
 
-    private readonly string home = Directory.CreateTempSubdirectory("branenia-fetchxml-").FullName;
+    private const string Csv = "name,revenue,c.fullname,accountid\r\n"
+        + "Contoso Ltd,\"$1,500,000.00\",Yvonne McKay,a1000000-0000-4000-8000-000000000001\r\n"
+        + "Fabrikam Inc,\"$820,000.50\",Nancy Anderson,a1000000-0000-4000-8000-000000000002\r\n";
 
-    public void Dispose() => Directory.Delete(home, true);
+    private readonly TestCli cli = new();
+
+    public FetchXmlRunTests()
+    {
+        cli.Set("FXRUN_CLIENT_ID", "5b0f7a52-3c1e-4d8f-9a6b-2e7c4d1f0a93");
+        cli.Set("FXRUN_TENANT_ID", "8f3c2a1e-5b7d-4c9e-9a61-2d4f0b6e7c13");
+        cli.Set("FXRUN_CLIENT_SECRET", "fetchxml-run-secret");
+    }
+
+    public void Dispose() => cli.Dispose();
+
+    private Task<(int Code, string Output, string Error)> RunAsync(params string[] args) => cli.RunAsync(args);
 
     private string Write(string name, string text)
     {
-        var path = Path.Combine(home, name);
+        var path = Path.Combine(cli.Home, name);
         File.WriteAllText(path, text);
         return path;
     }
 
-    private async Task<(int Code, string Output, string Error)> RunAsync(params string[] args)
+    private async Task<string> AddProfileAsync()
     {
-        var output = new StringWriter();
-        var error = new StringWriter();
-        var store = new Lazy<IEnvironmentProfileStore>(() => new FileEnvironmentProfileStore(Path.Combine(home, "profiles")));
-        var environments = new EnvironmentCommands(store,
-            _ => throw new NotSupportedException(), _ => throw new NotSupportedException(),
-            _ => throw new NotSupportedException(), (_, _, _) => throw new NotSupportedException());
-        var connections = new Lazy<BackendConnections>(() => new(new HttpClient(), _ => throw new NotSupportedException()));
-        var app = new CliApplication("1.0.0", environments.Group,
-            new CliGroup("fetchxml", "Work with FetchXML query documents.", [new FetchXmlRunCommand(store, connections).Command]));
-        var code = await app.RunAsync(args, output, error, CancellationToken.None);
-        return (code, output.ToString(), error.ToString());
+        Assert.Equal(0, (await RunAsync("env", "add", "dev", "--url", Url, "--auth", "client-secret", "--credentials", "FXRUN")).Code);
+        Assert.Equal(0, (await RunAsync("env", "use", "dev")).Code);
+        return Write("accounts.fetch", Query);
     }
 
     [Fact]
@@ -55,11 +59,65 @@ public sealed class FetchXmlRunTests : IDisposable
     {
         var query = Write("q.fetch", Query);
         var missing = await RunAsync("fetchxml", "run", query, "--param", "minimum=5");
-        Assert.Equal((2, "Missing required FetchXML parameter 'prefix'."), (missing.Code, missing.Error.Trim()));
+        Assert.Equal((2, "Missing required FetchXML parameter 'state'."), (missing.Code, missing.Error.Trim()));
         var malformed = await RunAsync("fetchxml", "run", Write("bad.fetch", "<fetch><entity name=\"account\"></fetch>"));
         Assert.Equal(2, malformed.Code);
         Assert.StartsWith("FetchXML is invalid XML at line 1", malformed.Error);
         var twice = await RunAsync("fetchxml", "run", query, "--output", "csv", "--output", "json");
         Assert.Equal((2, "Specify --output once."), (twice.Code, twice.Error.Trim()));
+    }
+
+    [Fact]
+    public async Task JsonWithTwoParams()
+    {
+        var query = await AddProfileAsync();
+        var (code, output, error) = await RunAsync("fetchxml", "run", query, "--environment", "dev", "--param", "minimum=50000", "--param", "state=0");
+        Assert.Equal((0, ""), (code, error));
+        var rows = Newtonsoft.Json.Linq.JArray.Parse(output);
+        Assert.Equal(["Contoso Ltd", "Fabrikam Inc"], rows.Select(row => (string)row["name"]!));
+        Assert.Equal("Nancy Anderson", (string)rows[1]["c.fullname"]!);
+        Assert.Equal(820000.5m, (decimal)rows[1]["revenue"]!);
+    }
+
+    [Fact]
+    public async Task CsvWithParamsFile()
+    {
+        var query = await AddProfileAsync();
+        var parameters = Write("params.json", """{ "minimum": 1000000, "state": "0" }""");
+        var (code, output, _) = await RunAsync("fetchxml", "run", query, "--params-file", parameters, "--param", "minimum=50000", "--output", "csv");
+        Assert.Equal((0, Csv), (code, output));
+    }
+
+    [Fact]
+    public async Task MarkdownToOutputFile()
+    {
+        var query = await AddProfileAsync();
+        var file = Path.Combine(cli.Home, "out.md");
+        var (code, output, _) = await RunAsync("fetchxml", "run", query, "--param", "minimum=1000000", "--param", "state=0", "--output", "markdown", "--output-file", file);
+        Assert.Equal((0, ""), (code, output));
+        Assert.Equal("| name | revenue | c.fullname | accountid |\n| --- | --- | --- | --- |\n"
+            + "| Contoso Ltd | $1,500,000.00 | Yvonne McKay | a1000000-0000-4000-8000-000000000001 |\n", File.ReadAllText(file).ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public async Task ExpectRowsOverTwoPages()
+    {
+        await AddProfileAsync();
+        var query = Write("contacts.fetch", """<fetch count="3"><entity name="contact"><attribute name="fullname" /><order attribute="fullname" /></entity></fetch>""");
+        var right = await RunAsync("fetchxml", "run", query, "--expect-rows", "4", "--output", "csv");
+        Assert.Equal((0, 5), (right.Code, right.Output.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).Length));
+        var wrong = await RunAsync("fetchxml", "run", query, "--expect-rows", "3");
+        Assert.Equal((1, "Expected 3 FetchXML rows, but received 4."), (wrong.Code, wrong.Error.Trim()));
+    }
+
+    [Fact]
+    public async Task LongQueryGoesThroughBatch()
+    {
+        await AddProfileAsync();
+        var names = string.Concat(Enumerable.Range(0, 1000).Select(i => $"<value>Nobody {i}</value>"));
+        var query = Write("long.fetch", $"""<fetch><entity name="contact"><attribute name="fullname" /><filter><condition attribute="fullname" operator="in"><value>Paul Cannon</value>{names}</condition></filter></entity></fetch>""");
+        var (code, output, error) = await RunAsync("fetchxml", "run", query);
+        Assert.Equal((0, ""), (code, error));
+        Assert.Equal("Paul Cannon", (string)Newtonsoft.Json.Linq.JArray.Parse(output).Single()["fullname"]!);
     }
 }
