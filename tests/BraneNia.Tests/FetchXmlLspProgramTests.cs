@@ -1,0 +1,48 @@
+using System.Diagnostics;
+using System.Threading.Channels;
+using Newtonsoft.Json.Linq;
+using StreamJsonRpc;
+
+namespace BraneNia.Tests;
+
+/// <summary>
+/// The program itself, `branenia fetchxml lsp --stdio`, driven by an LSP client over its standard I/O, with an app-only profile
+/// against the Dataverse stand-in (with-standin.sh).
+/// </summary>
+public sealed class FetchXmlLspProgramTests
+{
+    [Fact]
+    public async Task ServesTheBrokenSampleWithMetadataFromTheStandin()
+    {
+        using var cli = new TestCli();
+        cli.Set("FXLSP_CLIENT_ID", Guid.NewGuid().ToString());
+        cli.Set("FXLSP_TENANT_ID", "8f3c2a1e-5b7d-4c9e-9a61-2d4f0b6e7c13");
+        cli.Set("FXLSP_CLIENT_SECRET", "secret");
+        Assert.Equal(0, (await cli.RunAsync("env", "add", "app", "--url", "https://contoso.crm.example.test", "--auth", "client-secret", "--credentials", "FXLSP")).Code);
+
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "branenia"), "fetchxml lsp --stdio")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true,
+        };
+        using var process = Process.Start(start)!;
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var published = Channel.CreateUnbounded<string>();
+        using var client = new JsonRpc(new HeaderDelimitedMessageHandler(process.StandardInput.BaseStream, process.StandardOutput.BaseStream, new JsonMessageFormatter()));
+        client.AddLocalRpcMethod("textDocument/publishDiagnostics", new Action<JToken>(notification =>
+            published.Writer.TryWrite(string.Join(",", notification["diagnostics"]!.Select(diagnostic => (string)diagnostic["code"]!)))));
+        client.StartListening();
+
+        await client.InvokeWithParameterObjectAsync<JToken>("initialize", new { capabilities = new { } }, stop.Token);
+        await client.NotifyWithParameterObjectAsync("branenia/fetchxml/setEnvironment", new { name = "app", organizationUrl = "https://contoso.crm.example.test/" });
+        await client.NotifyWithParameterObjectAsync("textDocument/didOpen", new { textDocument = new { uri = "file:///broken.fetch", version = 1, text = FetchXmlLanguageServerTests.Broken } });
+        while (await published.Reader.ReadAsync(stop.Token) != "FX009,FX004,FX003,FX009,FX007,FX006,FX102,FX103,FX101")
+        {
+        }
+        var routes = await client.InvokeWithParameterObjectAsync<JToken>("branenia/fetchxml/relationships", new { parent = "account", linked = "contact" }, stop.Token);
+        Assert.Contains(routes, route => (string)route["link"]!["from"]! == "parentcustomerid" && (string)route["link"]!["to"]! == "accountid");
+        await client.InvokeWithParameterObjectAsync<JToken>("shutdown", null, stop.Token);
+        await client.NotifyAsync("exit");
+        await process.WaitForExitAsync(stop.Token);
+        Assert.Equal(0, process.ExitCode);
+    }
+}
