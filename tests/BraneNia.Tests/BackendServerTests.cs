@@ -1,131 +1,156 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using BraneNia.Cli;
-using BraneNia.Connections;
+using static BraneNia.Tests.BackendProcess;
 
 namespace BraneNia.Tests;
 
-/// <summary>`backend serve`: JSON lines in, events out, through BackendServer over the file profile store.</summary>
+/// <summary>`branenia backend serve`: JSON lines in, events out; Dataverse and sign-in through the stand-in.</summary>
 public sealed class BackendServerTests : IDisposable
 {
-    private const string Url = "https://contoso.crm.example.test";
-    private readonly string home = Directory.CreateTempSubdirectory("branenia-").FullName;
+    private readonly BackendProcess backend = new();
 
-    public void Dispose() => Directory.Delete(home, true);
+    public void Dispose() => backend.Dispose();
 
-    private static JsonObject Profile(string name, string url = Url) => new() { ["name"] = name, ["organizationUrl"] = url };
+    private static string[] Names(JsonObject answer)
+        => answer["catalog"]!["profiles"]!.AsArray().Select(profile => (string)profile!["name"]!).ToArray();
 
-    private static JsonObject Request(string operation, int id, JsonObject? fields = null)
+    private static (string?, string?) Error(JsonObject answer) => ((string?)answer["code"], (string?)answer["message"]);
+
+    private JsonObject Save(params JsonObject[] profiles)
     {
-        var request = fields ?? new JsonObject();
-        request["id"] = Id(id);
-        request["operation"] = operation;
-        return request;
+        var revision = (string?)backend.Ask("catalog").Answer["catalog"]!["revision"];
+        return backend.Ask("save", new() { ["revision"] = revision, ["profiles"] = new JsonArray(profiles), ["current"] = (string?)profiles[0]["name"] }).Answer;
     }
-
-    private static string Id(int id) => new Guid(id, 0, 0, new byte[8]).ToString();
-
-    private async Task<JsonObject[]> ServeAsync(
-        Func<EnvironmentProfile, InteractiveSignInMethod?, nint, Func<string, Task>, CancellationToken, Task<WhoAmIResult>>? test,
-        params object[] lines)
-    {
-        var input = new StringReader(string.Join('\n', lines.Select(line => line is JsonObject json ? json.ToJsonString() : line)));
-        var output = new StringWriter();
-        var server = new BackendServer(
-            new FileEnvironmentProfileStore(Path.Combine(home, "profiles")),
-            new BackendConnections(new HttpClient(), _ => throw new NotSupportedException()),
-            test ?? ((_, _, _, _, _) => throw new NotSupportedException()));
-        await server.RunAsync(input, output, CancellationToken.None);
-        var events = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonNode.Parse(line)!.AsObject()).ToArray();
-        Assert.Equal("""{"id":"00000000-0000-0000-0000-000000000000","kind":"ready","version":1}""", events[0].ToJsonString());
-        return events[1..];
-    }
-
-    private static JsonObject Single(JsonObject[] events, int id, string kind)
-    {
-        var found = Assert.Single(events, item => (string?)item["id"] == Id(id));
-        Assert.Equal(kind, (string?)found["kind"]);
-        return found;
-    }
-
-    private static string[] Names(JsonObject catalogEvent)
-        => catalogEvent["catalog"]!["profiles"]!.AsArray().Select(profile => (string)profile!["name"]!).ToArray();
 
     [Fact]
-    public async Task CatalogSaveAndStaleRevision()
+    public void CatalogSaveAndStaleRevision()
     {
-        var empty = Single(await ServeAsync(null, Request("catalog", 1)), 1, "catalog");
-        Assert.Equal(Guid.Empty.ToString(), (string?)empty["catalog"]!["revision"]);
-
-        var saved = Single(await ServeAsync(null, Request("save", 2, new()
-        {
-            ["revision"] = Guid.Empty.ToString(), ["profiles"] = new JsonArray(Profile("dev")), ["current"] = "dev",
-        })), 2, "catalog");
+        Assert.Equal("""{"id":"00000000-0000-0000-0000-000000000000","kind":"ready","version":1}""", backend.Ready.ToJsonString());
+        var saved = Save(Profile("dev"));
         Assert.Equal(["dev"], Names(saved));
         Assert.Equal("dev", (string?)saved["catalog"]!["current"]);
-
-        var stale = Single(await ServeAsync(null, Request("save", 3, new()
-        {
-            ["revision"] = Guid.Empty.ToString(), ["profiles"] = new JsonArray(),
-        })), 3, "error");
-        Assert.Equal(("configuration", "The environment catalog changed. Reload it before saving."), ((string?)stale["code"], (string?)stale["message"]));
+        var stale = backend.Ask("save", new() { ["revision"] = Guid.Empty.ToString(), ["profiles"] = new JsonArray() }).Answer;
+        Assert.Equal(("configuration", "The environment catalog changed. Reload it before saving."), Error(stale));
+        Assert.Equal(["dev"], Names(backend.Ask("catalog").Answer));
     }
 
     [Fact]
-    public async Task ImportMergesAndRefusesConflicts()
+    public void ImportMergesAndRefusesConflicts()
     {
-        var events = await ServeAsync(null, Request("import", 1, new() { ["profiles"] = new JsonArray(Profile("dev"), Profile("qa")), ["current"] = "qa" }));
-        var imported = Single(events, 1, "catalog");
+        var imported = backend.Ask("import", new() { ["profiles"] = new JsonArray(Profile("dev"), Profile("qa")), ["current"] = "qa" }).Answer;
         Assert.Equal(["dev", "qa"], Names(imported));
         Assert.Equal("qa", (string?)imported["catalog"]!["current"]);
-
-        var conflict = Single(await ServeAsync(null, Request("import", 2, new() { ["profiles"] = new JsonArray(Profile("dev", "https://other.crm.example.test")) })), 2, "error");
-        Assert.Equal("Environment 'dev' conflicts with an existing profile.", (string?)conflict["message"]);
+        var conflict = backend.Ask("import", new() { ["profiles"] = new JsonArray(Profile("dev", "https://other.crm.example.test")) }).Answer;
+        Assert.Equal(("configuration", "Environment 'dev' conflicts with an existing profile."), Error(conflict));
     }
 
     [Fact]
-    public async Task ImportVsixRenamesClashesOncePerSource()
+    public void ImportVsixRenamesClashesOncePerSource()
     {
+        backend.Ask("import", new() { ["profiles"] = new JsonArray(Profile("dev")) });
         var source = Guid.NewGuid().ToString("N");
-        JsonObject Import(int id) => Request("importVsix", id, new()
+        JsonObject Import() => backend.Ask("importVsix", new()
         {
             ["importSource"] = source, ["profiles"] = new JsonArray(Profile("dev", "https://vs.crm.example.test"), Profile("qa")),
-        });
-        await ServeAsync(null, Request("import", 1, new() { ["profiles"] = new JsonArray(Profile("dev")) }));
-        var imported = Single(await ServeAsync(null, Import(2)), 2, "catalog");
+        }).Answer;
+        var imported = Import();
         Assert.Equal(["dev → dev VS"], imported["renamedProfiles"]!.AsArray().Select(item => (string)item!));
         Assert.Equal(["dev", "dev VS", "qa"], Names(imported));
-        Assert.Empty(Single(await ServeAsync(null, Import(3)), 3, "catalog")["renamedProfiles"]!.AsArray());
+        Assert.Empty(Import()["renamedProfiles"]!.AsArray());
     }
 
     [Fact]
-    public async Task RenameKeepsTheCurrentSelection()
+    public void RenameKeepsTheCurrentSelection()
     {
-        await ServeAsync(null, Request("import", 1, new() { ["profiles"] = new JsonArray(Profile("dev")), ["current"] = "dev" }));
-        var renamed = Single(await ServeAsync(null, Request("rename", 2, new() { ["environment"] = "dev", ["newName"] = "test" })), 2, "catalog");
+        Save(Profile("dev"));
+        var renamed = backend.Ask("rename", new() { ["environment"] = "dev", ["newName"] = "test" }).Answer;
         Assert.Equal(["test"], Names(renamed));
         Assert.Equal("test", (string?)renamed["catalog"]!["current"]);
     }
 
     [Fact]
-    public async Task MalformedLinesAndUnknownOperationsDoNotEndTheServer()
+    public void TestAppOnlyDraftAndMissingCredential()
     {
-        var events = await ServeAsync(null, "not json", Request("sync", 1), """{"id":"x"}""", Request("catalog", 2));
-        Assert.Equal(2, events.Count(item => (string?)item["code"] == "malformed" && (string?)item["id"] == Guid.Empty.ToString()));
-        Assert.Equal("unknownOperation", (string?)Single(events, 1, "error")["code"]);
-        Single(events, 2, "catalog");
+        var answer = backend.Ask("test", new() { ["profile"] = AppProfile("draft") }).Answer;
+        Assert.Equal("identity", (string?)answer["kind"]);
+        Assert.Equal($"app:{Tenant}:{AppClient}", (string?)answer["principal"]);
+        Assert.True(Guid.TryParse((string?)answer["identity"]!["userId"], out _));
+
+        using var missing = new BackendProcess(clientSecret: null);
+        var error = missing.Ask("test", new() { ["profile"] = AppProfile("draft") }).Answer;
+        Assert.Equal(("configuration", "draft"), ((string?)error["code"], (string?)error["environment"]));
+        Assert.Equal("""{"source":1,"name":"DEV_CLIENT_SECRET"}""", error["credentialReference"]!.ToJsonString());
     }
 
     [Fact]
-    public async Task CancelStopsTheRunningRequest()
+    public void TestUserDraftWithDeviceCode()
     {
-        var events = await ServeAsync(async (_, _, _, _, token) =>
-            {
-                await Task.Delay(Timeout.Infinite, token);
-                return null!;
-            },
-            Request("test", 1, new() { ["profile"] = Profile("draft") }), Request("cancel", 1));
-        var cancelled = Single(events, 1, "error");
-        Assert.Equal(("cancelled", "draft"), ((string?)cancelled["code"], (string?)cancelled["environment"]));
+        var (answer, events, _) = backend.Ask("test", new() { ["profile"] = Profile("draft"), ["signInMethod"] = "device-code" });
+        Assert.Contains("enter the code", (string?)Assert.Single(events)["message"]);
+        Assert.Equal("identity", (string?)answer["kind"]);
+        Assert.Empty(Names(backend.Ask("catalog").Answer));
+    }
+
+    [Fact]
+    public void SignInRequestAndSignOut()
+    {
+        Save(Profile("dev"));
+        JsonObject WhoAmI() => new() { ["environment"] = "dev", ["organizationUrl"] = Url, ["method"] = "GET", ["path"] = "/api/data/v9.2/WhoAmI" };
+        Assert.Equal("signInRequired", (string?)backend.Ask("request", WhoAmI()).Answer["code"]);
+
+        var (signedIn, instructions, _) = backend.Ask("signIn", new() { ["environment"] = "dev", ["organizationUrl"] = Url, ["signInMethod"] = "device-code" });
+        Assert.Single(instructions);
+        var principal = (string?)signedIn["principal"];
+        Assert.StartsWith($"user:{Tenant}:", principal);
+
+        var (response, _, body) = backend.Ask("request", WhoAmI());
+        Assert.Equal(("response", 200, principal), ((string?)response["kind"], (int?)response["status"], (string?)response["principal"]));
+        Assert.Equal(principal![^36..], (string?)JsonNode.Parse(body!)!["UserId"]);
+        Assert.Equal("4.0", (string?)response["headers"]!["OData-Version"]![0]);
+
+        var changed = WhoAmI();
+        changed["organizationUrl"] = "https://other.crm.example.test";
+        Assert.Equal(("configuration", "The selected Dataverse profile changed."), Error(backend.Ask("request", changed).Answer));
+        var otherIdentity = WhoAmI();
+        otherIdentity["expectedPrincipal"] = "user:someone-else";
+        Assert.Equal("connection", (string?)backend.Ask("request", otherIdentity).Answer["code"]);
+
+        Assert.Equal("signedOut", (string?)backend.Ask("signOut", new() { ["environment"] = "dev" }).Answer["kind"]);
+        Assert.Equal("signInRequired", (string?)backend.Ask("request", WhoAmI()).Answer["code"]);
+    }
+
+    [Fact]
+    public void RequestUploadsTheBodyThroughThePipe()
+    {
+        Save(AppProfile("app"));
+        var (response, _, body) = backend.Ask("request", new()
+        {
+            ["environment"] = "app", ["organizationUrl"] = Url, ["method"] = "POST", ["path"] = "/api/data/v9.2/accounts",
+            ["upload"] = true, ["contentLength"] = 24,
+            ["headers"] = new JsonObject { ["Content-Type"] = new JsonArray("application/json"), ["Prefer"] = new JsonArray("return=representation") },
+        }, """{"name":"Fourth Coffee"}""");
+        Assert.Equal(201, (int?)response["status"]);
+        Assert.Equal("Fourth Coffee", (string?)JsonNode.Parse(body!)!["name"]);
+    }
+
+    [Fact]
+    public void CancelEndsTheRunningRequest()
+    {
+        Save(AppProfile("app"));
+        var id = backend.Send("request", new() { ["environment"] = "app", ["organizationUrl"] = Url, ["path"] = "/api/data/v9.2/WhoAmI" });
+        Assert.Equal("pipe", (string?)backend.Read()["kind"]);
+        backend.Send("cancel", id: id);
+        var cancelled = backend.Read();
+        Assert.Equal((id, "error", "cancelled", "app"), ((string?)cancelled["id"], (string?)cancelled["kind"], (string?)cancelled["code"], (string?)cancelled["environment"]));
+    }
+
+    [Fact]
+    public void MalformedLinesAndUnknownOperationsDoNotEndTheServer()
+    {
+        backend.WriteLine("not json");
+        var malformed = backend.Read();
+        Assert.Equal(("malformed", Guid.Empty.ToString()), ((string?)malformed["code"], (string?)malformed["id"]));
+        Assert.Equal(("unknownOperation", "Unknown operation 'sync'."), Error(backend.Ask("sync").Answer));
+        Assert.Equal("catalog", (string?)backend.Ask("catalog").Answer["kind"]);
+        Assert.Equal(0, backend.Close());
     }
 }
