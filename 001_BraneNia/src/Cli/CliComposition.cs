@@ -74,14 +74,36 @@ internal sealed class CliComposition : IDisposable
         Lazy<IEnvironmentProfileStore> profiles = new(CreateProfileStore);
         Lazy<BackendConnections> connections = new(() => new(
             http.Value, profile => CreateAuthentication(profile)));
+        async Task<EnvironmentProfile> FindAsync(string name, Uri organizationUrl, CancellationToken token)
+        {
+            var current = await profiles.Value.FindAsync(name, token)
+                ?? throw new ConnectionConfigurationException("The selected Dataverse profile changed.");
+            if (current.OrganizationUrl != organizationUrl)
+                throw new ConnectionConfigurationException("The selected Dataverse profile changed.");
+            return current;
+        }
+        async Task<string> AuthenticateAsync(DataverseEnvironment environment, string? method, long owner, CancellationToken token)
+        {
+            var current = await FindAsync(environment.Name, new Uri(environment.Url), token);
+            try
+            {
+                return (await connections.Value.GetTokenLeaseAsync(current, token)).Principal ?? "";
+            }
+            catch (SignInRequiredException) when (method is not null && current.AppAuthentication is null)
+            {
+                await connections.Value.SignInAsync(current,
+                    method == "wam" ? InteractiveSignInMethod.WindowsBroker : InteractiveSignInMethod.SystemBrowser,
+                    (nint)owner, _ => Task.CompletedTask, token);
+                return (await connections.Value.GetTokenLeaseAsync(current, token)).Principal ?? "";
+            }
+        }
+        async Task<HttpResponseMessage> SendAsync(DataverseEnvironment environment, HttpRequestMessage request, CancellationToken token, string principal) =>
+            await connections.Value.SendAsync(await FindAsync(environment.Name, new Uri(environment.Url), token), request, token, principal);
         async Task<T> ReadAsync<T>(
             ODataEnvironment environment, string path, string mediaType,
             Func<Stream, CancellationToken, Task<T>> read, CancellationToken token)
         {
-            var current = await profiles.Value.FindAsync(environment.Name, token)
-                ?? throw new ConnectionConfigurationException("The selected Dataverse profile changed.");
-            if (current.OrganizationUrl != environment.OrganizationUrl)
-                throw new ConnectionConfigurationException("The selected Dataverse profile changed.");
+            var current = await FindAsync(environment.Name, environment.OrganizationUrl, token);
             using var request = new HttpRequestMessage(HttpMethod.Get, "/api/data/v9.2/" + path);
             request.Headers.Accept.ParseAdd(mediaType);
             using var response = await connections.Value.SendAsync(current, request, token);
@@ -114,7 +136,8 @@ internal sealed class CliComposition : IDisposable
                 column.MetadataPath
                     + "?$select=DisplayName,Description,SchemaName,AttributeType,RequiredLevel"
                     + ",IsValidForCreate,IsValidForUpdate",
-                "application/json", DataverseColumnDetails.ReadAsync, token));
+                "application/json", DataverseColumnDetails.ReadAsync, token),
+            () => new ODataExecutionSession(AuthenticateAsync, SendAsync));
     }
 
     private async Task ServeFetchXmlAsync(CommandContext context)

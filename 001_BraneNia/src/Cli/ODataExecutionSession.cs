@@ -40,7 +40,7 @@ internal sealed class ODataExecutionSession : IDisposable
 			? new DataverseEnvironment
 			{
 				Name = name,
-				ConnectionString = EnvironmentProfile.ParseOrganizationUrl(url).AbsoluteUri
+				Url = EnvironmentProfile.ParseOrganizationUrl(url).AbsoluteUri
 			} : null;
 		var document = ODataDocument.Parse(next.Source);
 		document.SetEnvironmentVariables(next.Variables ?? ReadVariables(next, selected?.Name));
@@ -93,7 +93,7 @@ internal sealed class ODataExecutionSession : IDisposable
 				result.Rows[request.Row].Response is { } response
 				? new ODataRunResponse(response.Status, response.Headers, response.Body, response.Request, response.Raw,
 					response.StatusCode, response.ElapsedMilliseconds, response.ContentByteLength, response.MediaType,
-					response.IsJson, response.IsTruncated, response.AssertionResultsEvicted, response.Assertions.ToArray())
+					response.IsJson, response.PreviewTruncated, response.AssertionResultsEvicted, response.Assertions.ToArray())
 				: null)
 			: null;
 

@@ -23,7 +23,8 @@ internal sealed partial class ODataLanguageServer
         Func<ODataEnvironment, CancellationToken, Task<DataverseODataSchema>> loadMetadata,
         Func<ODataEnvironment, CancellationToken, Task<DataverseAlternateKeys>>? loadAlternateKeys = null,
         Func<ODataEnvironment, DataverseChoiceColumn, CancellationToken, Task<DataverseChoiceOptions>>? loadChoices = null,
-        Func<ODataEnvironment, DataverseChoiceColumn, CancellationToken, Task<DataverseColumnDetails>>? loadColumnDetails = null)
+        Func<ODataEnvironment, DataverseChoiceColumn, CancellationToken, Task<DataverseColumnDetails>>? loadColumnDetails = null,
+        Func<ODataExecutionSession>? createExecution = null)
     {
         using LspFormatter formatter = new();
         formatter.JsonSerializerOptions.TypeInfoResolver = ProtocolJson.Default;
@@ -49,6 +50,7 @@ internal sealed partial class ODataLanguageServer
                 (key, token) => loadColumnDetails(key.Environment, key.Column, token),
                 linkedExitToken.Token, null, 128),
             synchronizationContext);
+        server.createExecution = createExecution;
         jsonRpc.AddLocalRpcTarget(server);
         jsonRpc.StartListening();
         try
@@ -65,6 +67,7 @@ internal sealed partial class ODataLanguageServer
         finally
         {
             await linkedExitToken.CancelAsync();
+            foreach (var execution in server.executions.Values) execution.Dispose();
         }
     }
 }

@@ -283,7 +283,7 @@ sealed class ODataRemoteExecution : IDisposable
 			? ODataRunClient.CallAsync<int>(
 				rpc,
 				"exportRun",
-				new ODataRunExport(session, runId, row?.Id, (int)tab, destination),
+				new ODataRunExport(session, runId, row?.Id, tab, destination),
 				lifetime.Token)
 			: Task.FromResult(0);
 	}

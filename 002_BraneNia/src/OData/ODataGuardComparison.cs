@@ -52,7 +52,11 @@ namespace BraneNia.OData
                 }
             }
             catch (JsonException) { throw new FormatException("Expected a JSON string, number, true, false or null."); }
-            if (value.Type is JTokenType.Integer or JTokenType.Float) return new JRaw(NormalizeNumber(text.Trim()));
+            if (value.Type is JTokenType.Integer or JTokenType.Float)
+            {
+                NormalizeNumber(text.Trim()); // refuses a number that is too large
+                return new JRaw(text.Trim());
+            }
             if (value.Type is not (JTokenType.String or JTokenType.Boolean or JTokenType.Null))
                 throw new FormatException("Expected a JSON string, number, true, false or null.");
             return value;

@@ -5,4 +5,4 @@ using System.Net.Http;
 
 internal sealed record ODataRunResponseQuery(string Session, Guid RunId, int Row);
 internal sealed record ODataRunResponse(string Status, string Headers, string Body, string Request, string Raw, int StatusCode, double ElapsedMilliseconds, long ContentByteLength, string MediaType, bool IsJson, bool Truncated, bool AssertionResultsEvicted, ODataAssertionResult[] Assertions);
-internal sealed record ODataRunExport(string Session, Guid RunId, int? Row, int Tab, string Destination);
+internal sealed record ODataRunExport(string Session, Guid RunId, int? Row, ODataExportTab Tab, string Destination);
