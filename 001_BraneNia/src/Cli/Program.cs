@@ -18,6 +18,14 @@ internal static class Program
             cancellation.Cancel();
         });
         using var composition = new CliComposition();
-        return await composition.CreateApplication().RunAsync(args, Console.Out, Console.Error, cancellation.Token);
+        try
+        {
+            return await composition.CreateApplication().RunAsync(args, Console.Out, Console.Error, cancellation.Token);
+        }
+        catch (Exception exception)
+        {
+            await Console.Error.WriteLineAsync(exception.Message);
+            return 1;
+        }
     }
 }
