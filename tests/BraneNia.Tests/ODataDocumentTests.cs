@@ -42,11 +42,11 @@ public sealed class ODataDocumentTests
     }
 
     [Fact]
-    public void ReportsTargetPartsPerLine()
+    public void ReportsTargetsWithTheirParts()
     {
         var targets = new List<(int Line, string Method, ODataTargetPart[] Parts)>();
         ODataDocument.Parse(ODataSample.Text, targetApi: (line, method, _, parts) => targets.Add((line, method, parts)));
-        Assert.Equal([7, 13, 14, 15, 16, 17, 20, 32], targets.Select(target => target.Line));
+        Assert.Equal([7, 13, 20, 32], targets.Select(target => target.Line));
         var contacts = targets[1].Parts;
         Assert.Equal([(13, 4, 0), (14, 4, 9), (15, 4, 40), (16, 8, 124), (17, 4, 142)], contacts.Select(part => (part.Line, part.Column, part.Offset)));
     }

@@ -130,7 +130,7 @@ namespace BraneNia.OData
         /// <param name="onSyntaxError">(line, column, length, message) for a malformed declaration, name or reference.</param>
         /// <param name="onIgnoredMetadataItem">(line, column, length, message) for a directive that takes no effect.</param>
         /// <param name="onParseError">(line, column, length, message) for a request that cannot be read: its <see cref="ODataRequest.Error"/>.</param>
-        /// <param name="targetApi">(line, method, target, parts) once for each line of a request's target.</param>
+        /// <param name="targetApi">(line, method, target, parts) for each request whose request line is read; parts place each line of the target.</param>
         public static ODataDocument Parse(string text,
             Action<int, int, string>? onPlaceholder = null,
             Action<int, int, string>? onDuplicateRequestName = null,
@@ -322,9 +322,7 @@ namespace BraneNia.OData
                         if (!requestNames.Add(requestName)) onDuplicateRequestName?.Invoke(nameLine, nameColumn, requestName);
                         onDeclaration?.Invoke(nameLine, nameColumn, requestName, true);
                     }
-                    var targetParts = parts.ToArray();
-                    if (targetApi != null)
-                        foreach (var part in targetParts) targetApi(part.Line, request.Method, request.Target, targetParts);
+                    if (parts.Count != 0) targetApi?.Invoke(request.Line, request.Method, request.Target, parts.ToArray());
                 }
                 request = null;
                 phase = 0;
