@@ -1,10 +1,12 @@
 /*
  * Stand-in for the Community.VisualStudio.Toolkit BaseOptionModel<T> (the toolkit package is not served
  * by the package registry): one live instance per options class, whose public read/write properties are
- * read from the Visual Studio user settings store (collection = the class's full name) on first use.
+ * read from the Visual Studio user settings store (collection = the class's full name) on first use and
+ * written back by Save.
  */
-using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.Settings;
 using Microsoft.VisualStudio.Shell;
@@ -27,32 +29,46 @@ namespace Community.VisualStudio.Toolkit
         /// <summary>Name of the settings-store collection that holds this model.</summary>
         protected virtual string CollectionName => typeof(T).FullName;
 
+        private IEnumerable<PropertyDescriptor> Settings =>
+            TypeDescriptor.GetProperties(this).Cast<PropertyDescriptor>().Where(property => !property.IsReadOnly);
+
         private static async Task<T> CreateAsync()
         {
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
             var instance = new T();
-            await instance.LoadAsync();
+            instance.Load();
             return instance;
         }
 
         /// <summary>Reads each public read/write property from the user settings store.</summary>
-        public virtual async Task LoadAsync()
+        public virtual void Load()
         {
-            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+            ThreadHelper.ThrowIfNotOnUIThread();
             var store = new ShellSettingsManager(ServiceProvider.GlobalProvider).GetReadOnlySettingsStore(SettingsScope.UserSettings);
             if (!store.CollectionExists(CollectionName))
             {
                 return;
             }
 
-            foreach (PropertyDescriptor property in TypeDescriptor.GetProperties(this))
+            foreach (var property in Settings.Where(property => store.PropertyExists(CollectionName, property.Name)))
             {
-                if (property.IsReadOnly || !store.PropertyExists(CollectionName, property.Name))
-                {
-                    continue;
-                }
+                property.SetValue(this, property.Converter.ConvertFromInvariantString(store.GetString(CollectionName, property.Name)));
+            }
+        }
 
-                var text = store.GetString(CollectionName, property.Name);
-                property.SetValue(this, property.Converter.ConvertFromInvariantString(text));
+        /// <summary>Writes each public read/write property to the user settings store.</summary>
+        public virtual void Save()
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            var store = new ShellSettingsManager(ServiceProvider.GlobalProvider).GetWritableSettingsStore(SettingsScope.UserSettings);
+            if (!store.CollectionExists(CollectionName))
+            {
+                store.CreateCollection(CollectionName);
+            }
+
+            foreach (var property in Settings)
+            {
+                store.SetString(CollectionName, property.Name, property.Converter.ConvertToInvariantString(property.GetValue(this)));
             }
         }
     }

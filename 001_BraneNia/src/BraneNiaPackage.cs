@@ -1,0 +1,18 @@
+/*
+ * The extension's Visual Studio package: it registers the Tools > Options page of GeneralOptions. The
+ * editor parts, language clients and services are MEF components and need no package code.
+ */
+using System.Runtime.InteropServices;
+using BraneNia.Options;
+using Microsoft.VisualStudio.Shell;
+
+namespace BraneNia
+{
+    [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
+    [Guid(PackageGuidString)]
+    [ProvideOptionPage(typeof(GeneralOptionsPage), "BraneNia", "General", 0, 0, true)]
+    public sealed class BraneNiaPackage : AsyncPackage
+    {
+        public const string PackageGuidString = "8f3c2d6a-4b1e-4f7a-9c2d-3e5b6a7c8d90";
+    }
+}
