@@ -12,8 +12,6 @@ namespace BraneNia.DataverseExplorer.Services
     using System.Threading;
     using System.Threading.Tasks;
     using BraneNia.Environments;
-    using BraneNia.WebApi;
-    using BraneNia.WebApi.Messages;
 
     [Export(typeof(IExplorerTableMetadataClient))]
     internal sealed class ExplorerTableMetadataClient : IExplorerTableMetadataClient
