@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json;
 
 namespace BraneNia.Tests;
@@ -25,6 +26,9 @@ public sealed class SignInTests : IDisposable
 
     private static Guid UserId(string json) => JsonDocument.Parse(json).RootElement.GetProperty("userId").GetGuid();
 
+    // The stand-in's ids (README, "Dataverse stand-in"): an app is Derive("app:" + client), a user Derive("user:" + tenant + ":" + name).
+    private static Guid Derive(string name) => new(MD5.HashData(Encoding.UTF8.GetBytes(name)));
+
     [Fact]
     public async Task AppOnlyClientSecretProfileShowsItsIdentity()
     {
@@ -34,7 +38,8 @@ public sealed class SignInTests : IDisposable
         var text = await cli.RunAsync("env", "whoami");
         var json = await cli.RunAsync("env", "whoami", "--output", "json");
         Assert.Equal((0, 0), (text.Code, json.Code));
-        Assert.StartsWith($"User ID: {UserId(json.Output):D}\nBusiness unit ID: ", text.Output);
+        Assert.Equal(Derive("app:" + AppClient), UserId(json.Output));
+        Assert.StartsWith($"User ID: {Derive("app:" + AppClient):D}\nBusiness unit ID: ", text.Output);
         Assert.Equal(json.Output, (await cli.RunAsync(["env", "test", "app2", .. flags])).Output);
     }
 
@@ -65,7 +70,7 @@ public sealed class SignInTests : IDisposable
             await cli.RunAsync("env", "add", auth, "--url", Url, "--auth", auth, "--credentials", "DEV");
             var (code, output, error) = await cli.RunAsync("env", "whoami", "--environment", auth, "--output", "json");
             Assert.True(code == 0, auth + ": " + error);
-            UserId(output);
+            Assert.Equal(Derive("app:" + AppClient), UserId(output));
         }
     }
 
@@ -78,10 +83,9 @@ public sealed class SignInTests : IDisposable
 
         var login = await cli.RunAsync("env", "login", "--environment", "me", "--method", "device-code");
         Assert.Equal((0, "Signed in to me."), (login.Code, login.Output.Trim()));
-        Assert.Contains("code", login.Error);
+        Assert.Contains("enter the code", login.Error);
         var whoami = await cli.RunAsync("env", "whoami", "--environment", "me", "--output", "json");
-        Assert.Equal(0, whoami.Code);
-        UserId(whoami.Output);
+        Assert.Equal(Derive($"user:{Tenant}:alex@contoso.example.test"), UserId(whoami.Output));
 
         Assert.Equal("Signed out of me.", (await cli.RunAsync("env", "logout", "--environment", "me")).Output.Trim());
         var after = await cli.RunAsync("env", "whoami", "--environment", "me");
