@@ -17,6 +17,7 @@ namespace BraneNia.DataverseExplorer.Models
     {
         private CancellationToken? _sessionToken;
         private bool _isExpanded;
+        private bool _isVisible = true;
 
         public string Id { get; set; }
         public string DisplayName { get; set; }
@@ -37,5 +38,8 @@ namespace BraneNia.DataverseExplorer.Models
         }
 
         public bool IsExpanded { get => _isExpanded; set => SetProperty(ref _isExpanded, value); }
+
+        /// <summary>False while a search hides the node.</summary>
+        public bool IsVisible { get => _isVisible; set => SetProperty(ref _isVisible, value); }
     }
 }
