@@ -1,0 +1,38 @@
+using System.Diagnostics;
+using BraneNia.Environments;
+using Newtonsoft.Json.Linq;
+
+namespace BraneNia.Tests;
+
+/// <summary>The Visual Studio side's client of `branenia backend serve` (BackendServeConnection, linked from the VS files).</summary>
+public sealed class VisualStudioBackendTests
+{
+    [Fact]
+    public async Task SavesAndReadsTheCatalogAndRaisesErrors()
+    {
+        var home = Directory.CreateTempSubdirectory("branenia-vs-").FullName;
+        using var backend = new BackendServeConnection(() =>
+        {
+            var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "branenia"), "backend serve")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            };
+            start.Environment["BRANENIA_HOME"] = home;
+            return start;
+        });
+
+        var empty = await backend.SendAsync(new JObject { ["operation"] = "catalog" }, CancellationToken.None);
+        await backend.SendAsync(new JObject
+        {
+            ["operation"] = "save",
+            ["revision"] = empty["catalog"]!["revision"],
+            ["profiles"] = new JArray(new JObject { ["name"] = "dev", ["organizationUrl"] = "https://contoso.crm.example.test" }),
+            ["current"] = "dev",
+        }, CancellationToken.None);
+        var catalog = (JObject)(await backend.SendAsync(new JObject { ["operation"] = "catalog" }, CancellationToken.None))["catalog"]!;
+
+        Assert.Equal("dev", (string?)catalog["current"]);
+        Assert.Equal("https://contoso.crm.example.test", (string?)catalog["profiles"]![0]!["organizationUrl"]);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => backend.SendAsync(new JObject { ["operation"] = "nothing" }, CancellationToken.None));
+    }
+}
