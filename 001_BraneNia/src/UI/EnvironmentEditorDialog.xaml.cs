@@ -1,6 +1,6 @@
 /*
  * Connects the dialog's text boxes to the view model's focus requests once the window has loaded.
- * When the window closes it clears them, so the view model stops calling into a closed window.
+ * It also closes with the view model's result after a save. When the window closes it clears them, so the view model stops calling into a closed window.
  */
 namespace BraneNia.UI
 {
@@ -20,6 +20,7 @@ namespace BraneNia.UI
                 {
                     vm.RequestFocusOnName = null;
                     vm.RequestFocusOnUrl = null;
+                    vm.RequestClose = null;
                 }
             };
         }
@@ -27,6 +28,8 @@ namespace BraneNia.UI
         private void OnLoaded(object sender, System.Windows.RoutedEventArgs e)
         {
             if (DataContext is not EnvironmentEditorViewModel vm) return;
+
+            vm.RequestClose = result => DialogResult = result;
 
             vm.RequestFocusOnName = () =>
             {

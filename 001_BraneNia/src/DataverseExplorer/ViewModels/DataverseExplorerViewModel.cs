@@ -4,7 +4,7 @@
  * solution. A node's children load when it is first expanded (a "Loading…" placeholder makes it
  * expandable until then); Refresh reloads them. ApplySearchAsync filters the loaded tree, or the open
  * collection dialog's items when one is open. BeginCollectionAsync opens the dialog of a collection
- * operation for a node, on the active environment.
+ * operation for a node, on the active environment. EditEnvironmentsCommand opens the environment editor.
  */
 namespace BraneNia.DataverseExplorer.ViewModels
 {
@@ -33,7 +33,7 @@ namespace BraneNia.DataverseExplorer.ViewModels
         private ExplorerSolution _solution;
         private ExplorerCollectionSession _collection;
 
-        public DataverseExplorerViewModel(IEnumerable<IExplorerCategoryProvider> providers, IExplorerTableMetadataClient tables, IEnvironmentProvider environments, ILogger logger)
+        public DataverseExplorerViewModel(IEnumerable<IExplorerCategoryProvider> providers, IExplorerTableMetadataClient tables, IEnvironmentProvider environments, ILogger logger, IEnvironmentEditor editor)
         {
             _providers = providers.OrderBy(provider => provider.Order).ToList();
             _tables = tables;
@@ -41,11 +41,14 @@ namespace BraneNia.DataverseExplorer.ViewModels
             _logger = logger;
             NodeExpandedCommand = new RelayCommand<object>(item => _ = ExpandAsync(item as ExplorerNodeBase));
             RefreshCommand = new AsyncRelayCommand(LoadAsync);
+            // A save makes the active environment current again, and that change reloads the tool window.
+            EditEnvironmentsCommand = new AsyncRelayCommand(() => editor.EditEnvironmentsAsync());
         }
 
         public ObservableCollection<ExplorerNodeBase> Roots { get; } = new();
         public RelayCommand<object> NodeExpandedCommand { get; }
         public AsyncRelayCommand RefreshCommand { get; }
+        public AsyncRelayCommand EditEnvironmentsCommand { get; }
         public ExplorerNodeBase SelectedNode { get; set; }
 
         public bool IsLoading

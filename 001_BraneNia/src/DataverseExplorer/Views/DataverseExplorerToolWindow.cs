@@ -1,7 +1,7 @@
 /*
  * The Dataverse Explorer tool window. On creation it takes the explorer's MEF parts from the component
  * model (category, command and collection-operation providers, the table metadata client, the environment
- * provider and a logger), builds the view model and its control, loads the tree, and loads it again
+ * provider, the environment editor and a logger), builds the view model and its control, loads the tree, and loads it again
  * whenever the active environment changes. Its search box filters the tree (or the open collection
  * dialog); "Match case" is its one option; Ctrl+F in the control moves to it.
  */
@@ -14,6 +14,7 @@ namespace BraneNia.DataverseExplorer.Views
     using BraneNia.DataverseExplorer.ViewModels;
     using BraneNia.Environments;
     using BraneNia.Logging.Compatibility;
+    using BraneNia.UI;
     using Microsoft.VisualStudio.ComponentModelHost;
     using Microsoft.VisualStudio.PlatformUI;
     using Microsoft.VisualStudio.Shell;
@@ -40,7 +41,8 @@ namespace BraneNia.DataverseExplorer.Views
                 components.GetExtensions<IExplorerCategoryProvider>(),
                 components.GetService<IExplorerTableMetadataClient>(),
                 components.GetService<IEnvironmentProvider>(),
-                logger);
+                logger,
+                components.GetService<IEnvironmentEditor>());
             _control = new DataverseExplorerWindowControl
             {
                 DataContext = _viewModel,
