@@ -120,4 +120,24 @@ public sealed class FetchXmlRunTests : IDisposable
         Assert.Equal((0, ""), (code, error));
         Assert.Equal("Paul Cannon", (string)Newtonsoft.Json.Linq.JArray.Parse(output).Single()["fullname"]!);
     }
+
+    [Fact]
+    public async Task ParametersFillAttributesAndFragments()
+    {
+        var query = Write("p.fetch", """
+            <fetch><entity name="contact"><filter>
+              <condition attribute="lastname" operator="eq" value="{{last}}" />
+              <condition attribute="firstname" operator="ne" value="{{first:A &amp; B}}" />
+              <param name="extra"><condition attribute="statecode" operator="eq" value="0" /></param>
+            </filter></entity></fetch>
+            """);
+        var parameters = Write("p.json", """{ "last": "x", "extra": "<condition attribute='emailaddress1' operator='not-null' />" }""");
+        var input = await BraneNia.Cli.FetchXml.FetchXmlRunInput.ReadAsync(query, parameters, ["last=O'Neil&Co"], CancellationToken.None);
+        Assert.Contains("""value="O&apos;Neil&amp;Co" />""", input.Xml);
+        Assert.Contains("""value="A &amp; B" />""", input.Xml);
+        Assert.Contains("""<condition attribute='emailaddress1' operator='not-null' />""", input.Xml);
+        Assert.DoesNotContain("param", input.Xml);
+        Assert.Equal("Supply XML parameter 'extra' in --params-file.", (await RunAsync("fetchxml", "run", query, "--param", "extra=<a/>")).Error.Trim());
+        Assert.Equal("Unknown FetchXML parameter 'other'.", (await RunAsync("fetchxml", "run", query, "--param", "other=1")).Error.Trim());
+    }
 }
