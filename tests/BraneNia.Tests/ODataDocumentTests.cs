@@ -42,11 +42,11 @@ public sealed class ODataDocumentTests
     }
 
     [Fact]
-    public void ReportsTargetPartsPerLine()
+    public void ReportsTargetsWithTheirParts()
     {
         var targets = new List<(int Line, string Method, ODataTargetPart[] Parts)>();
         ODataDocument.Parse(ODataSample.Text, targetApi: (line, method, _, parts) => targets.Add((line, method, parts)));
-        Assert.Equal([7, 13, 14, 15, 16, 17, 20, 32], targets.Select(target => target.Line));
+        Assert.Equal([7, 13, 20, 32], targets.Select(target => target.Line));
         var contacts = targets[1].Parts;
         Assert.Equal([(13, 4, 0), (14, 4, 9), (15, 4, 40), (16, 8, 124), (17, 4, 142)], contacts.Select(part => (part.Line, part.Column, part.Offset)));
     }
@@ -107,6 +107,21 @@ public sealed class ODataDocumentTests
         Assert.Null(request.Validate("firstAccounts"));
         var variable = ODataRename.Find(ODataSample.Unique, 1, 2)!;
         Assert.Equal([(1, 1), (26, 20)], variable.Occurrences.Select(occurrence => (occurrence.Line, occurrence.Column)));
+    }
+
+    [Fact]
+    public void ParsesAndEvaluatesAssertionComparisons()
+    {
+        var status = ODataAssertionComparison.Parse("status == 200");
+        Assert.Equal(("status", "==", "200"), (status.Left, status.Operator, status.Right));
+        Assert.Equal("!=", ODataAssertionComparison.Parse("body.$.value[0]['a==b'] != {{accounts.response.body.$.x}}").Operator);
+        Assert.Throws<FormatException>(() => ODataAssertionComparison.Parse("headers.x == 1"));
+        Assert.Throws<FormatException>(() => ODataAssertionComparison.Parse("status == [1]"));
+        bool Compare(string actual, string op, string expected) => ODataGuardComparison.Evaluate(new("a", op, "e"),
+            operand => ODataGuardComparison.Scalar(operand == "a" ? actual : expected));
+        Assert.True(Compare("1.50e1", "==", "15"));
+        Assert.True(Compare("\"15\"", "!=", "15"));
+        Assert.False(Compare("null", "!=", "null"));
     }
 
     [Fact]
