@@ -145,7 +145,6 @@ namespace BraneNia.OData
         private async Task RunRowAsync(ODataExecutionRow row, ODataDocument document, DataverseEnvironment environment, string principal, CancellationToken token)
         {
             var request = row.Request;
-            var used = new List<ODataCapturedResponse>();
             Func<string, ODataCapturedResponse?> resolve = name => captures.Get(name);
             try
             {
@@ -156,7 +155,7 @@ namespace BraneNia.OData
                     return;
                 }
                 var assertions = request.Assertions.Select(assertion => Prepare(document, assertion, resolve, token)).ToArray();
-                using var message = Build(document, request, resolve, used, token);
+                using var message = Build(document, request, resolve, token);
                 var response = await service.SendAsync(environment, message, principal, token).ConfigureAwait(false);
                 response.PreviewTruncated = response.StoredBody is not null;
                 var capture = new ODataCapturedResponse(response.Body, response.CapturableHeaders, principal)
@@ -235,16 +234,16 @@ namespace BraneNia.OData
         }
 
         private static HttpRequestMessage Build(ODataDocument document, ODataRequest request, Func<string, ODataCapturedResponse?> resolve,
-            List<ODataCapturedResponse> used, CancellationToken token)
+            CancellationToken token)
         {
-            var target = ODataResponseReferences.Substitute(Expand(document, request.Target).Trim(), false, resolve, used.Add, true, token);
+            var target = ODataResponseReferences.Substitute(Expand(document, request.Target).Trim(), false, resolve, _ => { }, true, token);
             if (Uri.TryCreate(target, UriKind.Absolute, out var absolute) && absolute.Scheme == Uri.UriSchemeHttps) target = absolute.PathAndQuery;
             if (!target.StartsWith(ApiRoot, StringComparison.Ordinal)) target = ApiRoot + target.TrimStart('/');
             var message = new HttpRequestMessage(new HttpMethod(request.Method), new Uri(target, UriKind.Relative));
             string? contentType = null;
             foreach (var header in request.Headers)
             {
-                var value = ODataResponseReferences.Substitute(Expand(document, header.Value), false, resolve, used.Add, true, token);
+                var value = ODataResponseReferences.Substitute(Expand(document, header.Value), false, resolve, _ => { }, true, token);
                 if (header.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) contentType = value;
                 else if (ODataCapturedResponse.IsCredentialHeader(header.Key) || !message.Headers.TryAddWithoutValidation(header.Key, value))
                     throw new FormatException($"The header '{header.Key}' cannot be sent.");
@@ -252,7 +251,7 @@ namespace BraneNia.OData
             if (request.Body.Length != 0)
             {
                 var json = contentType is null || contentType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0;
-                var body = ODataResponseReferences.Substitute(Expand(document, request.Body), json, resolve, used.Add, false, token);
+                var body = ODataResponseReferences.Substitute(Expand(document, request.Body), json, resolve, _ => { }, false, token);
                 message.Content = new StringContent(body, Encoding.UTF8);
                 message.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType ?? "application/json; charset=utf-8");
             }
