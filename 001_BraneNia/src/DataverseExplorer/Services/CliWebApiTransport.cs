@@ -108,32 +108,14 @@ namespace BraneNia.DataverseExplorer.Services
         /// <summary>GET of a path under the Web API root (or an absolute next link) through the back end.</summary>
         internal async Task<JObject> GetAsync(DataverseEnvironment environment, string path, CancellationToken cancellationToken)
         {
-            if (Uri.TryCreate(path, UriKind.Absolute, out var absolute))
-                path = absolute.PathAndQuery;
-            else
-                path = Root + path;
-            Task<string> body = null;
-            var answer = await _backend.SendAsync(new JObject
+            var (status, _, body) = await SendAsync(environment, "GET", path, new JObject
             {
-                ["operation"] = "request",
-                ["environment"] = environment.Name,
-                ["organizationUrl"] = environment.Url,
-                ["method"] = "GET",
-                ["path"] = path,
-                ["headers"] = new JObject
-                {
-                    ["Accept"] = new JArray("application/json"),
-                    ["OData-MaxVersion"] = new JArray("4.0"),
-                    ["OData-Version"] = new JArray("4.0"),
-                    ["Prefer"] = new JArray("odata.include-annotations=\"*\""),
-                },
-            }, cancellationToken, progress =>
-            {
-                if ((string)progress["kind"] == "pipe")
-                    body = Task.Run(() => ReadPipeAsync((string)progress["pipe"], cancellationToken));
-            }).ConfigureAwait(false);
-            var text = body is null ? string.Empty : await body.ConfigureAwait(false);
-            var status = (int?)answer["status"] ?? 0;
+                ["Accept"] = new JArray("application/json"),
+                ["OData-MaxVersion"] = new JArray("4.0"),
+                ["OData-Version"] = new JArray("4.0"),
+                ["Prefer"] = new JArray("odata.include-annotations=\"*\""),
+            }, null, cancellationToken).ConfigureAwait(false);
+            var text = new StreamReader(new MemoryStream(body)).ReadToEnd();
             if (status < 200 || status > 299)
             {
                 var message = TryParse(text)?["error"]?["message"];
@@ -142,12 +124,46 @@ namespace BraneNia.DataverseExplorer.Services
             return TryParse(text) ?? throw new InvalidOperationException("Dataverse returned no JSON.");
         }
 
-        private static async Task<string> ReadPipeAsync(string name, CancellationToken cancellationToken)
+        /// <summary>
+        /// Any request to a path under the Web API root (or an absolute URL of the organization) through the back end: the
+        /// body, when given, goes up the pipe, and the answer's status, headers {name: [values]} and body come back.
+        /// </summary>
+        internal async Task<(int Status, JObject Headers, byte[] Body)> SendAsync(DataverseEnvironment environment, string method, string path,
+            JObject headers, byte[] body, CancellationToken cancellationToken)
+        {
+            if (Uri.TryCreate(path, UriKind.Absolute, out var absolute))
+                path = absolute.PathAndQuery;
+            else
+                path = Root + path;
+            Task<byte[]> response = null;
+            var answer = await _backend.SendAsync(new JObject
+            {
+                ["operation"] = "request",
+                ["environment"] = environment.Name,
+                ["organizationUrl"] = environment.Url,
+                ["method"] = method,
+                ["path"] = path,
+                ["headers"] = headers,
+                ["upload"] = body is not null,
+                ["contentLength"] = body?.Length,
+            }, cancellationToken, progress =>
+            {
+                if ((string)progress["kind"] == "pipe")
+                    response = Task.Run(() => ExchangeAsync((string)progress["pipe"], body, cancellationToken));
+            }).ConfigureAwait(false);
+            return ((int?)answer["status"] ?? 0, answer["headers"] as JObject ?? new JObject(),
+                response is null ? new byte[0] : await response.ConfigureAwait(false));
+        }
+
+        private static async Task<byte[]> ExchangeAsync(string name, byte[] body, CancellationToken cancellationToken)
         {
             using var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
             await pipe.ConnectAsync(cancellationToken).ConfigureAwait(false);
-            using var reader = new StreamReader(pipe);
-            return await reader.ReadToEndAsync().ConfigureAwait(false);
+            if (body is not null)
+                await pipe.WriteAsync(body, 0, body.Length, cancellationToken).ConfigureAwait(false);
+            using var received = new MemoryStream();
+            await pipe.CopyToAsync(received).ConfigureAwait(false);
+            return received.ToArray();
         }
 
         private static JObject TryParse(string text)
