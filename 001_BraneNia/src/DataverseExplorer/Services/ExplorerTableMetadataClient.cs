@@ -3,7 +3,9 @@
  * call is made, forwarding every request to the transport. Each public method first resolves the
  * active environment and then passes it, with the caller's arguments and token, to the matching
  * transport method. Nothing is cached between calls, so switching environments takes effect on the
- * next read. Both dependencies are supplied by MEF through the importing constructor.
+ * next read. Both dependencies are supplied by MEF through the importing constructor. It is also the
+ * IWebApiService of the custom API generation: the active environment's Web API root, and one page of a
+ * query read through the same transport.
  */
 namespace BraneNia.DataverseExplorer.Services
 {
@@ -12,9 +14,13 @@ namespace BraneNia.DataverseExplorer.Services
     using System.Threading;
     using System.Threading.Tasks;
     using BraneNia.Environments;
+    using BraneNia.WebApi;
+    using BraneNia.WebApi.Methods;
+    using Newtonsoft.Json.Linq;
 
     [Export(typeof(IExplorerTableMetadataClient))]
-    internal sealed class ExplorerTableMetadataClient : IExplorerTableMetadataClient
+    [Export(typeof(IWebApiService))]
+    internal sealed class ExplorerTableMetadataClient : IExplorerTableMetadataClient, IWebApiService
     {
         private IEnvironmentProvider _environments;
         private CliWebApiTransport _transport;
@@ -48,6 +54,16 @@ namespace BraneNia.DataverseExplorer.Services
         {
             DataverseEnvironment environment = await GetEnvironmentAsync().ConfigureAwait(false);
             return await _transport.ListSolutionsAsync(environment, cancellationToken).ConfigureAwait(false);
+        }
+
+        public async Task<Uri> GetBaseUrlAsync() =>
+            (await _environments.GetActiveEnvironmentAsync(false).ConfigureAwait(false))?.BaseServiceUrl;
+
+        public async Task<ODataQueryResponse<T>> RetrieveMultipleAsync<T>(string url, CancellationToken cancellationToken)
+        {
+            DataverseEnvironment environment = await GetEnvironmentAsync().ConfigureAwait(false);
+            JObject page = await _transport.GetAsync(environment, url, cancellationToken).ConfigureAwait(false);
+            return new ODataQueryResponse<T>(page["value"]?.ToObject<T[]>() ?? new T[0], (string)page["@odata.nextLink"]);
         }
 
         /// <summary>
