@@ -3,6 +3,7 @@ using Microsoft.VisualStudio.Utilities;
 using System;
 using System.ComponentModel.Composition;
 using BraneNia.Environments;
+using ODataMarginHost = BraneNia.Shell.Controls.EditorMarginHost;
 
 namespace BraneNia.OData
 {
@@ -24,7 +25,7 @@ namespace BraneNia.OData
 
         public IWpfTextViewMargin CreateMargin(IWpfTextViewHost host, IWpfTextViewMargin container)
         {
-            return new ODataMarginHost(host.TextView.Properties.GetOrCreateSingletonProperty<ODataResponseMargin>(() => new ODataResponseMargin(host.TextView, Environments, Execution)).Placement, false);
+            return new ODataMarginHost(host.TextView.Properties.GetOrCreateSingletonProperty<ODataResponseMargin>(() => new ODataResponseMargin(host.TextView, Environments, Execution)).Placement, "BraneNia.OData.Response", false);
         }
     }
 
@@ -43,7 +44,7 @@ namespace BraneNia.OData
 
         public IWpfTextViewMargin CreateMargin(IWpfTextViewHost host, IWpfTextViewMargin container)
         {
-            return new ODataMarginHost(host.TextView.Properties.GetOrCreateSingletonProperty<ODataResponseMargin>(() => new ODataResponseMargin(host.TextView, Environments, Execution)).Placement, true);
+            return new ODataMarginHost(host.TextView.Properties.GetOrCreateSingletonProperty<ODataResponseMargin>(() => new ODataResponseMargin(host.TextView, Environments, Execution)).Placement, "BraneNia.OData.Response.Right", true);
         }
     }
 

@@ -45,12 +45,12 @@ namespace BraneNia.OData
     internal sealed class ODataAssertionResult
     {
         public ODataAssertionResult(int line, bool passed, string error, string expectedPreview, string actualPreview,
-            ODataAssertionErrorKind errorKind, ODataExpectedErrorKind expectedErrorKind, string selector, string op)
+            ODataAssertionErrorKind errorKind, ODataExpectedErrorKind expectedErrorKind, string selector, string @operator)
         {
             Line = line;
             Passed = passed;
             Selector = selector;
-            Operator = op;
+            Operator = @operator;
             Error = error;
             ExpectedPreview = expectedPreview;
             ActualPreview = actualPreview;
