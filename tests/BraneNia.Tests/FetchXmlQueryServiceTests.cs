@@ -30,7 +30,9 @@ public sealed class FetchXmlQueryServiceTests
         var queries = new FetchXmlQueryService(new ActiveEnvironment(), new BackendDataverseConnection(transport));
 
         var run = await queries.StartAsync(new FetchXmlExecutionInput("account",
-            "<fetch><entity name=\"account\"><attribute name=\"name\"/><order attribute=\"name\"/></entity></fetch>"), 2, CancellationToken.None);
+            "<fetch><entity name=\"account\"><attribute name=\"name\"/><order attribute=\"name\"/>" +
+            "<filter><condition attribute=\"name\" operator=\"in\"><value>Adventure Works</value><value>Contoso Ltd</value><value>Fabrikam Inc</value>" +
+            "</condition></filter></entity></fetch>"), 2, CancellationToken.None);
         var first = await run.ReadAsync(run.FirstPage, CancellationToken.None);
         run.Show(run.FirstPage, first);
         var second = await run.ReadAsync(2, CancellationToken.None);
