@@ -95,10 +95,21 @@ public sealed class SignInTests : IDisposable
     [Fact]
     public async Task AddSignsInWithTheBrowserInTheDiscoveredTenantAndSelectsTheProfile()
     {
-        // The system browser: an xdg-open that posts the stand-in's sign-in form back to the CLI's localhost listener.
+        UseStandinBrowser(cli);
+        cli.Set("BRANENIA_TENANT_ID", null);
+
+        var add = await cli.RunAsync("env", "add", "me", "--url", Url);
+        Assert.Equal((0, $"Added me\t{Url}/\nSigned in to me.\nCurrent environment: me"), (add.Code, add.Output.Trim()));
+        var whoami = await cli.RunAsync("env", "whoami", "--output", "json");
+        Assert.Equal(Derive("user:8f3c2a1e-5b7d-4c9e-9a61-2d4f0b6e7c13:alex@contoso.example.test"), UserId(whoami.Output));
+    }
+
+    /// <summary>The system browser: an xdg-open that posts the stand-in's sign-in form back to the program's localhost listener.</summary>
+    internal static void UseStandinBrowser(TestCli cli)
+    {
         var bin = Directory.CreateDirectory(Path.Combine(cli.Home, "bin")).FullName;
         var browser = Path.Combine(bin, "xdg-open");
-        await File.WriteAllTextAsync(browser, """
+        File.WriteAllText(browser, """
             #!/bin/sh
             page=$(curl -s --cacert "$SSL_CERT_FILE" "$1")
             action=$(printf '%s' "$page" | sed -n 's/.*action="\([^"]*\)".*/\1/p')
@@ -107,11 +118,5 @@ public sealed class SignInTests : IDisposable
             """);
         File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         cli.Set("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        cli.Set("BRANENIA_TENANT_ID", null);
-
-        var add = await cli.RunAsync("env", "add", "me", "--url", Url);
-        Assert.Equal((0, $"Added me\t{Url}/\nSigned in to me.\nCurrent environment: me"), (add.Code, add.Output.Trim()));
-        var whoami = await cli.RunAsync("env", "whoami", "--output", "json");
-        Assert.Equal(Derive("user:8f3c2a1e-5b7d-4c9e-9a61-2d4f0b6e7c13:alex@contoso.example.test"), UserId(whoami.Output));
     }
 }

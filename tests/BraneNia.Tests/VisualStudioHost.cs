@@ -36,5 +36,7 @@ namespace BraneNia.Options
         internal static GeneralOptions Instance { get; } = new();
 
         internal string? Proxy => Environment.GetEnvironmentVariable("HTTPS_PROXY");
+
+        internal bool UseWindowsAccountManager => false;
     }
 }

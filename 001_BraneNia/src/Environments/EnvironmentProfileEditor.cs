@@ -38,7 +38,8 @@ namespace BraneNia.Environments
                 ["signInMethod"] = SignInMethod,
                 ["ownerWindow"] = ownerWindow.ToInt64(),
             }, cancellationToken, progress => instructions?.Invoke((string)progress["message"])).ConfigureAwait(false);
-            return (string)answer["principal"];
+            // A user draft signs in with a throw-away cache, so the back end answers its identity without a principal.
+            return (string)answer["principal"] ?? (string)answer["identity"]?["userId"];
         }
 
         public async Task<string> SignInAsync(string environment, string organizationUrl, IntPtr ownerWindow, Action<string> instructions, CancellationToken cancellationToken)

@@ -153,9 +153,10 @@ namespace BraneNia.UI
             var authentication = profile["appAuthentication"] as JObject ?? profile["userAuthentication"] as JObject;
             _tenantId = (string)authentication?["tenantId"];
             _clientId = (string)authentication?["clientId"];
-            var kind = (string)profile["appAuthentication"]?["kind"];
+            // The back end writes the app credential kind as its number: 2 is a certificate.
+            var kind = (int?)profile["appAuthentication"]?["kind"];
             AuthenticationType = profile["appAuthentication"] is null ? AuthenticationTypes.Interactive
-                : kind is not null && kind.IndexOf("certificate", StringComparison.OrdinalIgnoreCase) >= 0 ? AuthenticationTypes.Certificate : AuthenticationTypes.ClientSecret;
+                : kind == 2 ? AuthenticationTypes.Certificate : AuthenticationTypes.ClientSecret;
         }
 
         public string Name { get => _name; set { if (SetProperty(ref _name, value)) OnPropertyChanged(nameof(Caption)); } }

@@ -1,0 +1,28 @@
+using BraneNia.Environments;
+using BraneNia.UI;
+using Newtonsoft.Json.Linq;
+
+namespace BraneNia.Tests;
+
+/// <summary>The Visual Studio side reads the back end's answers as `branenia backend serve` writes them (files linked from the VS project).</summary>
+public sealed class VisualStudioContractTests
+{
+    [Fact]
+    public async Task TheEnvironmentEditorShowsACertificateProfileAndTheTestedUser()
+    {
+        using var cli = new StandinCli();
+        SignInTests.UseStandinBrowser(cli);
+        CliBackendClient.Home = cli.Home;
+        using var profiles = new EnvironmentProfileEditor();
+        var certificate = JObject.Parse(BackendProcess.AppProfile("cert").ToJsonString());
+        certificate["appAuthentication"]!["kind"] = 2;
+        var empty = await profiles.ReadCatalogAsync(CancellationToken.None);
+        await profiles.SaveAsync(empty["revision"], new JArray(certificate), "cert", CancellationToken.None);
+
+        var editor = new EnvironmentEditorViewModel(null!, profiles);
+        await editor.InitializeAsync(new DataverseEnvironment { Name = "me", Url = BackendProcess.Url });
+        Assert.Equal(AuthenticationTypes.Certificate, editor.Environments[0].AuthenticationType);
+        await editor.TestConnectionCommand.ExecuteAsync(null);
+        Assert.Matches("^Connected as [0-9a-f-]{36}\\.$", editor.Status);
+    }
+}
