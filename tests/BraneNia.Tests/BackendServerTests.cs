@@ -149,6 +149,9 @@ public sealed class BackendServerTests : IDisposable
         backend.WriteLine("not json");
         var malformed = backend.Read();
         Assert.Equal(("malformed", Guid.Empty.ToString()), ((string?)malformed["code"], (string?)malformed["id"]));
+        backend.WriteLine("{\"id\":\"00000000-0000-0000-0000-0000000000aa\",\"operation\":\"test\",\"profile\":{\"userAuthentication\":{\"tenantId\":\"x\"}}}");
+        var typo = backend.Read();
+        Assert.Equal(("malformed", "00000000-0000-0000-0000-0000000000aa"), ((string?)typo["code"], (string?)typo["id"]));
         Assert.Equal(("unknownOperation", "Unknown operation 'sync'."), Error(backend.Ask("sync").Answer));
         Assert.Equal("catalog", (string?)backend.Ask("catalog").Answer["kind"]);
         Assert.Equal(0, backend.Close());

@@ -81,7 +81,8 @@ internal sealed class BackendServer(
                 }
                 catch (Exception exception)
                 {
-                    await FailAsync(Guid.Empty, null, exception);
+                    // A request whose id still reads gets its answer under that id, so its sender stops waiting.
+                    await FailAsync(IdOf(line), null, exception);
                     continue;
                 }
                 if (request.Operation == Operations.Cancel)
@@ -220,6 +221,12 @@ internal sealed class BackendServer(
         "device-code" => InteractiveSignInMethod.DeviceCode,
         _ => throw new ConnectionConfigurationException("Use the sign-in method browser, device-code, or wam."),
     };
+
+    private static Guid IdOf(string line)
+    {
+        try { return Guid.TryParse((string?)System.Text.Json.Nodes.JsonNode.Parse(line)?["id"], out var id) ? id : Guid.Empty; }
+        catch (Exception) { return Guid.Empty; }
+    }
 
     private Task FailAsync(Guid id, string? environment, Exception exception)
     {
