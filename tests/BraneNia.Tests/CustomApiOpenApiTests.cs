@@ -78,7 +78,7 @@ public sealed class CustomApiOpenApiTests
         Assert.Equal("integer", (string?)post["responses"]!["200"]!["content"]!["application/json"]!["schema"]!["properties"]!["Score"]!["type"]);
         var get = document["paths"]!["/accounts({id})/Microsoft.Dynamics.CRM.a_Related()"]!["get"]!;
         Assert.Equal("id", (string?)get["parameters"]![0]!["name"]);
-        Assert.Equal(Schemas + "account", (string?)get["responses"]!["200"]!["content"]!["application/json"]!["schema"]!["properties"]!["Rows"]!["items"]!["$ref"]);
+        Assert.Equal(Schemas + "account", (string?)get["responses"]!["200"]!["content"]!["application/json"]!["schema"]!["properties"]!["value"]!["items"]!["$ref"]);
         Assert.Equal(["account"], ((JObject)document["components"]!["schemas"]!).Properties().Select(p => p.Name));
         Assert.All(webApi.Urls, url => Assert.StartsWith("https://contoso.crm.example.test/api/data/v9.2/", url));
     }

@@ -3,8 +3,9 @@
  * API root: an action as POST with its request parameters as the properties of a JSON body, a function as
  * GET with them as parameter aliases in the query, a table-bound API under its table's entity set (with
  * the row id in the path when it is bound to one row). The response properties make the JSON object it
- * answers; an API without them answers 204. CustomApiSchemaComposer.Prepare merges the APIs' schema
- * components into components/schemas and gives back each API's schemas with their references renamed.
+ * answers, a lone Entity or EntityCollection property the answer itself; an API without them answers 204.
+ * CustomApiSchemaComposer.Prepare merges the APIs' schema components into components/schemas and gives back
+ * each API's schemas with their references renamed.
  */
 using System;
 using System.Collections.Generic;
@@ -57,7 +58,7 @@ namespace BraneNia.CodeGen.CustomApi
         if (arguments.Count > 0)
           operation["parameters"] = arguments;
         operation["responses"] = source?.Outputs.Count > 0
-          ? new JObject { ["200"] = new JObject { ["description"] = "Success", ["content"] = Json(new JObject { ["type"] = "object", ["properties"] = JObject.FromObject(source.Outputs) }) } }
+          ? new JObject { ["200"] = new JObject { ["description"] = "Success", ["content"] = Json(Response(api, source.Outputs)) } }
           : new JObject { ["204"] = new JObject { ["description"] = "Success" } };
         paths[path] = new JObject { [function ? "get" : "post"] = operation };
       }
@@ -72,5 +73,11 @@ namespace BraneNia.CodeGen.CustomApi
     }
 
     static JObject Json(JObject schema) => new() { ["application/json"] = new JObject { ["schema"] = schema } };
+
+    /// <summary>A lone Entity or EntityCollection response property is the answer itself (a collection as its "value"); else an object of the properties.</summary>
+    static JObject Response(JObject api, Dictionary<string, JObject> outputs) =>
+      (api["CustomAPIResponseProperties"] as JArray ?? []).OfType<JObject>().ToArray() is [{ } only] && (int?)only["type"] is 3 or 4
+        ? (int?)only["type"] == 3 ? outputs[(string)only["uniquename"]] : new JObject { ["type"] = "object", ["properties"] = new JObject { ["value"] = outputs[(string)only["uniquename"]] } }
+        : new JObject { ["type"] = "object", ["properties"] = JObject.FromObject(outputs) };
   }
 }
