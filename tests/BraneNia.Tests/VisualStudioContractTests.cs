@@ -1,3 +1,4 @@
+using BraneNia.DataverseExplorer.Services;
 using BraneNia.Environments;
 using BraneNia.UI;
 using Newtonsoft.Json.Linq;
@@ -24,5 +25,20 @@ public sealed class VisualStudioContractTests
         Assert.Equal(AuthenticationTypes.Certificate, editor.Environments[0].AuthenticationType);
         await editor.TestConnectionCommand.ExecuteAsync(null);
         Assert.Matches("^Connected as [0-9a-f-]{36}\\.$", editor.Status);
+    }
+
+    [Fact]
+    public async Task TheExplorerListsTablesWhoseDescriptionIsEmpty()
+    {
+        using var cli = new StandinCli();
+        CliBackendClient.Home = cli.Home;
+        using (var profiles = new EnvironmentProfileEditor())
+            await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
+                new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
+        using var transport = new CliWebApiTransport();
+
+        var tables = await transport.ListTablesAsync(new DataverseEnvironment { Name = "app", Url = BackendProcess.Url }, null!, CancellationToken.None);
+        Assert.Equal(["Account", "Contact", "Project"], tables.Select(table => table.DisplayName));
+        Assert.Null(tables[2].Description);
     }
 }

@@ -179,7 +179,7 @@ namespace BraneNia.DataverseExplorer.Services
         private static IEnumerable<JObject> Items(JToken parent, string name) => (parent[name] as JArray ?? new JArray()).OfType<JObject>();
 
         private static string Label(JToken label) =>
-            (string)label?["UserLocalizedLabel"]?["Label"] is { Length: > 0 } text ? text
+            (string)(label?["UserLocalizedLabel"] as JObject)?["Label"] is { Length: > 0 } text ? text
                 : (label?["LocalizedLabels"] as JArray)?.Select(localized => (string)localized["Label"]).FirstOrDefault(text => !string.IsNullOrWhiteSpace(text));
 
         private static ExplorerTable ToTable(JObject table) => new(
