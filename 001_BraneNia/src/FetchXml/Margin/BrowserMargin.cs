@@ -139,7 +139,9 @@ internal sealed class BrowserMargin : DockPanel, IWpfTextViewMargin
             }
             string entity = (string)XElement.Parse(xml).Element("entity")?.Attribute("name")
                 ?? throw new InvalidOperationException("The FetchXML has no <entity name=\"…\">.");
-            this.run = await this.queries.StartAsync(new FetchXmlExecutionInput(entity, xml), FetchXmlRun.DefaultPageSize, token);
+            FetchXmlRun started = await this.queries.StartAsync(new FetchXmlExecutionInput(entity, xml), FetchXmlRun.DefaultPageSize, token);
+            token.ThrowIfCancellationRequested();
+            this.run = started;
             await this.ShowAsync(this.run.FirstPage, token);
         });
     }
