@@ -42,7 +42,11 @@ namespace BraneNia.DataverseExplorer.ViewModels
             NodeExpandedCommand = new RelayCommand<object>(item => _ = ExpandAsync(item as ExplorerNodeBase));
             RefreshCommand = new AsyncRelayCommand(LoadAsync);
             // A save makes the active environment current again, and that change reloads the tool window.
-            EditEnvironmentsCommand = new AsyncRelayCommand(() => editor.EditEnvironmentsAsync());
+            EditEnvironmentsCommand = new AsyncRelayCommand(async () =>
+            {
+                try { await editor.EditEnvironmentsAsync(); }
+                catch (Exception exception) { Status = "Could not edit the environments. " + exception.Message; }
+            });
         }
 
         public ObservableCollection<ExplorerNodeBase> Roots { get; } = new();
@@ -204,7 +208,13 @@ namespace BraneNia.DataverseExplorer.ViewModels
 
         public async Task BeginCollectionAsync(IExplorerCollectionOperation operation, ExplorerNodeBase node)
         {
-            var environment = await _environments.GetActiveEnvironmentAsync(false).ConfigureAwait(true);
+            DataverseEnvironment environment;
+            try { environment = await _environments.GetActiveEnvironmentAsync(false).ConfigureAwait(true); }
+            catch (Exception exception)
+            {
+                Status = "Could not read the environment. " + exception.Message;
+                return;
+            }
             if (environment?.BaseServiceUrl is not { } url)
             {
                 Status = "Select a Dataverse environment first.";
