@@ -36,7 +36,8 @@ public sealed class BackendConnectionsTests
         Assert.Equal(2, signIn.Calls);
     }
 
-    private sealed class CountingSignIn(TimeSpan lifetime) : IEnvironmentAuthentication
+    /// <summary>A sign-in that hands out a new token of this lifetime each time it is asked.</summary>
+    internal sealed class CountingSignIn(TimeSpan lifetime) : IEnvironmentAuthentication
     {
         public int Calls;
 

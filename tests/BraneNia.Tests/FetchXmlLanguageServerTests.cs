@@ -67,7 +67,7 @@ public sealed class FetchXmlLanguageServerTests : IAsyncDisposable
     {
         var store = new FileEnvironmentProfileStore(Path.Combine(home, "profiles"));
         store.AddAsync(new EnvironmentProfile("dev", new System.Uri("https://contoso.crm.example.test")), default).GetAwaiter().GetResult();
-        var connections = new BackendConnections(new HttpClient(new MetadataApi()), _ => new TestSignIn());
+        var connections = new BackendConnections(new HttpClient(new MetadataApi()), _ => new BackendConnectionsTests.CountingSignIn(TimeSpan.FromHours(1)));
         var (clientStream, serverStream) = FullDuplexStream.CreatePair();
         server = FetchXmlLanguageServer.RunAsync(serverStream, serverStream, new(() => store), new(() => connections), stop.Token);
         client = new JsonRpc(new HeaderDelimitedMessageHandler(clientStream, clientStream, new JsonMessageFormatter()));
@@ -223,16 +223,6 @@ public sealed class FetchXmlLanguageServerTests : IAsyncDisposable
             [{"label":"accountcontacts_association (accountid → accountid)","link":{"table":"accountcontacts","from":"accountid","to":"accountid","child":{"table":"contact","from":"contactid","to":"contactid"}}},{"label":"contact_customer_accounts (parentcustomerid → accountid)","link":{"table":"contact","from":"parentcustomerid","to":"accountid"}}]
             """, choices.ToString(Newtonsoft.Json.Formatting.None));
         Assert.Null(await Ask("branenia/fetchxml/relationships", new { parent = "nosuch", linked = "contact" }));
-    }
-
-    private sealed class TestSignIn : IEnvironmentAuthentication
-    {
-        public Task<AccessTokenLease> GetTokenLeaseAsync(EnvironmentProfile profile, CancellationToken cancellationToken)
-            => Task.FromResult(new AccessTokenLease("token", DateTimeOffset.UtcNow.AddHours(1)));
-        public Task<string> GetAccessTokenAsync(EnvironmentProfile profile, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task SignInAsync(EnvironmentProfile profile, InteractiveSignInMethod method, Func<string, Task> showInstructions,
-            CancellationToken cancellationToken, nint owner = 0) => throw new NotSupportedException();
-        public Task SignOutAsync(EnvironmentProfile profile, CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
     /// <summary>The EntityDefinitions queries the loaders send, answered from two tables; top-level $select is honoured.</summary>
