@@ -1,9 +1,7 @@
-using System.Diagnostics;
 using BraneNia.DataverseExplorer.Services;
 using BraneNia.Environments;
 using BraneNia.FetchXml;
 using BraneNia.WebApi;
-using Newtonsoft.Json.Linq;
 
 namespace BraneNia.Tests;
 
@@ -16,16 +14,7 @@ public sealed class FetchXmlQueryServiceTests
     [Fact]
     public async Task PagesAQueryThroughBatchesOverTheBackEnd()
     {
-        CliBackendClient.Home = Directory.CreateTempSubdirectory("branenia-vs-").FullName;
-        using (var backend = new BackendServeConnection(() => CliBackendClient.CreateBundledStartInfo("backend serve")))
-        {
-            var empty = await backend.SendAsync(new JObject { ["operation"] = "catalog" }, CancellationToken.None);
-            await backend.SendAsync(new JObject
-            {
-                ["operation"] = "save", ["revision"] = empty["catalog"]!["revision"], ["current"] = "app",
-                ["profiles"] = new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())),
-            }, CancellationToken.None);
-        }
+        using var cli = await VisualStudioContractTests.AppProfileHomeAsync();
         using var transport = new CliWebApiTransport();
         var queries = new FetchXmlQueryService(new ActiveEnvironment(), new BackendDataverseConnection(transport));
 

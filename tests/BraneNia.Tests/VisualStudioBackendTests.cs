@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using BraneNia.Environments;
 using Newtonsoft.Json.Linq;
 
@@ -10,16 +9,9 @@ public sealed class VisualStudioBackendTests
     [Fact]
     public async Task SavesAndReadsTheCatalogAndRaisesErrors()
     {
-        var home = Directory.CreateTempSubdirectory("branenia-vs-").FullName;
-        using var backend = new BackendServeConnection(() =>
-        {
-            var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "branenia"), "backend serve")
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            };
-            start.Environment["BRANENIA_HOME"] = home;
-            return start;
-        });
+        using var cli = new TestCli();
+        CliBackendClient.Home = cli.Home;
+        using var backend = new BackendServeConnection(() => CliBackendClient.CreateBundledStartInfo("backend serve"));
 
         var empty = await backend.SendAsync(new JObject { ["operation"] = "catalog" }, CancellationToken.None);
         await backend.SendAsync(new JObject

@@ -30,15 +30,22 @@ public sealed class VisualStudioContractTests
     [Fact]
     public async Task TheExplorerListsTablesWhoseDescriptionIsEmpty()
     {
-        using var cli = new StandinCli();
-        CliBackendClient.Home = cli.Home;
-        using (var profiles = new EnvironmentProfileEditor())
-            await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
-                new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
+        using var cli = await AppProfileHomeAsync();
         using var transport = new CliWebApiTransport();
 
         var tables = await transport.ListTablesAsync(new DataverseEnvironment { Name = "app", Url = BackendProcess.Url }, null!, CancellationToken.None);
         Assert.Equal(["Account", "Contact", "Project"], tables.Select(table => table.DisplayName));
         Assert.Null(tables[2].Description);
+    }
+
+    /// <summary>The back end's home for the Visual Studio side, its catalog holding the app-only profile 'app' saved through the profile editor.</summary>
+    internal static async Task<StandinCli> AppProfileHomeAsync()
+    {
+        var cli = new StandinCli();
+        CliBackendClient.Home = cli.Home;
+        using var profiles = new EnvironmentProfileEditor();
+        await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
+            new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
+        return cli;
     }
 }
