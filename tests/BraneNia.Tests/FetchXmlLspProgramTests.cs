@@ -15,10 +15,7 @@ public sealed class FetchXmlLspProgramTests
     public async Task ServesTheBrokenSampleWithMetadataFromTheStandin()
     {
         using var cli = new TestCli();
-        cli.Set("FXLSP_CLIENT_ID", Guid.NewGuid().ToString());
-        cli.Set("FXLSP_TENANT_ID", "8f3c2a1e-5b7d-4c9e-9a61-2d4f0b6e7c13");
-        cli.Set("FXLSP_CLIENT_SECRET", "secret");
-        Assert.Equal(0, (await cli.RunAsync("env", "add", "app", "--url", "https://contoso.crm.example.test", "--auth", "client-secret", "--credentials", "FXLSP")).Code);
+        await cli.AddAppProfileAsync("app");
 
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "branenia"), "fetchxml lsp --stdio")
         {

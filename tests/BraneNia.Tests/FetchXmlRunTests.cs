@@ -3,8 +3,6 @@ namespace BraneNia.Tests;
 /// <summary>`branenia fetchxml run` with an app-only profile against the Dataverse stand-in (with-standin.sh).</summary>
 public sealed class FetchXmlRunTests : IDisposable
 {
-    private const string Url = "https://contoso.crm.example.test";
-
     // Accounts with revenue of at least {{minimum}} in state {{state}}, by name, with their primary contact.
     private const string Query = """
         <fetch>
@@ -29,13 +27,6 @@ public sealed class FetchXmlRunTests : IDisposable
 
     private readonly TestCli cli = new();
 
-    public FetchXmlRunTests()
-    {
-        cli.Set("FXRUN_CLIENT_ID", "5b0f7a52-3c1e-4d8f-9a6b-2e7c4d1f0a93");
-        cli.Set("FXRUN_TENANT_ID", "8f3c2a1e-5b7d-4c9e-9a61-2d4f0b6e7c13");
-        cli.Set("FXRUN_CLIENT_SECRET", "fetchxml-run-secret");
-    }
-
     public void Dispose() => cli.Dispose();
 
     private Task<(int Code, string Output, string Error)> RunAsync(params string[] args) => cli.RunAsync(args);
@@ -49,7 +40,7 @@ public sealed class FetchXmlRunTests : IDisposable
 
     private async Task<string> AddProfileAsync()
     {
-        Assert.Equal(0, (await RunAsync("env", "add", "dev", "--url", Url, "--auth", "client-secret", "--credentials", "FXRUN")).Code);
+        await cli.AddAppProfileAsync("dev");
         Assert.Equal(0, (await RunAsync("env", "use", "dev")).Code);
         return Write("accounts.fetch", Query);
     }

@@ -43,10 +43,7 @@ public sealed class ODataExecutionTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        cli.Set("RUN_CLIENT_ID", Guid.NewGuid().ToString());
-        cli.Set("RUN_TENANT_ID", "8f3c2a1e-5b7d-4c9e-9a61-2d4f0b6e7c13");
-        cli.Set("RUN_CLIENT_SECRET", "secret");
-        Assert.Equal(0, (await cli.RunAsync("env", "add", "app", "--url", StandinCli.Url, "--auth", "client-secret", "--credentials", "RUN")).Code);
+        await cli.AddAppProfileAsync("app");
         process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "branenia"), "odata lsp --stdio")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true,

@@ -28,6 +28,15 @@ internal class TestCli : IDisposable
         return (code, output.ToString(), error.ToString());
     }
 
+    /// <summary>Adds an app-only client-secret profile for the stand-in, its credentials in APP_* for this test.</summary>
+    public async Task AddAppProfileAsync(string name)
+    {
+        Set("APP_CLIENT_ID", BackendProcess.AppClient);
+        Set("APP_TENANT_ID", BackendProcess.Tenant);
+        Set("APP_CLIENT_SECRET", "secret");
+        Assert.Equal(0, (await RunAsync("env", "add", name, "--url", BackendProcess.Url, "--auth", "client-secret", "--credentials", "APP")).Code);
+    }
+
     public void Dispose()
     {
         foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
