@@ -1,16 +1,17 @@
 using System.Runtime.CompilerServices;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading.Channels;
 using BraneNia.Cli;
 using BraneNia.Connections;
 using Nerdbank.Streams;
+using StreamJsonRpc;
 
 namespace BraneNia.Tests;
 
 /// <summary>
 /// The OData language server through RunAsync, started as CliComposition starts it, with loaders that read a CSDL test file
-/// and metadata JSON through the program's own readers, driven by a small Content-Length framed LSP client.
+/// and metadata JSON through the program's own readers, driven by an LSP client (StreamJsonRpc).
 /// </summary>
 public sealed class ODataLanguageServerTests
 {
@@ -218,7 +219,7 @@ public sealed class ODataLanguageServerTests
         var notice = await Until(async () =>
         {
             await lsp.CompleteAsync($"GET {Root}accounts?$select=", 0, Root.Length + 21);
-            return lsp.Received("window/showMessage");
+            return lsp.Shown;
         }, message => message is not null);
         Assert.StartsWith("Sign in to the selected BraneNia environment", (string?)notice!["message"]);
     }
@@ -235,22 +236,19 @@ public sealed class ODataLanguageServerTests
         }
     }
 
-    /// <summary>A Content-Length framed JSON-RPC client over an in-memory duplex stream to RunAsync.</summary>
+    /// <summary>A Content-Length framed JSON-RPC client (StreamJsonRpc) over an in-memory duplex stream to RunAsync.</summary>
     private sealed class LspClient : IAsyncDisposable
     {
         public const string Uri = "file:///work/requests.odata";
         public const string Organization = "https://contoso.crm.example.test";
-        private readonly Stream stream;
         private readonly CancellationTokenSource stop = new();
-        private readonly List<JsonNode> received = [];
-        private readonly SemaphoreSlim arrived = new(0);
-        private int id;
+        private readonly JsonRpc rpc;
+        private readonly Channel<JsonNode> published = Channel.CreateUnbounded<JsonNode>();
         private int version;
 
         public LspClient(bool signInRequired = false)
         {
             var (client, server) = FullDuplexStream.CreatePair();
-            stream = client;
             Server = ODataLanguageServer.RunAsync(server, server, stop.Token,
                 async (environment, token) => signInRequired
                     ? throw new SignInRequiredException()
@@ -264,10 +262,17 @@ public sealed class ODataLanguageServerTests
                 (environment, column, token) => DataverseColumnDetails.ReadAsync(Json(column.Column != "industrycode" ? "{}" :
                     """{"DisplayName":{"UserLocalizedLabel":{"Label":"Industry"}},"SchemaName":"IndustryCode","AttributeType":"Picklist","RequiredLevel":{"Value":"ApplicationRequired"}}"""),
                     token));
-            _ = ReadAsync();
+            rpc = new JsonRpc(new HeaderDelimitedMessageHandler(client, client, new SystemTextJsonFormatter()));
+            Action<JsonNode> publish = notification => published.Writer.TryWrite(notification), show = notification => Shown ??= notification;
+            rpc.AddLocalRpcMethod(publish.Method, publish.Target, new("textDocument/publishDiagnostics") { UseSingleObjectParameterDeserialization = true });
+            rpc.AddLocalRpcMethod(show.Method, show.Target, new("window/showMessage") { UseSingleObjectParameterDeserialization = true });
+            rpc.StartListening();
         }
 
         public Task Server { get; }
+
+        /// <summary>The first window/showMessage notification.</summary>
+        public JsonNode? Shown { get; private set; }
 
         public static async Task<LspClient> StartAsync(bool environment = false, bool signInRequired = false)
         {
@@ -280,8 +285,7 @@ public sealed class ODataLanguageServerTests
             {
                 // The schema has loaded once a schema error is published for a probe document.
                 await lsp.NotifyAsync("textDocument/didOpen", new { textDocument = new { uri = Uri + ".probe", languageId = "odata", version = 1, text = "GET /acounts" } });
-                await lsp.NextAsync(message => (string?)message["params"]?["uri"] == Uri + ".probe"
-                    && message["params"]!["diagnostics"]!.AsArray().Count == 1);
+                await lsp.DiagnosticsAsync(Uri + ".probe", count: 1);
             }
             return lsp;
         }
@@ -298,8 +302,17 @@ public sealed class ODataLanguageServerTests
             }
         }
 
-        public async Task<JsonNode> DiagnosticsAsync() => (await NextAsync(message =>
-            (string?)message["method"] == "textDocument/publishDiagnostics" && (string?)message["params"]!["uri"] == Uri))["params"]!;
+        /// <summary>The next diagnostics published for the document, with this many where given (the others are passed over).</summary>
+        public async Task<JsonNode> DiagnosticsAsync(string uri = Uri, int? count = null)
+        {
+            var timeout = Soon();
+            while (true)
+            {
+                var notification = await published.Reader.ReadAsync(timeout);
+                if ((string?)notification["uri"] == uri && (count is null || notification["diagnostics"]!.AsArray().Count == count))
+                    return notification;
+            }
+        }
 
         public async Task<string[]> CompleteAsync(string text, int line, int character, string? expected = null)
         {
@@ -329,72 +342,14 @@ public sealed class ODataLanguageServerTests
 
         public object At(int line, int character) => new { textDocument = new { uri = Uri }, position = new { line, character } };
 
-        public async Task<JsonNode?> RequestAsync(string method, object? parameters)
-        {
-            var response = await CallAsync(method, parameters);
-            Assert.Null(response["error"]);
-            return response["result"];
-        }
+        public Task<JsonNode?> RequestAsync(string method, object? parameters) => rpc.InvokeWithParameterObjectAsync<JsonNode?>(method, parameters, Soon());
 
-        public async Task<int> ErrorAsync(string method, object? parameters) => (int)(await CallAsync(method, parameters))["error"]!["code"]!;
+        public async Task<int> ErrorAsync(string method, object? parameters)
+            => (int)(await Assert.ThrowsAnyAsync<RemoteRpcException>(() => RequestAsync(method, parameters))).ErrorCode!;
 
-        public Task NotifyAsync(string method, object? parameters) => SendAsync(new { jsonrpc = "2.0", method, @params = parameters });
+        public Task NotifyAsync(string method, object? parameters) => rpc.NotifyWithParameterObjectAsync(method, parameters);
 
-        public JsonNode? Received(string method)
-        {
-            lock (received)
-                return received.Find(message => (string?)message["method"] == method)?["params"];
-        }
-
-        private async Task<JsonNode> CallAsync(string method, object? parameters)
-        {
-            var current = ++id;
-            await SendAsync(new { jsonrpc = "2.0", id = current, method, @params = parameters });
-            return await NextAsync(message => (int?)message["id"] == current && message["method"] is null);
-        }
-
-        private async Task SendAsync(object message)
-        {
-            var body = JsonSerializer.SerializeToUtf8Bytes(message);
-            await stream.WriteAsync(Encoding.ASCII.GetBytes($"Content-Length: {body.Length}\r\n\r\n"));
-            await stream.WriteAsync(body);
-            await stream.FlushAsync();
-        }
-
-        private async Task<JsonNode> NextAsync(Func<JsonNode, bool> match)
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            while (true)
-            {
-                lock (received)
-                    if (received.FindIndex(message => match(message)) is >= 0 and var index)
-                    {
-                        var message = received[index];
-                        received.RemoveAt(index);
-                        return message;
-                    }
-                await arrived.WaitAsync(timeout.Token);
-            }
-        }
-
-        private async Task ReadAsync()
-        {
-            var header = new StringBuilder();
-            var one = new byte[1];
-            while (await stream.ReadAsync(one) == 1)
-            {
-                header.Append((char)one[0]);
-                if (!header.ToString().EndsWith("\r\n\r\n"))
-                    continue;
-                var length = int.Parse(header.ToString().Split("Content-Length:")[1].Split('\r')[0]);
-                var body = new byte[length];
-                await stream.ReadExactlyAsync(body);
-                header.Clear();
-                lock (received)
-                    received.Add(JsonNode.Parse(body)!);
-                arrived.Release();
-            }
-        }
+        private static CancellationToken Soon() => new CancellationTokenSource(TimeSpan.FromSeconds(15)).Token;
 
         private static MemoryStream Json(string text) => new(Encoding.UTF8.GetBytes(text));
 
@@ -404,7 +359,7 @@ public sealed class ODataLanguageServerTests
         public async ValueTask DisposeAsync()
         {
             await stop.CancelAsync();
-            await stream.DisposeAsync();
+            rpc.Dispose();
             try { await Server; }
             catch (Exception) { }
         }
