@@ -26,7 +26,8 @@ public sealed class FetchXmlQueryServiceTests
                 ["profiles"] = new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())),
             }, CancellationToken.None);
         }
-        using var transport = new CliWebApiTransport();
+        using var bundled = new BackendServeConnection();
+        var transport = new CliWebApiTransport(bundled);
         var queries = new FetchXmlQueryService(new ActiveEnvironment(), new BackendDataverseConnection(transport));
 
         var run = await queries.StartAsync(new FetchXmlExecutionInput("account",

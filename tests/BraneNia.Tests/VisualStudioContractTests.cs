@@ -14,7 +14,8 @@ public sealed class VisualStudioContractTests
         using var cli = new StandinCli();
         SignInTests.UseStandinBrowser(cli);
         CliBackendClient.Home = cli.Home;
-        using var profiles = new EnvironmentProfileEditor();
+        using var backend = new BackendServeConnection();
+        var profiles = new EnvironmentProfileEditor(backend);
         var certificate = JObject.Parse(BackendProcess.AppProfile("cert").ToJsonString());
         certificate["appAuthentication"]!["kind"] = 2;
         var empty = await profiles.ReadCatalogAsync(CancellationToken.None);
@@ -32,10 +33,11 @@ public sealed class VisualStudioContractTests
     {
         using var cli = new StandinCli();
         CliBackendClient.Home = cli.Home;
-        using (var profiles = new EnvironmentProfileEditor())
-            await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
-                new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
-        using var transport = new CliWebApiTransport();
+        using var backend = new BackendServeConnection();
+        var profiles = new EnvironmentProfileEditor(backend);
+        await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
+            new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
+        var transport = new CliWebApiTransport(backend);
 
         var tables = await transport.ListTablesAsync(new DataverseEnvironment { Name = "app", Url = BackendProcess.Url }, null!, CancellationToken.None);
         Assert.Equal(["Account", "Contact", "Project"], tables.Select(table => table.DisplayName));

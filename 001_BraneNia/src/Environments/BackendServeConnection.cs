@@ -4,19 +4,23 @@
  * request waits for its final event (catalog, identity, signedIn, signedOut, response or error);
  * "instructions" and "pipe" events are handed to the caller on the way. An error event becomes an
  * exception; a process that ends fails every waiting request, and the next request starts a new one.
+ * The exported instance, on the bundled back end, is the one that the extension's parts share.
  */
 using System;
 using System.Collections.Concurrent;
+using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using BraneNia.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace BraneNia.Environments
 {
+    [Export]
     internal sealed class BackendServeConnection : IDisposable
     {
         private readonly Func<ProcessStartInfo> startInfo;
@@ -25,6 +29,15 @@ namespace BraneNia.Environments
         private readonly ConcurrentDictionary<Guid, Waiter> waiting = new ConcurrentDictionary<Guid, Waiter>();
         private Process process;
         private StreamWriter input;
+
+        public BackendServeConnection() : this(() =>
+        {
+            var startInfo = CliBackendClient.CreateBundledStartInfo("backend serve");
+            CliBackendClient.ConfigureHostEnvironment(startInfo, GeneralOptions.Instance.Proxy);
+            return startInfo;
+        })
+        {
+        }
 
         public BackendServeConnection(Func<ProcessStartInfo> startInfo) => this.startInfo = startInfo;
 

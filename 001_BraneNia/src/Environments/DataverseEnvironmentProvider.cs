@@ -10,7 +10,6 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BraneNia.Options;
 using Newtonsoft.Json.Linq;
 
 namespace BraneNia.Environments
@@ -18,14 +17,12 @@ namespace BraneNia.Environments
     [Export(typeof(IEnvironmentProvider))]
     [Export(typeof(IEnvironmentSelection))]
     [Export]
-    internal sealed class DataverseEnvironmentProvider : IEnvironmentProvider, IEnvironmentSelection, IDisposable
+    internal sealed class DataverseEnvironmentProvider : IEnvironmentProvider, IEnvironmentSelection
     {
-        private readonly BackendServeConnection backend = new BackendServeConnection(() =>
-        {
-            var startInfo = CliBackendClient.CreateBundledStartInfo("backend serve");
-            CliBackendClient.ConfigureHostEnvironment(startInfo, GeneralOptions.Instance.Proxy);
-            return startInfo;
-        });
+        private readonly BackendServeConnection backend;
+
+        [ImportingConstructor]
+        public DataverseEnvironmentProvider(BackendServeConnection backend) => this.backend = backend;
 
         /// <summary>Raised with the new active environment (null when none is selected).</summary>
         public static event Action<DataverseEnvironment> EnvironmentChanged;
@@ -69,7 +66,5 @@ namespace BraneNia.Environments
 
         private static DataverseEnvironment ToEnvironment(JObject profile) =>
             new DataverseEnvironment { Name = (string)profile["name"], Url = (string)profile["organizationUrl"] };
-
-        public void Dispose() => backend.Dispose();
     }
 }

@@ -13,14 +13,12 @@ namespace BraneNia.Environments
     using Newtonsoft.Json.Linq;
 
     [Export(typeof(IEnvironmentProfileEditor))]
-    internal sealed class EnvironmentProfileEditor : IEnvironmentProfileEditor, IDisposable
+    internal sealed class EnvironmentProfileEditor : IEnvironmentProfileEditor
     {
-        private readonly BackendServeConnection _backend = new BackendServeConnection(() =>
-        {
-            var startInfo = CliBackendClient.CreateBundledStartInfo("backend serve");
-            CliBackendClient.ConfigureHostEnvironment(startInfo, GeneralOptions.Instance.Proxy);
-            return startInfo;
-        });
+        private readonly BackendServeConnection _backend;
+
+        [ImportingConstructor]
+        public EnvironmentProfileEditor(BackendServeConnection backend) => _backend = backend;
 
         public async Task<JObject> ReadCatalogAsync(CancellationToken cancellationToken) =>
             (await _backend.SendAsync(new JObject { ["operation"] = "catalog" }, cancellationToken).ConfigureAwait(false))["catalog"] as JObject ?? new JObject();
@@ -59,7 +57,5 @@ namespace BraneNia.Environments
             _backend.SendAsync(new JObject { ["operation"] = "signOut", ["environment"] = environment }, cancellationToken);
 
         private static string SignInMethod => GeneralOptions.Instance.UseWindowsAccountManager ? "wam" : "browser";
-
-        public void Dispose() => _backend.Dispose();
     }
 }

@@ -15,11 +15,10 @@ namespace BraneNia.DataverseExplorer.Services
     using System.Threading;
     using System.Threading.Tasks;
     using BraneNia.Environments;
-    using BraneNia.Options;
     using Newtonsoft.Json.Linq;
 
     [Export]
-    internal sealed class CliWebApiTransport : IDisposable
+    internal sealed class CliWebApiTransport
     {
         private const string Root = "/api/data/v9.2/";
         private const string TableColumns = "MetadataId,LogicalName,SchemaName,EntitySetName,DisplayName,Description,TableType,PrimaryIdAttribute,PrimaryNameAttribute,OwnershipType,ModifiedOn";
@@ -30,12 +29,10 @@ namespace BraneNia.DataverseExplorer.Services
             "ManyToManyRelationships($select=SchemaName,Entity1LogicalName,Entity2LogicalName,IntersectEntityName,Entity1IntersectAttribute,Entity2IntersectAttribute)," +
             "Keys($select=LogicalName,SchemaName,DisplayName,KeyAttributes)";
 
-        private readonly BackendServeConnection _backend = new BackendServeConnection(() =>
-        {
-            var startInfo = CliBackendClient.CreateBundledStartInfo("backend serve");
-            CliBackendClient.ConfigureHostEnvironment(startInfo, GeneralOptions.Instance.Proxy);
-            return startInfo;
-        });
+        private readonly BackendServeConnection _backend;
+
+        [ImportingConstructor]
+        public CliWebApiTransport(BackendServeConnection backend) => _backend = backend;
 
         public async Task<ExplorerTable[]> ListTablesAsync(DataverseEnvironment environment, string logicalName, CancellationToken cancellationToken, Guid? solutionId = null)
         {
@@ -190,7 +187,5 @@ namespace BraneNia.DataverseExplorer.Services
         private static ExplorerRelation ToRelation(JObject relation, ExplorerRelationKind kind) => new(kind, (string)relation["SchemaName"],
             (string)relation["ReferencedEntity"], (string)relation["ReferencedAttribute"], (string)relation["ReferencingEntity"], (string)relation["ReferencingAttribute"], null,
             (string)relation["ReferencedEntityNavigationPropertyName"], (string)relation["ReferencingEntityNavigationPropertyName"]);
-
-        public void Dispose() => _backend.Dispose();
     }
 }
