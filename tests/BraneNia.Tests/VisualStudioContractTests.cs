@@ -43,4 +43,21 @@ public sealed class VisualStudioContractTests
         Assert.Equal(["Account", "Contact", "Project"], tables.Select(table => table.DisplayName));
         Assert.Null(tables[2].Description);
     }
+
+    [Fact]
+    public async Task TheExplorerExpandsATableIntoItsColumnsRelationshipsAndKeys()
+    {
+        using var cli = new StandinCli();
+        CliBackendClient.Home = cli.Home;
+        using var backend = new BackendServeConnection();
+        var profiles = new EnvironmentProfileEditor(backend);
+        await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
+            new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
+
+        var children = await new CliWebApiTransport(backend).ReadTableChildrenAsync(
+            new DataverseEnvironment { Name = "app", Url = BackendProcess.Url }, "account", CancellationToken.None);
+        Assert.Contains(children.Metadata.Columns, column => column.LogicalName == "primarycontactid");
+        Assert.Contains(children.Metadata.Relations, relation => relation.SchemaName == "account_primary_contact" && relation.Kind == ExplorerRelationKind.ManyToOne);
+        Assert.Equal(["account_accountnumber"], children.Metadata.Keys.Select(key => key.LogicalName));
+    }
 }

@@ -71,16 +71,8 @@ namespace BraneNia.DataverseExplorer.Services
                     Label(key["DisplayName"]) ?? (string)key["LogicalName"], key["KeyAttributes"]?.ToObject<string[]>() ?? new string[0]))
                 .OrderBy(key => key.LogicalName ?? "", StringComparer.OrdinalIgnoreCase).ToArray();
             var metadata = new ExplorerTableMetadata(columns, relations, keys, Label(table["DisplayName"]), (string)table["TableType"], Label(table["Description"]), (string)table["PrimaryIdAttribute"]);
-
-            var forms = (await GetValuesAsync(environment,
-                    "systemforms?$select=formid,name,description,type,formactivationstate,formpresentation,isdefault,publishedon,uniquename&$filter=objecttypecode eq '" + name + "'&$orderby=name", cancellationToken).ConfigureAwait(false))
-                .Select(form => new ExplorerForm((Guid?)form["formid"], (string)form["name"], (string)form["description"], (int?)form["type"], (int?)form["formactivationstate"],
-                    (int?)form["formpresentation"], (bool?)form["isdefault"], (DateTimeOffset?)form["publishedon"], (string)form["uniquename"])).ToArray();
-            var views = (await GetValuesAsync(environment,
-                    "savedqueries?$select=savedqueryid,name,description,querytype,isquickfindquery,isdefault,modifiedon&$filter=returnedtypecode eq '" + name + "'&$orderby=name", cancellationToken).ConfigureAwait(false))
-                .Select(view => new ExplorerView((Guid?)view["savedqueryid"], (string)view["name"], (string)view["description"], (int?)view["querytype"],
-                    (bool?)view["isquickfindquery"], (bool?)view["isdefault"], (DateTime?)view["modifiedon"])).ToArray();
-            return new ExplorerTableChildren(metadata, forms, views);
+            // The tree shows a table's columns, relationships and keys only: its forms and views are not read.
+            return new ExplorerTableChildren(metadata, Array.Empty<ExplorerForm>(), Array.Empty<ExplorerView>());
         }
 
         public async Task<ExplorerSolution[]> ListSolutionsAsync(DataverseEnvironment environment, CancellationToken cancellationToken)
