@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace BraneNia.OData;
 
 /// <summary>One occurrence in a rename scope.</summary>
-internal readonly record struct ODataRenameOccurrence(int Line, int Column, string Name, bool IsRequest, bool IsDeclaration = false) {
+internal readonly record struct ODataRenameOccurrence(int Line, int Column, string Name, bool IsRequest, bool IsDeclaration) {
     internal bool Contains(int line, int column) => Line == line && Column <= column && column <= Column + Name.Length;
 }
 
