@@ -23,7 +23,7 @@ namespace BraneNia.OData
         {
             lock (gate)
             {
-                if (environment?.Name == selected?.Name && environment?.Url == selected?.Url) return;
+                if (environment == selected) return;
                 environment = selected;
                 Drop(captured.Keys.ToArray());
             }
