@@ -1,7 +1,6 @@
 // Stand-in for the Dataverse Web API and Microsoft Entra sign-in, used only for local runs and tests (see README).
 // /api/data/v9.2/...: bearer check (401 with the tenant challenge), then WhoAmI, $metadata, EntityDefinitions, $batch and records.
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.WebUtilities;
 
 namespace DataverseStandIn;
 

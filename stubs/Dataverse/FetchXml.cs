@@ -155,9 +155,7 @@ public static class FetchXml
             var value = row.GetValueOrDefault(alias)?[column.LogicalName];
             if (value is null || result.ContainsKey(key)) continue;
             result[key] = value.DeepClone();
-            if (Records.Annotated(request, "FormattedValue") && store.Formatted(column, value) is { } text) result[key + "@OData.Community.Display.V1.FormattedValue"] = text;
-            if (column.IsLookup && Records.Annotated(request, "lookuplogicalname") && store.Find(column, Store.Raw(value)) is { } target)
-                result[key + "@Microsoft.Dynamics.CRM.lookuplogicalname"] = target.Table.LogicalName;
+            Records.Annotate(store, result, key, column, value, request);
         }
         return result;
     }

@@ -113,9 +113,7 @@ public static partial class Records
             var parts = order.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var column = Column(table, parts[0]);
             Comparison<JsonObject> compare = (a, b) => Store.Compare(column.Coerce(Store.Raw(a[column.LogicalName])), column.Coerce(Store.Raw(b[column.LogicalName]))) ?? (a[column.LogicalName] is null ? -1 : 1);
-            var list = selected.ToList();
-            list = [.. list.Order(Comparer<JsonObject>.Create(parts.Length > 1 && parts[1] == "desc" ? (a, b) => compare(b, a) : compare))];
-            selected = list;
+            selected = [.. selected.Order(Comparer<JsonObject>.Create(parts.Length > 1 && parts[1] == "desc" ? (a, b) => compare(b, a) : compare))];
         }
         var all = selected.ToList();
         var page = query.TryGetValue("$top", out var top) ? all.Take(int.Parse(top, CultureInfo.InvariantCulture)) : all;
@@ -136,9 +134,7 @@ public static partial class Records
         {
             var value = row[column.LogicalName];
             result[column.Wire] = value?.DeepClone();
-            if (Annotated(request, "FormattedValue") && store.Formatted(column, value) is { } text) result[column.Wire + "@OData.Community.Display.V1.FormattedValue"] = text;
-            if (column.IsLookup && value is not null && Annotated(request, "lookuplogicalname") && store.Find(column, Store.Raw(value)) is { } target)
-                result[column.Wire + "@Microsoft.Dynamics.CRM.lookuplogicalname"] = target.Table.LogicalName;
+            Annotate(store, result, column.Wire, column, value, request);
         }
         foreach (var item in SplitTop(query.GetValueOrDefault("$expand") ?? "", ','))
         {
@@ -151,6 +147,14 @@ public static partial class Records
             else result[name] = ((JsonObject)Collection(store, nav.Target, related, request with { Query = options }).Body!)["value"]!.DeepClone();
         }
         return result;
+    }
+
+    // The annotations the Prefer header asks for on one column's value: its formatted text, and a lookup's target table.
+    public static void Annotate(Store store, JsonObject result, string key, Column column, JsonNode? value, ApiRequest request)
+    {
+        if (Annotated(request, "FormattedValue") && store.Formatted(column, value) is { } text) result[key + "@OData.Community.Display.V1.FormattedValue"] = text;
+        if (column.IsLookup && value is not null && Annotated(request, "lookuplogicalname") && store.Find(column, Store.Raw(value)) is { } target)
+            result[key + "@Microsoft.Dynamics.CRM.lookuplogicalname"] = target.Table.LogicalName;
     }
 
     public static bool Annotated(ApiRequest request, string name)
