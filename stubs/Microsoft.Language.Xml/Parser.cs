@@ -91,10 +91,7 @@ namespace Microsoft.Language.Xml
                 var close = White(position);
                 if (At(close, "/>"))
                     return new XmlEmptyElementSyntax(lessThan, name, attributes.ToArray(), Punctuation(SyntaxKind.SlashGreaterThanToken, close, 2, false));
-                var greaterThan = close < text.Length && text[close] == '>'
-                    ? Punctuation(SyntaxKind.GreaterThanToken, close, 1, false)
-                    : Missing(SyntaxKind.GreaterThanToken, ERRID.ERR_ExpectedGreater);
-                var start = new XmlElementStartTagSyntax(lessThan, name, attributes.ToArray(), greaterThan);
+                var start = new XmlElementStartTagSyntax(lessThan, name, attributes.ToArray(), GreaterThan(close));
 
                 open.Add(start.Name);
                 var content = new List<SyntaxNode>();
@@ -139,12 +136,13 @@ namespace Microsoft.Language.Xml
                 var name = Name();
                 if (name.Width > 0 && name.FullName != startName)
                     name.WithDiagnostic<XmlNameSyntax>(new DiagnosticInfo(ERRID.ERR_MismatchedXmlEndTag, "", "", startName));
-                var close = White(position);
-                var greaterThan = close < text.Length && text[close] == '>'
-                    ? Punctuation(SyntaxKind.GreaterThanToken, close, 1, false)
-                    : Missing(SyntaxKind.GreaterThanToken, ERRID.ERR_ExpectedGreater);
-                return new XmlElementEndTagSyntax(lessThanSlash, name, greaterThan);
+                return new XmlElementEndTagSyntax(lessThanSlash, name, GreaterThan(White(position)));
             }
+
+            /// <summary>The '&gt;' that closes a tag at <paramref name="close"/>, or a missing one.</summary>
+            private PunctuationSyntax GreaterThan(int close) => close < text.Length && text[close] == '>'
+                ? Punctuation(SyntaxKind.GreaterThanToken, close, 1, false)
+                : Missing(SyntaxKind.GreaterThanToken, ERRID.ERR_ExpectedGreater);
 
             private XmlAttributeSyntax Attribute(int start)
             {

@@ -28,12 +28,6 @@ namespace Microsoft.Language.Xml
         SingleQuoteToken,
         XmlNameToken,
         XmlTextLiteralToken,
-        BeginCommentToken,
-        EndCommentToken,
-        BeginCDataToken,
-        EndCDataToken,
-        BeginProcessingInstructionToken,
-        EndProcessingInstructionToken,
         BadToken,
         EndOfFileToken,
     }
