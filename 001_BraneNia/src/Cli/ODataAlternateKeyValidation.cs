@@ -39,7 +39,6 @@ internal sealed record ODataAlternateKeyValidation(string EntitySet, UrlSpan Spa
                     Right: not null
                 } ||
                 (value.Kind != ODataExpressionKind.Literal &&
-                 value.Kind != ODataExpressionKind.Literal &&
                  value.Kind != ODataExpressionKind.Name))
             {
                 keyed = false;
