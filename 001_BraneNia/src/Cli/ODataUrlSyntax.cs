@@ -1,5 +1,4 @@
 namespace BraneNia.Cli;
-
 /// <summary>
 /// Describes the kind of an OData URL expression.
 /// </summary>
