@@ -74,14 +74,8 @@ internal sealed class CliComposition : IDisposable
         Lazy<IEnvironmentProfileStore> profiles = new(CreateProfileStore);
         Lazy<BackendConnections> connections = new(() => new(
             http.Value, profile => CreateAuthentication(profile)));
-        async Task<EnvironmentProfile> FindAsync(string name, Uri organizationUrl, CancellationToken token)
-        {
-            var current = await profiles.Value.FindAsync(name, token)
-                ?? throw new ConnectionConfigurationException("The selected Dataverse profile changed.");
-            if (current.OrganizationUrl != organizationUrl)
-                throw new ConnectionConfigurationException("The selected Dataverse profile changed.");
-            return current;
-        }
+        Task<EnvironmentProfile> FindAsync(string name, Uri organizationUrl, CancellationToken token) =>
+            EnvironmentCommands.FindSelectedProfileAsync(profiles.Value, name, organizationUrl, token);
         async Task<string> AuthenticateAsync(DataverseEnvironment environment, string? method, long owner, CancellationToken token)
         {
             var current = await FindAsync(environment.Name, new Uri(environment.Url), token);

@@ -216,4 +216,14 @@ internal sealed class EnvironmentCommands(
         var profile = await store.FindAsync(name, context.CancellationToken);
         return profile ?? throw new ConnectionConfigurationException("Environment '" + name + "' does not exist. Run 'branenia env list'.");
     }
+
+    /// <summary>The named profile, as long as it still points at the organization the client selected.</summary>
+    internal static async Task<EnvironmentProfile> FindSelectedProfileAsync(
+        IEnvironmentProfileStore store, string name, Uri organizationUrl, CancellationToken cancellationToken)
+    {
+        var current = await store.FindAsync(name, cancellationToken);
+        if (current is null || current.OrganizationUrl != organizationUrl)
+            throw new ConnectionConfigurationException("The selected Dataverse profile changed.");
+        return current;
+    }
 }

@@ -13,14 +13,8 @@ internal sealed partial class FetchXmlLanguageServer
 {
     public static Task RunAsync(Stream input, Stream output, Lazy<IEnvironmentProfileStore> profiles, Lazy<BackendConnections> connections, CancellationToken cancellationToken)
     {
-        async Task<EnvironmentProfile> FindAsync(ODataEnvironment environment, CancellationToken token)
-        {
-            var current = await profiles.Value.FindAsync(environment.Name, token)
-                ?? throw new ConnectionConfigurationException("The selected Dataverse profile changed.");
-            if (current.OrganizationUrl != environment.OrganizationUrl)
-                throw new ConnectionConfigurationException("The selected Dataverse profile changed.");
-            return current;
-        }
+        Task<EnvironmentProfile> FindAsync(ODataEnvironment environment, CancellationToken token) =>
+            EnvironmentCommands.FindSelectedProfileAsync(profiles.Value, environment.Name, environment.OrganizationUrl, token);
         async Task<T> ReadAsync<T>(ODataEnvironment environment, string path, Func<Stream, CancellationToken, Task<T>> read, CancellationToken token)
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, "/api/data/v9.2/" + path);
