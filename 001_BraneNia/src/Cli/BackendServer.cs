@@ -97,6 +97,7 @@ internal sealed class BackendServer(
                     await EmitAsync(new(request.Id, Kinds.Error) { Code = Codes.Malformed, Message = "A request with this id is running." });
                     continue;
                 }
+                tasks.RemoveAll(task => task.IsCompletedSuccessfully);
                 tasks.Add(Task.Run(() => HandleAsync(request, cancellation)));
             }
         }
