@@ -32,11 +32,7 @@ public sealed class VisualStudioContractTests
     public async Task TheExplorerListsTablesWhoseDescriptionIsEmpty()
     {
         using var cli = new StandinCli();
-        CliBackendClient.Home = cli.Home;
-        using var backend = new BackendServeConnection();
-        var profiles = new EnvironmentProfileEditor(backend);
-        await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
-            new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
+        using var backend = await SaveAppProfileAsync(cli);
         var transport = new CliWebApiTransport(backend);
 
         var tables = await transport.ListTablesAsync(new DataverseEnvironment { Name = "app", Url = BackendProcess.Url }, null!, CancellationToken.None);
@@ -48,16 +44,23 @@ public sealed class VisualStudioContractTests
     public async Task TheExplorerExpandsATableIntoItsColumnsRelationshipsAndKeys()
     {
         using var cli = new StandinCli();
-        CliBackendClient.Home = cli.Home;
-        using var backend = new BackendServeConnection();
-        var profiles = new EnvironmentProfileEditor(backend);
-        await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
-            new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
+        using var backend = await SaveAppProfileAsync(cli);
 
         var children = await new CliWebApiTransport(backend).ReadTableChildrenAsync(
             new DataverseEnvironment { Name = "app", Url = BackendProcess.Url }, "account", CancellationToken.None);
         Assert.Contains(children.Metadata.Columns, column => column.LogicalName == "primarycontactid");
         Assert.Contains(children.Metadata.Relations, relation => relation.SchemaName == "account_primary_contact" && relation.Kind == ExplorerRelationKind.ManyToOne);
         Assert.Equal(["account_accountnumber"], children.Metadata.Keys.Select(key => key.LogicalName));
+    }
+
+    /// <summary>The back end in the stand-in's home, with the app-only profile "app" saved as the current one.</summary>
+    private static async Task<BackendServeConnection> SaveAppProfileAsync(StandinCli cli)
+    {
+        CliBackendClient.Home = cli.Home;
+        var backend = new BackendServeConnection();
+        var profiles = new EnvironmentProfileEditor(backend);
+        await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
+            new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
+        return backend;
     }
 }
