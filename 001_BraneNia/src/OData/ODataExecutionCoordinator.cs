@@ -250,7 +250,7 @@ namespace BraneNia.OData
             }
             if (request.Body.Length != 0)
             {
-                var json = contentType is null || ODataSyntax.IsJsonMediaType(contentType);
+                var json = contentType is null || contentType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0;
                 var body = ODataResponseReferences.Substitute(Expand(document, request.Body), json, resolve, _ => { }, false, token);
                 message.Content = new StringContent(body, Encoding.UTF8);
                 message.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType ?? "application/json; charset=utf-8");
