@@ -12,8 +12,78 @@ using BraneNia.DataverseExplorer.Models;
 
 namespace BraneNia.FetchXml;
 
-internal sealed partial record FetchXmlExplorerDragItem
+/// <summary>
+/// Value equality covers all four fields, and Join compares by value because it is also a record,
+/// so two reads of the same payload are equal.
+/// </summary>
+internal sealed record FetchXmlExplorerDragItem
 {
+    private readonly string _table;
+    private readonly string _column;
+    private readonly string _primaryColumn;
+    private readonly FetchXmlJoin _join;
+
+    /// <summary>
+    /// With-expressions use this to copy every field before the init setters overwrite the ones
+    /// named.
+    /// </summary>
+    private FetchXmlExplorerDragItem(FetchXmlExplorerDragItem original)
+    {
+        _table = original._table;
+        _column = original._column;
+        _primaryColumn = original._primaryColumn;
+        _join = original._join;
+    }
+
+    public FetchXmlExplorerDragItem(
+        string Table,
+        string Column = null,
+        string PrimaryColumn = null,
+        FetchXmlJoin Join = null)
+    {
+        _table = Table;
+        _column = Column;
+        _primaryColumn = PrimaryColumn;
+        _join = Join;
+    }
+
+    public string Table
+    {
+        get => _table;
+        init => _table = value;
+    }
+
+    public string Column
+    {
+        get => _column;
+        init => _column = value;
+    }
+
+    public string PrimaryColumn
+    {
+        get => _primaryColumn;
+        init => _primaryColumn = value;
+    }
+
+    public FetchXmlJoin Join
+    {
+        get => _join;
+        init => _join = value;
+    }
+
+    public void Deconstruct(out string Table, out string Column, out string PrimaryColumn, out FetchXmlJoin Join)
+    {
+        Table = this.Table;
+        Column = this.Column;
+        PrimaryColumn = this.PrimaryColumn;
+        Join = this.Join;
+    }
+
+    /// <summary>
+    /// Read finds a payload only under this key, so it must match the key WriteTo sets.
+    /// </summary>
+    internal const string Format = "BraneNia.DataverseExplorer.FetchXml";
+
     // Null when the node is not a table, column or usable relationship node,
     // or when its names are not logical names - the drag is refused.
     internal static FetchXmlExplorerDragItem FromNode(ExplorerNodeBase node)
@@ -44,6 +114,10 @@ internal sealed partial record FetchXmlExplorerDragItem
             return table.PrimaryNameAttribute;
         return IsLogicalName(table.PrimaryIdAttribute) ? table.PrimaryIdAttribute : null;
     }
+
+    // Logical-name vocabulary: letters, digits and underscore, non-empty.
+    internal static bool IsLogicalName(string name) =>
+        name is { Length: > 0 } && name.All(c => char.IsLetterOrDigit(c) || c == '_');
 
     // The joined entry, or null when the relationship is unusable.
     // Many-To-One joins the referenced table on referenced attribute =
