@@ -226,7 +226,7 @@ internal sealed class ODataRemoteExecution : IDisposable
          ? Task.FromResult(0)
          : ODataRunClient.CallAsync<int>(
             connection, "exportRun",
-            new ODataRunExport(session, runId, row?.Id, tab, destination), lifetime.Token);
+            new ODataRunExport(session, runId, row?.Id, (int)tab, destination), lifetime.Token);
 
    internal Task<ODataCompletionItem[]> CompleteAsync(
        ODataRunDocument document, string line, int column, CancellationToken token)
