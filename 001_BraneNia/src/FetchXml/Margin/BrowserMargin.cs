@@ -9,7 +9,6 @@
 namespace BraneNia.FetchXml.Margin;
 
 using System;
-using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading;
@@ -112,8 +111,7 @@ internal sealed class BrowserMargin : DockPanel, IWpfTextViewMargin
     internal async Task RunAsync(string fetchXml)
     {
         XmlDocumentSyntax syntax = Parser.ParseText(fetchXml);
-        List<FetchParameter> parameters = FetchXmlParameterParser.ParseParameters(syntax, fetchXml, null).Parameters;
-        IReadOnlyDictionary<(string Name, bool IsElement), string> values = null;
+        var (xml, unresolved, parameters) = FetchXmlParameterParser.ParseParameters(syntax, fetchXml, null);
         if (parameters.Count > 0)
         {
             FetchXmlParameterDialog dialog = new(parameters);
@@ -121,9 +119,8 @@ internal sealed class BrowserMargin : DockPanel, IWpfTextViewMargin
             {
                 return;
             }
-            values = dialog.GetOverrides();
+            (xml, unresolved, _) = FetchXmlParameterParser.ParseParameters(syntax, fetchXml, dialog.GetOverrides());
         }
-        var (xml, unresolved, _) = FetchXmlParameterParser.ParseParameters(syntax, fetchXml, values);
 
         this.Visibility = Visibility.Visible;
         this.run = null;
