@@ -69,20 +69,11 @@ namespace BraneNia.FetchXml
 		{
 			if (parsed.Snapshot == snapshot)
 				return parsed.Fetches;
-			var fetches = new List<Span>();
-			var pending = new Stack<IXmlElementSyntax>();
-			if (Parser.ParseText(snapshot.GetText()).RootSyntax is { } root)
-				pending.Push(root);
-			while (pending.Count > 0)
-			{
-				var element = pending.Pop();
-				if (element.Name == "fetch")
-					fetches.Add(new Span(element.AsNode.Span.Start, element.AsNode.Span.Length));
-				else
-					foreach (var child in element.Elements)
-						pending.Push(child);
-			}
-			parsed = (snapshot, fetches.OrderBy(span => span.Start).ToList());
+			var fetches = Parser.ParseText(snapshot.GetText())
+				.DescendantNodes(node => node is not IXmlElementSyntax { Name: "fetch" }).OfType<IXmlElementSyntax>()
+				.Where(element => element.Name == "fetch")
+				.Select(element => new Span(element.AsNode.Span.Start, element.AsNode.Span.Length));
+			parsed = (snapshot, fetches.ToList());
 			return parsed.Fetches;
 		}
 

@@ -35,12 +35,9 @@ namespace BraneNia.FetchXml.Model
 			var parameters = new List<FetchParameter>();
 			var unresolved = new List<FetchParameter>();
 			var edits = new List<(int Start, int End, string Text)>();
-			var pending = new Stack<IXmlElementSyntax>();
-			if (document.RootSyntax is { } root)
-				pending.Push(root);
-			while (pending.Count > 0)
+			// Document order; the content of a <param> is its default, so the walk does not go into it.
+			foreach (var element in document.DescendantNodes(node => node is not IXmlElementSyntax { Name: "param" }).OfType<IXmlElementSyntax>())
 			{
-				var element = pending.Pop();
 				if (element.Name == "param")
 				{
 					string inner = element is XmlElementSyntax full
@@ -67,8 +64,6 @@ namespace BraneNia.FetchXml.Model
 							edits.Add((start + match.Index, start + match.Index + match.Length, SecurityElement.Escape(resolved)));
 					}
 				}
-				foreach (var child in element.Elements.Reverse())
-					pending.Push(child);
 			}
 
 			var result = new StringBuilder(text);
