@@ -14,8 +14,9 @@ public sealed class FetchXmlQueryServiceTests
     [Fact]
     public async Task PagesAQueryThroughBatchesOverTheBackEnd()
     {
-        using var cli = await VisualStudioContractTests.AppProfileHomeAsync();
-        using var transport = new CliWebApiTransport();
+        using var cli = new StandinCli();
+        using var backend = await VisualStudioContractTests.SaveAppProfileAsync(cli);
+        var transport = new CliWebApiTransport(backend);
         var queries = new FetchXmlQueryService(new ActiveEnvironment(), new BackendDataverseConnection(transport));
 
         var run = await queries.StartAsync(new FetchXmlExecutionInput("account",

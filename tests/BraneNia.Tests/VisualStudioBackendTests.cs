@@ -11,7 +11,7 @@ public sealed class VisualStudioBackendTests
     {
         using var cli = new TestCli();
         CliBackendClient.Home = cli.Home;
-        using var backend = new BackendServeConnection(() => CliBackendClient.CreateBundledStartInfo("backend serve"));
+        using var backend = new BackendServeConnection();
 
         var empty = await backend.SendAsync(new JObject { ["operation"] = "catalog" }, CancellationToken.None);
         await backend.SendAsync(new JObject

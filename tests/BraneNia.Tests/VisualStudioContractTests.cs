@@ -14,7 +14,8 @@ public sealed class VisualStudioContractTests
         using var cli = new StandinCli();
         SignInTests.UseStandinBrowser(cli);
         CliBackendClient.Home = cli.Home;
-        using var profiles = new EnvironmentProfileEditor();
+        using var backend = new BackendServeConnection();
+        var profiles = new EnvironmentProfileEditor(backend);
         var certificate = JObject.Parse(BackendProcess.AppProfile("cert").ToJsonString());
         certificate["appAuthentication"]!["kind"] = 2;
         var empty = await profiles.ReadCatalogAsync(CancellationToken.None);
@@ -30,22 +31,36 @@ public sealed class VisualStudioContractTests
     [Fact]
     public async Task TheExplorerListsTablesWhoseDescriptionIsEmpty()
     {
-        using var cli = await AppProfileHomeAsync();
-        using var transport = new CliWebApiTransport();
+        using var cli = new StandinCli();
+        using var backend = await SaveAppProfileAsync(cli);
+        var transport = new CliWebApiTransport(backend);
 
         var tables = await transport.ListTablesAsync(new DataverseEnvironment { Name = "app", Url = BackendProcess.Url }, null!, CancellationToken.None);
         Assert.Equal(["Account", "Contact", "Project"], tables.Select(table => table.DisplayName));
         Assert.Null(tables[2].Description);
     }
 
-    /// <summary>The back end's home for the Visual Studio side, its catalog holding the app-only profile 'app' saved through the profile editor.</summary>
-    internal static async Task<StandinCli> AppProfileHomeAsync()
+    [Fact]
+    public async Task TheExplorerExpandsATableIntoItsColumnsRelationshipsAndKeys()
     {
-        var cli = new StandinCli();
+        using var cli = new StandinCli();
+        using var backend = await SaveAppProfileAsync(cli);
+
+        var children = await new CliWebApiTransport(backend).ReadTableChildrenAsync(
+            new DataverseEnvironment { Name = "app", Url = BackendProcess.Url }, "account", CancellationToken.None);
+        Assert.Contains(children.Metadata.Columns, column => column.LogicalName == "primarycontactid");
+        Assert.Contains(children.Metadata.Relations, relation => relation.SchemaName == "account_primary_contact" && relation.Kind == ExplorerRelationKind.ManyToOne);
+        Assert.Equal(["account_accountnumber"], children.Metadata.Keys.Select(key => key.LogicalName));
+    }
+
+    /// <summary>The back end in the stand-in's home, with the app-only profile "app" saved as the current one.</summary>
+    internal static async Task<BackendServeConnection> SaveAppProfileAsync(StandinCli cli)
+    {
         CliBackendClient.Home = cli.Home;
-        using var profiles = new EnvironmentProfileEditor();
+        var backend = new BackendServeConnection();
+        var profiles = new EnvironmentProfileEditor(backend);
         await profiles.SaveAsync((await profiles.ReadCatalogAsync(CancellationToken.None))["revision"],
             new JArray(JObject.Parse(BackendProcess.AppProfile("app").ToJsonString())), "app", CancellationToken.None);
-        return cli;
+        return backend;
     }
 }

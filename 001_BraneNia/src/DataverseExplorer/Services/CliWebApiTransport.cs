@@ -15,11 +15,10 @@ namespace BraneNia.DataverseExplorer.Services
     using System.Threading;
     using System.Threading.Tasks;
     using BraneNia.Environments;
-    using BraneNia.Options;
     using Newtonsoft.Json.Linq;
 
     [Export]
-    internal sealed class CliWebApiTransport : IDisposable
+    internal sealed class CliWebApiTransport
     {
         private const string Root = "/api/data/v9.2/";
         private const string TableColumns = "MetadataId,LogicalName,SchemaName,EntitySetName,DisplayName,Description,TableType,PrimaryIdAttribute,PrimaryNameAttribute,OwnershipType,ModifiedOn";
@@ -30,12 +29,10 @@ namespace BraneNia.DataverseExplorer.Services
             "ManyToManyRelationships($select=SchemaName,Entity1LogicalName,Entity2LogicalName,IntersectEntityName,Entity1IntersectAttribute,Entity2IntersectAttribute)," +
             "Keys($select=LogicalName,SchemaName,DisplayName,KeyAttributes)";
 
-        private readonly BackendServeConnection _backend = new BackendServeConnection(() =>
-        {
-            var startInfo = CliBackendClient.CreateBundledStartInfo("backend serve");
-            CliBackendClient.ConfigureHostEnvironment(startInfo, GeneralOptions.Instance.Proxy);
-            return startInfo;
-        });
+        private readonly BackendServeConnection _backend;
+
+        [ImportingConstructor]
+        public CliWebApiTransport(BackendServeConnection backend) => _backend = backend;
 
         public async Task<ExplorerTable[]> ListTablesAsync(DataverseEnvironment environment, string logicalName, CancellationToken cancellationToken, Guid? solutionId = null)
         {
@@ -74,16 +71,8 @@ namespace BraneNia.DataverseExplorer.Services
                     Label(key["DisplayName"]) ?? (string)key["LogicalName"], key["KeyAttributes"]?.ToObject<string[]>() ?? new string[0]))
                 .OrderBy(key => key.LogicalName ?? "", StringComparer.OrdinalIgnoreCase).ToArray();
             var metadata = new ExplorerTableMetadata(columns, relations, keys, Label(table["DisplayName"]), (string)table["TableType"], Label(table["Description"]), (string)table["PrimaryIdAttribute"]);
-
-            var forms = (await GetValuesAsync(environment,
-                    "systemforms?$select=formid,name,description,type,formactivationstate,formpresentation,isdefault,publishedon,uniquename&$filter=objecttypecode eq '" + name + "'&$orderby=name", cancellationToken).ConfigureAwait(false))
-                .Select(form => new ExplorerForm((Guid?)form["formid"], (string)form["name"], (string)form["description"], (int?)form["type"], (int?)form["formactivationstate"],
-                    (int?)form["formpresentation"], (bool?)form["isdefault"], (DateTimeOffset?)form["publishedon"], (string)form["uniquename"])).ToArray();
-            var views = (await GetValuesAsync(environment,
-                    "savedqueries?$select=savedqueryid,name,description,querytype,isquickfindquery,isdefault,modifiedon&$filter=returnedtypecode eq '" + name + "'&$orderby=name", cancellationToken).ConfigureAwait(false))
-                .Select(view => new ExplorerView((Guid?)view["savedqueryid"], (string)view["name"], (string)view["description"], (int?)view["querytype"],
-                    (bool?)view["isquickfindquery"], (bool?)view["isdefault"], (DateTime?)view["modifiedon"])).ToArray();
-            return new ExplorerTableChildren(metadata, forms, views);
+            // The tree shows a table's columns, relationships and keys only: its forms and views are not read.
+            return new ExplorerTableChildren(metadata, Array.Empty<ExplorerForm>(), Array.Empty<ExplorerView>());
         }
 
         public async Task<ExplorerSolution[]> ListSolutionsAsync(DataverseEnvironment environment, CancellationToken cancellationToken)
@@ -190,7 +179,5 @@ namespace BraneNia.DataverseExplorer.Services
         private static ExplorerRelation ToRelation(JObject relation, ExplorerRelationKind kind) => new(kind, (string)relation["SchemaName"],
             (string)relation["ReferencedEntity"], (string)relation["ReferencedAttribute"], (string)relation["ReferencingEntity"], (string)relation["ReferencingAttribute"], null,
             (string)relation["ReferencedEntityNavigationPropertyName"], (string)relation["ReferencingEntityNavigationPropertyName"]);
-
-        public void Dispose() => _backend.Dispose();
     }
 }
