@@ -156,4 +156,7 @@ public sealed class BackendServerTests : IDisposable
         Assert.Equal("catalog", (string?)backend.Ask("catalog").Answer["kind"]);
         Assert.Equal(0, backend.Close());
     }
+
+    [Fact]
+    public void CtrlCEndsAnIdleServer() => Assert.Equal(130, backend.Interrupt());
 }

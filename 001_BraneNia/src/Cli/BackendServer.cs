@@ -71,7 +71,8 @@ internal sealed class BackendServer(
         await EmitAsync(new(Guid.Empty, Kinds.Ready) { Version = Version });
         try
         {
-            while (await input.ReadLineAsync(cancellationToken) is { } line)
+            // The console's standard input doesn't observe the token, so the wait for a line ends on it instead.
+            while (await input.ReadLineAsync(cancellationToken).AsTask().WaitAsync(cancellationToken) is { } line)
             {
                 BackendRequest request;
                 try

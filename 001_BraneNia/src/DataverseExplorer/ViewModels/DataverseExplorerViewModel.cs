@@ -41,12 +41,22 @@ namespace BraneNia.DataverseExplorer.ViewModels
             _logger = logger;
             NodeExpandedCommand = new RelayCommand<object>(item => _ = ExpandAsync(item as ExplorerNodeBase));
             RefreshCommand = new AsyncRelayCommand(LoadAsync);
-            // A save makes the active environment current again, and that change reloads the tool window.
             EditEnvironmentsCommand = new AsyncRelayCommand(async () =>
             {
                 try { await editor.EditEnvironmentsAsync(); }
                 catch (Exception exception) { Status = "Could not edit the environments. " + exception.Message; }
             });
+            // A save with an active entry makes it current again, and that change reloads the tool window; a save without one
+            // leaves no active environment, and the tool window reloads here.
+            editor.EnvironmentsChanged += async (_, _) =>
+            {
+                try
+                {
+                    if (await _environments.GetActiveEnvironmentAsync(false).ConfigureAwait(true) is null)
+                        await LoadAsync().ConfigureAwait(true);
+                }
+                catch (Exception exception) { Status = "Could not load the explorer. " + exception.Message; }
+            };
         }
 
         public ObservableCollection<ExplorerNodeBase> Roots { get; } = new();
