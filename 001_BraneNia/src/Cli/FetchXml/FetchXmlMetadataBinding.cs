@@ -402,7 +402,7 @@ internal sealed class FetchXmlMetadataBinding
     private IEnumerable<Suggestion> Columns(string table, HashSet<string> preferred = null)
     {
         var metadata = GetTable(table);
-        return metadata?.Columns.Where(column => !string.IsNullOrEmpty(column.LogicalName))
+        return metadata?.Columns?.Where(column => !string.IsNullOrEmpty(column.LogicalName))
             .Select(column => new Suggestion(column.LogicalName, column.DisplayName, preferred?.Contains(column.LogicalName) ?? false, ColumnSymbol(column.ColumnType))) ?? [];
     }
 
@@ -432,7 +432,7 @@ internal sealed class FetchXmlMetadataBinding
             return null;
         }
 
-        return GetTable(table)?.Columns.FirstOrDefault(column => column.LogicalName == name);
+        return GetTable(table)?.Columns?.FirstOrDefault(column => column.LogicalName == name);
     }
 
     private ExplorerTableMetadata GetTable(string name)
