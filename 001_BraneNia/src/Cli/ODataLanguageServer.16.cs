@@ -9,6 +9,7 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using OData = BraneNia.Cli.ODataService;
 using StreamJsonRpc;
+using Microsoft.VisualStudio.Threading;
 
 namespace BraneNia.Cli
 {
@@ -18,7 +19,15 @@ namespace BraneNia.Cli
 	{
 		// ── LSP base protocol message types ───────────────────────────────────
 
-		internal sealed record LspDiagnostic(Range Range, string Message, string Severity);
+		internal sealed record LspDiagnostic(Range Range, string Message, [property: JsonConverter(typeof(SeverityConverter))] string Severity);
+
+		private sealed class SeverityConverter : JsonConverter<string>
+		{
+			public override string Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+				=> reader.TokenType == JsonTokenType.Number ? reader.GetInt32().ToString() : reader.GetString() ?? "";
+			public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options)
+				=> writer.WriteNumberValue(int.Parse(value));
+		}
 
 		internal sealed record DiagnosticsNotification(
 			[property: System.Text.Json.Serialization.JsonPropertyName("textDocument")] DocumentIdentifier TextDocument,
@@ -125,6 +134,7 @@ namespace BraneNia.Cli
 		[JsonSerializable(typeof(TextEdit[]))]
 		[JsonSerializable(typeof(DiagnosticsNotification))]
 		[JsonSerializable(typeof(MessageNotification))]
+		[JsonSerializable(typeof(JsonObject))]
 		[JsonSerializable(typeof(StreamJsonRpc.Protocol.CommonErrorData))]
 		[JsonSerializable(typeof(StreamJsonRpc.RequestId))]
 		internal sealed partial class ProtocolJson : JsonSerializerContext { }
@@ -155,6 +165,7 @@ namespace BraneNia.Cli
 
 			using var vscodeRpc = new JsonRpc(handler, this);
 			_rpc = vscodeRpc;
+			vscodeRpc.SynchronizationContext = new NonConcurrentSynchronizationContext(sticky: false);
 			vscodeRpc.StartListening();
 
 			try { await vscodeRpc.Completion; }
@@ -170,19 +181,19 @@ namespace BraneNia.Cli
 		public InitializeResult Initialize(JsonElement? p)
 		{
 			Log("Initialize request");
-			return new InitializeResult(new
+			return new InitializeResult(new JsonObject
 			{
-				textDocumentSync = new { openClose = true, change = 2, save = new { includeText = false } },
-				completionProvider = new { triggerCharacters = new[] { "/", "(", "=", ",", " " } },
-				hoverProvider = true,
-				signatureHelpProvider = new { triggerCharacters = new[] { "(", "/" } },
-				documentSymbolProvider = true,
-				codeActionProvider = true,
-				documentFormattingProvider = true,
-				foldingRangeProvider = true,
-				renameProvider = new { prepareProvider = true },
-				documentLinkProvider = new { },
-				workspace = new { },
+				["textDocumentSync"] = new JsonObject { ["openClose"] = true, ["change"] = 1, ["save"] = new JsonObject { ["includeText"] = false } },
+				["completionProvider"] = new JsonObject { ["triggerCharacters"] = new JsonArray("/", "(", "=", ",", " ") },
+				["hoverProvider"] = true,
+				["signatureHelpProvider"] = new JsonObject { ["triggerCharacters"] = new JsonArray("(", "/") },
+				["documentSymbolProvider"] = true,
+				["codeActionProvider"] = true,
+				["documentFormattingProvider"] = true,
+				["foldingRangeProvider"] = true,
+				["renameProvider"] = new JsonObject { ["prepareProvider"] = true },
+				["documentLinkProvider"] = new JsonObject(),
+				["workspace"] = new JsonObject(),
 			});
 		}
 
@@ -201,7 +212,7 @@ namespace BraneNia.Cli
 			_documents.Remove(doc.Uri);
 			_documentVersions.Remove(doc.Uri);
 			Log($"Document released: {doc.Uri}");
-			await PublishDiagnosticsAsync(doc.Uri);
+			await SendNotificationAsync(VsLspMethods.PublicDiagnostics, new DiagnosticsNotification(new DocumentIdentifier(doc.Uri), []));
 		}
 
 		[JsonRpcMethod(DaxLspMethods.SetEnvironment, UseSingleObjectParameterDeserialization = true)]
@@ -294,7 +305,7 @@ namespace BraneNia.Cli
 			if (!_documents.TryGetValue(req.TextDocument.Uri, out var text)) return null;
 
 			string? content = _semantic?.GetHoverContent(text, OData.Position.From(req.Position));
-			return content is null ? null : new HoverResult(new { kind = VsMarkupKinds.Markdown, content });
+			return content is null ? null : new HoverResult(new JsonObject { ["kind"] = VsMarkupKinds.Markdown, ["value"] = content });
 		}
 
 		[JsonRpcMethod(VsLspMethods.TextDocumentSignatureHelp, UseSingleObjectParameterDeserialization = true)]
@@ -364,8 +375,8 @@ namespace BraneNia.Cli
 			if (!_documents.TryGetValue(req.TextDocument.Uri, out var text)) return null;
 			var edit = _refactorOps?.GetRenameEdit(text, OData.Position.From(req.Position), req.NewName, _headerTemplate);
 			return edit is null ? null : new WorkspaceEdit(
-				new Dictionary<string, DocumentEdit[]> { [req.TextDocument.Uri] = new[] { DocumentEdit.From(req.TextDocument.Uri, edit) } },
-				null);
+				null!,
+				new[] { DocumentEdit.From(req.TextDocument.Uri, edit) });
 		}
 
 		private async Task SendNotificationAsync(string method, object payload)
