@@ -86,9 +86,9 @@ internal sealed partial class ODataLanguageServer
 
         Log("initialize load-languages");
         _languageIndex = request.InitializationOptions?.LanguageIndexPath is { Length: > 0 } languageIndexPath
-            ? LanguageIndex.Load(File.Exists(languageIndexPath)
+            ? LanguageIndex.Load(Path.IsPathRooted(languageIndexPath)
                 ? languageIndexPath
-                : Path.Combine(Path.GetDirectoryName(_workspaceRoot.LocalPath)!, languageIndexPath))
+                : Path.Combine(_workspaceRoot.LocalPath, languageIndexPath))
             : LanguageIndex.Load(_workspaceRoot.LocalPath);
         Log("initialize load-connections");
         var native = new BraneNiaNativeCliInvoker();
@@ -367,10 +367,10 @@ internal sealed partial class ODataLanguageServer
             return;
         }
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, cancellationToken);
-        await Task.WhenAll(_openDocuments.Values.Select(document => PublishDiagnosticsAsync(
+        await Task.WhenAll(_openDocuments.Values.Select(async document => await _rpc.NotifyWithParameterObjectAsync("textDocument/publishDiagnostics", await PublishDiagnosticsAsync(
             document.Uri,
             document.Version,
-            linked.Token)));
+            linked.Token))));
     }
 
     private async Task VisibleHostMetadataProvider(OdataSemanticModel model, CancellationToken cancellationToken)
