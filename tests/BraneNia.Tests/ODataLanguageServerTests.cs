@@ -224,6 +224,14 @@ public sealed class ODataLanguageServerTests
         Assert.StartsWith("Sign in to the selected BraneNia environment", (string?)notice!["message"]);
     }
 
+    [Fact]
+    public async Task ACanceledSchemaLoadCountsAsAFailedOne()
+    {
+        var cache = new ODataMetadataCache<string, string>((_, token) => Task.FromCanceled<string>(new CancellationToken(true)), CancellationToken.None);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cache.GetOrLoad("dev").Pending!);
+        Assert.False(cache.GetOrLoad("dev").Loading);
+    }
+
     /// <summary>Asks again, as an editor does for an incomplete answer, while metadata loads.</summary>
     private static async Task<T> Until<T>(Func<Task<T>> ask, Func<T, bool> done)
     {

@@ -43,7 +43,7 @@ internal sealed class ODataMetadataCache<TKey, T>
         {
             if (!entry.Pending.IsCompleted)
                 return new(entry.Previous, Pending: entry.Pending);
-            if (entry.Pending.IsFaulted)
+            if (entry.Pending.IsFaulted || entry.Pending.IsCanceled)
             {
                 _ = entry.Pending.Exception;
                 return now - entry.StartedAt < TimeSpan.FromSeconds(15)
