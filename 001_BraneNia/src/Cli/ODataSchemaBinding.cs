@@ -225,7 +225,10 @@ internal readonly struct ODataSchemaBinding
             continue;
 
          if (matched && result != candidate.Result)
+         {
+            result = null;
             return null;
+         }
 
          result = candidate.Result;
          matched = true;
