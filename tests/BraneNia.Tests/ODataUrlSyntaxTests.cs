@@ -36,6 +36,7 @@ public sealed class ODataUrlSyntaxTests
     {
         static string[] Errors(string url) => ODataUrlSyntax.Parse(url).Errors.Select(error => error.Message).ToArray();
         Assert.Equal(["Missing closing parenthesis in the OData URL."], Errors("/accounts?$expand=primarycontactid($select=fullname"));
+        Assert.Equal(["Missing closing parenthesis in the OData URL."], Errors("/accounts?$expand=primarycontactid($select=fullname?x"));
         Assert.Equal(["Unterminated literal or placeholder in the OData URL."], Errors("/accounts?$filter=name eq 'x"));
         Assert.Equal(["Expected an expression after this operator."], Errors("/accounts?$filter=name eq"));
         const string twice = "/accounts?$top=1&%24top=2";

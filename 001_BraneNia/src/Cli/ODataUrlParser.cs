@@ -291,7 +291,7 @@ internal ref struct ODataUrlParser
         while (true)
         {
             var segments = new List<ODataPathSegment>();
-            while (!AtProjectionBoundary && current.Kind != ODataTokenKind.Open)
+            while (!AtProjectionBoundary && current.Kind is not (ODataTokenKind.Open or ODataTokenKind.Question))
             {
                 if (current.Kind == ODataTokenKind.Slash) { Advance(); continue; }
                 segments.Add(ParseSegment(true));
