@@ -131,7 +131,7 @@ internal static class ODataResponseReferences
 		var capture = resolver(prefix.Groups[1].Value) ?? throw new ODataMissingCaptureException();
 		onCaptureUsed(capture);
 		JToken value;
-		if (prefix.Groups[2].Value == "headers")
+		if (string.Equals(prefix.Groups[2].Value, "headers", StringComparison.OrdinalIgnoreCase))
 		{
 			var name = ParseHeader(prefix.Groups[3].Value, expression);
 			if (ODataCapturedResponse.IsCredentialHeader(name) || !capture.Headers.TryGetValue(name, out var text)) 
@@ -189,7 +189,7 @@ internal static class ODataResponseReferences
 		? value.ToString(Formatting.None) : throw new FormatException($"Response reference '{expression}' selects an object or array; a scalar is required here.");
 	private static JToken Select(ODataCapturedResponse capture, string part, string path, string expression, CancellationToken token)
 	{
-		if (part == "headers")
+		if (string.Equals(part, "headers", StringComparison.OrdinalIgnoreCase))
 		{
 			var name = ParseHeader(path, expression);
 			return capture.Headers.TryGetValue(name, out var value) ? new JValue(value) : throw new FormatException($"Response header '{name}' is missing in '{expression}'.");
@@ -231,7 +231,7 @@ internal static class ODataResponseReferences
 	{
 		var prefix = Prefix.Match(expression);
 		ValidateSelector(expression);
-		if (prefix.Groups[2].Value == "headers")
+		if (string.Equals(prefix.Groups[2].Value, "headers", StringComparison.OrdinalIgnoreCase))
 		{
 			var name = ParseHeader(prefix.Groups[3].Value, expression);
 			if (ODataCapturedResponse.IsCredentialHeader(name))
@@ -328,7 +328,7 @@ internal static class ODataResponseReferences
 	{
 		var prefix = Prefix.Match(expression);
 		if (!prefix.Success) throw new FormatException("Use name.response.body.$ or name.response.headers.Header-Name.");
-		if (prefix.Groups[2].Value == "body") ParsePath(prefix.Groups[3].Value, expression);
+		if (string.Equals(prefix.Groups[2].Value, "body", StringComparison.OrdinalIgnoreCase)) ParsePath(prefix.Groups[3].Value, expression);
 		else ParseHeader(prefix.Groups[3].Value, expression);
 		return prefix.Groups[1].Value;
 	}
