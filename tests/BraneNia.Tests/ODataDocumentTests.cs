@@ -52,6 +52,13 @@ public sealed class ODataDocumentTests
     }
 
     [Fact]
+    public void ScansARequestLineWithoutATarget()
+    {
+        var spans = ODataSyntax.Scan("GET HTTP/1.1");
+        Assert.Equal([ODataSyntaxKind.HttpMethod, ODataSyntaxKind.HttpVersion], spans.Select(span => span.Kind));
+    }
+
+    [Fact]
     public void ResolvesDocumentAndEnvironmentVariables()
     {
         var document = Parse(ODataSample.Text, out var environment);

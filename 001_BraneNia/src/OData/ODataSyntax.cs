@@ -217,7 +217,7 @@ internal static class ODataSyntax
                     Match version = Version.Match(raw.Substring(methodEnd, trailingTrimmed - methodEnd));
                     if (version.Success)
                     {
-                        targetEnd = methodEnd + version.Index;
+                        targetEnd = Math.Max(targetStart, methodEnd + version.Index);
                         AddLine(methodEnd + version.Groups[1].Index, version.Groups[1].Length, ODataSyntaxKind.HttpVersion);
                     }
                     while (targetEnd > targetStart && char.IsWhiteSpace(raw[targetEnd - 1])) targetEnd--;

@@ -283,7 +283,7 @@ namespace BraneNia.OData
                         var version = Version.Match(line.Substring(method, end - method));
                         if (version.Success)
                         {
-                            targetEnd = method + version.Index;
+                            targetEnd = Math.Max(targetStart, method + version.Index);
                             Add(method + version.Groups[1].Index, version.Groups[1].Length, ODataSyntaxKind.HttpVersion);
                         }
                         while (targetEnd > targetStart && char.IsWhiteSpace(line[targetEnd - 1]))
