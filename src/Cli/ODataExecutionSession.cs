@@ -62,7 +62,7 @@ internal sealed class ODataExecutionSession : IDisposable
 		signInMethod = request.SignInMethod;
 		ownerWindow = request.OwnerWindow;
 		var started = request.Line is { } line
-			? document.FindRequestAtLine(line) is { } request2 && coordinator.TryStartManual(document, request2, environment)
+			? document.FindRequestAtLine(line) is { } requestAtLine && coordinator.TryStartManual(document, requestAtLine, environment)
 			: coordinator.TryStartDocument(document, environment);
 		if (!started) return false;
 		runId = request.RunId;

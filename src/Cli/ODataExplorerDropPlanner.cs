@@ -82,8 +82,8 @@ internal static class ODataExplorerDropPlanner
     // dragged entity set ends the drop with no edits.
     if (binder.BindPath(syntax, root, syntax.Path.Count, out var source).HasValue ||
       binder.BindSegments(scope.Path, 0, scope.Path.Length, ref source).HasValue ||
-      source is not { } source0 ||
-      schema.GetShape(source0.Type) is not { IsEntity: true } shape ||
+      source is not { } scopeResource ||
+      schema.GetShape(scopeResource.Type) is not { IsEntity: true } shape ||
       !schema.TryGetResource(drop.EntitySet.AsSpan(), out var draggedTable))
       return Array.Empty<ODataExplorerDropEdit>();
     if (drop.Relationship is { } relationship)
@@ -91,12 +91,12 @@ internal static class ODataExplorerDropPlanner
     if (drop.Column is null)
       return AddExpansion(text, scope, shape, draggedTable);
     if (option.Kind == ODataOptionKind.Filter)
-      return AddFilterColumn(drop, syntax, root, option, shape, source0, draggedTable, schema);
+      return AddFilterColumn(drop, syntax, root, option, shape, scopeResource, draggedTable, schema);
     // The dropped column must come from a type the scope's shape is assignable to. Ordering is
     // only allowed on collections.
     if (!schema.IsAssignableTo(shape.Name, draggedTable.Type) ||
       FindWireColumn(shape, drop.Column) is not { } name ||
-      (option.Kind == ODataOptionKind.OrderBy && !source0.IsCollection))
+      (option.Kind == ODataOptionKind.OrderBy && !scopeResource.IsCollection))
       return Array.Empty<ODataExplorerDropEdit>();
     switch (option.Kind)
     {

@@ -350,19 +350,19 @@ internal sealed partial class ODataLanguageServer
         if (this.schema is { } schema &&
             this.environment is { } env &&
             ODataServiceRoot.TryLocate(source.Syntax, source.Text, env.OrganizationUrl,
-                out var binding, out _) &&
-            source.Bind(schema, binding) is { } error1 &&
-            error1.Message == "Unknown property, navigation property, or bound operation." &&
-            Overlaps(request.Range, target.Map(error1.Span)) &&
-            FindMember(schema, source, binding, error1.Span.Start) is { } member &&
-            GuessName(error1.Span.Slice(source.Text), member.Shape) is { } guess)
+                out var serviceRoot, out _) &&
+            source.Bind(schema, serviceRoot) is { } bindError &&
+            bindError.Message == "Unknown property, navigation property, or bound operation." &&
+            Overlaps(request.Range, target.Map(bindError.Span)) &&
+            FindMember(schema, source, serviceRoot, bindError.Span.Start) is { } member &&
+            GuessName(bindError.Span.Slice(source.Text), member.Shape) is { } guess)
         {
-            var mutated = source.Text.Substring(0, error1.Span.Start) + guess + source.Text.Substring(error1.Span.End);
+            var mutated = source.Text.Substring(0, bindError.Span.Start) + guess + source.Text.Substring(bindError.Span.End);
             var syntax = ODataUrlSyntax.Parse(mutated);
             if (syntax.Errors.Count == 0 &&
                 ODataUrlValidation.FindError(mutated, syntax) is null &&
-                new ODataSchemaBinding(schema, mutated).FindError(syntax, binding) is null)
-                Fix($"Change to '{guess}'", target.Map(error1.Span), guess);
+                new ODataSchemaBinding(schema, mutated).FindError(syntax, serviceRoot) is null)
+                Fix($"Change to '{guess}'", target.Map(bindError.Span), guess);
         }
         return result.ToArray();
 

@@ -87,15 +87,15 @@ internal sealed partial class ODataLanguageServer
     private static int EditDistance(ReadOnlySpan<char> left, ReadOnlySpan<char> right)
     {
         Span<int> distances = stackalloc int[right.Length + 1];
-        for (int right0 = 0; right0 < distances.Length; right0++) distances[right0] = right0;
-        for (int left0 = 0; left0 < left.Length; left0++)
+        for (int rightIndex = 0; rightIndex < distances.Length; rightIndex++) distances[rightIndex] = rightIndex;
+        for (int leftIndex = 0; leftIndex < left.Length; leftIndex++)
         {
             int diagonal = distances[0];
-            distances[0] = left0 + 1;
-            for (int right0 = 0; right0 < right.Length; right0++)
+            distances[0] = leftIndex + 1;
+            for (int rightIndex = 0; rightIndex < right.Length; rightIndex++)
             {
-                int up = distances[right0 + 1];
-                distances[right0 + 1] = Math.Min(diagonal + (char.ToUpperInvariant(left[left0]) == char.ToUpperInvariant(right[right0]) ? 0 : 1), Math.Min(distances[right0] + 1, up + 1));
+                int up = distances[rightIndex + 1];
+                distances[rightIndex + 1] = Math.Min(diagonal + (char.ToUpperInvariant(left[leftIndex]) == char.ToUpperInvariant(right[rightIndex]) ? 0 : 1), Math.Min(distances[rightIndex] + 1, up + 1));
                 diagonal = up;
             }
         }

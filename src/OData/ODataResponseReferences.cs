@@ -58,9 +58,9 @@ namespace BraneNia.OData
             JToken selected;
             if (m.Groups[2].Value == "headers")
             {
-                string h = ParseHeader(m.Groups[3].Value, expression);
+                string header = ParseHeader(m.Groups[3].Value, expression);
                 string raw;
-                if (ODataCapturedResponse.IsCredentialHeader(h) || !response.Headers.TryGetValue(h, out raw))
+                if (ODataCapturedResponse.IsCredentialHeader(header) || !response.Headers.TryGetValue(header, out raw))
                     throw new ODataScalarSelectionException(ODataAssertionErrorKind.SelectorMissingOrWrongType);
                 selected = new JValue(raw);
             }
