@@ -50,7 +50,7 @@ internal sealed partial class DataverseChoiceOptions
                 replacement,
                 option.Number,
                 "number",
-                (int)CompletionItemKind.EnumMember,
+                CompletionItemKind.EnumMember,
                 numberMatch && !prefix.IsEmpty ? option.Number : option.Label));
             if (values.Count == 100) break;
         }
