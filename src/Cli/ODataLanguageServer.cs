@@ -265,11 +265,10 @@ internal sealed partial class ODataLanguageServer
         }
         var state = await GetCompletionMetadataAsync(selected);
         string? entitySet = context.EntitySet;
-        var keys = context.Key is not null
+        ODataMetadataCache<ODataEnvironment, DataverseAlternateKeys>.Snapshot keyState = context.Key is not null
             && entitySet is not null
             && state.Value?.GetKeyShape(entitySet) is not null
                 ? GetAlternateKeys(selected) : default;
-        ODataMetadataCache<ODataEnvironment, DataverseAlternateKeys>.Snapshot keyState = keys;
         bool emptyFilter = context.Filter is ODataFilterCompletion starter && starter.Value.Slice(query).Trim().IsEmpty;
         QueryCompletion[] semanticCompletions =
             state.Value is not DataverseODataSchema available
