@@ -52,7 +52,7 @@ internal sealed partial class DataverseChoiceOptions
                 "number",
                 CompletionItemKind.EnumMember,
                 numberMatch && !prefix.IsEmpty ? option.Number : option.Label));
-            if (values.Count == 100) break;
+            if (values.Count == ODataCompletionContext.Limit) break;
         }
         return values.ToArray();
     }

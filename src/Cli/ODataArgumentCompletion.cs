@@ -113,7 +113,7 @@ internal readonly record struct ODataArgumentCompletion(
             }
             foreach (var column in group)
             {
-                if (items.Count == 100)
+                if (items.Count == ODataCompletionContext.Limit)
                 {
                     break;
                 }
@@ -135,7 +135,7 @@ internal readonly record struct ODataArgumentCompletion(
         {
             Add(group.Select(name => DataverseAlternateKeys.WireName(shape, name)).ToArray(),
                 "Alternate key", prefix);
-            if (items.Count == 100) break;
+            if (items.Count == ODataCompletionContext.Limit) break;
         }
         return [.. items];
     }

@@ -20,9 +20,9 @@ internal static class ODataParameterValues
 
         void Add(string name, string edit, string filter, string type)
         {
-            if (items.Count is 100 || !filter.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || !edits.Add(edit))
+            if (items.Count is ODataCompletionContext.Limit || !filter.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || !edits.Add(edit))
                 return;
-            items.Add(new(name, type, replacement, edit, FilterText: filter, Kind: 12));
+            items.Add(new(name, type, replacement, edit, FilterText: filter, Kind: CompletionItemKind.Value));
         }
 
         foreach (var type in types.Distinct(StringComparer.Ordinal))
@@ -43,11 +43,11 @@ internal static class ODataParameterValues
                     var edit = json ? JsonSerializer.Serialize(member, ODataLanguageServer.ProtocolJson.Default.String) : type + "'" + member + "'";
                     var filter = prefixed ? member : qualifier is not null ? qualifier + "'" + member + "'" : qualifierEnd is 0 ? "'" + member + "'" : edit;
                     Add(member, edit, filter, type);
-                    if (items.Count is 100)
+                    if (items.Count is ODataCompletionContext.Limit)
                         break;
                 }
             }
-            if (items.Count is 100)
+            if (items.Count is ODataCompletionContext.Limit)
                 break;
         }
         return [.. items];

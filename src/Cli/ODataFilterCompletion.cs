@@ -271,7 +271,7 @@ internal readonly record struct ODataFilterCompletion(ODataUrlSyntax Syntax, int
 			var shape = CompleteShape(target, replacement);
 			if (functions.Length > 0) {
 				var merged = new List<QueryCompletion>();
-				merged.AddRange(shape.Take(100 - functions.Length));
+				merged.AddRange(shape.Take(ODataCompletionContext.Limit - functions.Length));
 				merged.AddRange(functions);
 				return [.. merged,];
 			}
@@ -292,7 +292,7 @@ internal readonly record struct ODataFilterCompletion(ODataUrlSyntax Syntax, int
 
 			var prefix = Decode(text.AsSpan(replacement.Start, offset - replacement.Start));
 			var columns = ODataCompletionContext.GetColumnItems(shape.Columns, prefix, replacement, null);
-			if (columns.Length == 100) {
+			if (columns.Length == ODataCompletionContext.Limit) {
 				return columns;
 			}
 
@@ -301,7 +301,7 @@ internal readonly record struct ODataFilterCompletion(ODataUrlSyntax Syntax, int
 				if (property.Name.AsSpan().StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) {
 					(merged ??= [.. columns,])
 						.Add(new(property.Name, new DataverseODataSchema.Resource(property.TargetType, property.IsCollection).DisplayType, replacement, property.Name, "navigation", 18, null, null, true));
-					if (merged.Count == 100) {
+					if (merged.Count == ODataCompletionContext.Limit) {
 						break;
 					}
 				}

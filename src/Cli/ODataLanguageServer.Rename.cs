@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using Newtonsoft.Json;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 using BraneNia.OData;
 
 namespace BraneNia.Cli;
@@ -120,9 +121,9 @@ internal sealed partial class ODataLanguageServer
         OpenSnapshot snapshot;
         if (!initialized || shutdown || !documents.TryGetValue(uri, out snapshot)) return null;
         ODataRename? renameTarget = ODataRename.Find(snapshot.Text, request.Position.Line, request.Position.Character);
-        if (renameTarget is null) throw new LocalRpcException("Place the caret on a declared OData variable or named request.") { ErrorCode = -32602 };
+        if (renameTarget is null) throw new LocalRpcException("Place the caret on a declared OData variable or named request.") { ErrorCode = (int)JsonRpcErrorCode.InvalidParams };
         string? validation = renameTarget.Validate(request.NewName ?? "");
-        if (validation is not null) throw new LocalRpcException(validation) { ErrorCode = -32602 };
+        if (validation is not null) throw new LocalRpcException(validation) { ErrorCode = (int)JsonRpcErrorCode.InvalidParams };
         if (request.NewName == renameTarget.Active.Name) return null;
         cancellationToken.ThrowIfCancellationRequested();
         TextEdit[] edits = [.. renameTarget.Occurrences.Select(occurrence => new TextEdit(RenameRange(occurrence), request.NewName ?? ""))];

@@ -288,8 +288,8 @@ internal sealed partial class ODataLanguageServer
             context.Expand
                 ? 18
                 : context.EntitySet is null && context.Filter is null && context.OrderBy is null
-                    ? 7
-                    : 10,
+                    ? CompletionItemKind.Class
+                    : CompletionItemKind.Property,
             request.Position.Line,
             part.Column - part.Offset,
             part,
@@ -298,7 +298,7 @@ internal sealed partial class ODataLanguageServer
             || keyState.Loading
             || context.EntitySet is null
             || semanticCompletions.Length == 0
-            || semanticCompletions.Length == 100;
+            || semanticCompletions.Length == ODataCompletionContext.Limit;
         bool emptyReplacement = context is { EntitySet: not null, Key: null, Operation: null, Filter: null } or { OrderBy: not null }
             && context.Replacement == new UrlSpan(offset, offset);
         return (emptyFilter || emptyReplacement) && completionEditRangeDefaults

@@ -206,7 +206,7 @@ internal readonly record struct ODataOperationCompletion(
                 null,
                 function ? 3 : 2,
                 qualified && value.Length != name.Length ? value.ToString() : null));
-            if (result.Count == 100)
+            if (result.Count == ODataCompletionContext.Limit)
                 break;
         }
 

@@ -106,11 +106,11 @@ namespace BraneNia.OData
             {
                 token.ThrowIfCancellationRequested(); JToken value = SelectScalar(m.Groups[1].Value.Trim(), resolver, onCaptureUsed, token);
                 string raw = value.Type == JTokenType.Raw ? value.ToString() : Scalar(value, "response");
-                if (result.Length + (long)(m.Index - copied) + raw.Length > 4 * 1024 * 1024)
+                if (result.Length + (long)(m.Index - copied) + raw.Length > ExpansionLimit)
                     throw new FormatException("Guard value is too large.");
                 result.Append(text, copied, m.Index - copied).Append(raw); copied = m.Index + m.Length;
             }
-            if (result.Length + (long)(text.Length - copied) > 4 * 1024 * 1024) throw new FormatException("Guard value is too large.");
+            if (result.Length + (long)(text.Length - copied) > ExpansionLimit) throw new FormatException("Guard value is too large.");
             return result.Append(text, copied, text.Length - copied).ToString();
         }
         #endregion
@@ -601,8 +601,8 @@ namespace BraneNia.OData
             private int lines = 1;
             public override void Write(char value)
             {
-                if (GetStringBuilder().Length == 2048) throw new PreviewTruncatedException();
-                if ((value == '\r' || (value == '\n' && !previousCarriageReturn)) && ++lines > 20)
+                if (GetStringBuilder().Length == ODataInspector.PreviewLimit) throw new PreviewTruncatedException();
+                if ((value == '\r' || (value == '\n' && !previousCarriageReturn)) && ++lines > ODataInspector.PreviewLineLimit)
                     throw new PreviewTruncatedException();
                 base.Write(value);
                 previousCarriageReturn = value == '\r';
