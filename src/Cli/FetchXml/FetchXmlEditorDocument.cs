@@ -151,12 +151,12 @@ internal sealed class FetchXmlEditorDocument(int version, string text)
             CompletionItemKind.Value),
          _ => throw new InvalidOperationException()
       };
-      var completions2 = new List<CompletionItem>();
+      var grammarCompletions = new List<CompletionItem>();
       // Prefix matching is ordinal, so it is case-sensitive.
       foreach (var value in values)
          if (value.AsSpan().StartsWith(prefix, StringComparison.Ordinal))
-            completions2.Add(new(value, kind, new(range, value)));
-      return [.. completions2];
+            grammarCompletions.Add(new(value, kind, new(range, value)));
+      return [.. grammarCompletions];
    }
 
    /// <summary>Builds indentation edits for the whole document or the selected range.</summary>

@@ -37,7 +37,7 @@ internal static List<(TextSpan Span, string Text)> Format(XmlDocumentSyntax docu
       if (end >= selection.End || end < start
           || !IsWhitespace(start, end))
          return;
-      var apply = false;
+      var clipped = false;
       // A gap starting before the selection is cut to the selection start only when the selection
       // begins right after a line break and no break lies between it and the gap end. The edit
       // then writes the indent without the newline: depth 1 with a two-space indent writes two
@@ -50,7 +50,7 @@ internal static List<(TextSpan Span, string Text)> Format(XmlDocumentSyntax docu
              || source.AsSpan(selection.Start, end - selection.Start).IndexOfAny('\r', '\n') >= 0)
             return;
          start = selection.Start;
-         apply = true;
+         clipped = true;
       }
       while (lineIndents.Count <= depth)
          lineIndents.Add(lineIndents[^1] + indent);
@@ -58,11 +58,11 @@ internal static List<(TextSpan Span, string Text)> Format(XmlDocumentSyntax docu
       var replacement = leading
          ? ""
          : lineIndents[depth];
-      var expected = apply && !leading
+      var expected = clipped && !leading
          ? replacement[newline.Length..]
          : replacement;
       if (!source.AsSpan(start, end - start).SequenceEqual(expected.AsSpan()))
-         edits.Add((new(start, end - start), apply ? expected : replacement));
+         edits.Add((new(start, end - start), clipped ? expected : replacement));
    }
 
    bool IsSignificantText(SyntaxNode node)

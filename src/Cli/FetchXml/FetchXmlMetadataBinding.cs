@@ -334,14 +334,14 @@ internal sealed class FetchXmlMetadataBinding
 
             // Computed for every element, but used only by attribute, condition and order
             // elements.
-            var table2 = ColumnTable(document, element);
+            var columnTable = ColumnTable(document, element);
             if (name == "attribute")
             {
-                AddColumnDiagnostic(element, "name", table2);
+                AddColumnDiagnostic(element, "name", columnTable);
             }
             else if (name is "condition" or "order")
             {
-                AddColumnDiagnostic(element, "attribute", table2);
+                AddColumnDiagnostic(element, "attribute", columnTable);
             }
 
             if (name == "condition")
@@ -353,9 +353,9 @@ internal sealed class FetchXmlMetadataBinding
                     // A valueof of "a.fullname" is checked as column fullname on the table aliased
                     // a; without a dot it refers to the condition's own table. An unresolved alias
                     // gives a null table, and no diagnostic.
-                    AddColumnDiagnostic(element, "valueof", separator < 0 ? table2 : ResolveScope(document, rawValueOf[..separator]), separator < 0 ? rawValueOf : rawValueOf[(separator + 1)..]);
+                    AddColumnDiagnostic(element, "valueof", separator < 0 ? columnTable : ResolveScope(document, rawValueOf[..separator]), separator < 0 ? rawValueOf : rawValueOf[(separator + 1)..]);
                 }
-                var column = FindColumn(table2, ReadValue(element, "attribute"));
+                var column = FindColumn(columnTable, ReadValue(element, "attribute"));
                 if (column != null)
                 {
                     var operation = ReadValue(element, "operator");

@@ -23,11 +23,11 @@ internal sealed record FetchXmlRunInput(string Xml, string EntityName){
       string original=await File.ReadAllTextAsync(path,token);
       // Validate the authored envelope before resolver/schema work.
       XElement parsed=ReadXml(original,"FetchXML");
-      Microsoft.Language.Xml.XmlDocumentSyntax parser=Microsoft.Language.Xml.Parser.ParseText(original);
-      // Passing null for supplied values and keeping only Item3 gives the parameter list the file
+      Microsoft.Language.Xml.XmlDocumentSyntax syntax=Microsoft.Language.Xml.Parser.ParseText(original);
+      // Passing null for supplied values and keeping only Parameters gives the parameter list the file
       // declares, before any substitution.
       List<FetchParameter> before=FetchXmlParameterParser
-         .ParseParameters(parser,original,null).Item3;
+         .ParseParameters(syntax,original,null).Parameters;
       // A name may appear several times if its kind agrees each time. For example, x used twice as
       // a scalar passes, but x as a scalar and then as XML throws.
       Dictionary<string,bool> types=new(StringComparer.Ordinal);
@@ -123,7 +123,7 @@ internal sealed record FetchXmlRunInput(string Xml, string EntityName){
       // values are substituted and the text is reparsed, since substitution can produce invalid
       // XML.
       string resolved=before.Count==0?original
-         :FetchXmlParameterParser.ParseParameters(parser,original,supplied).Item1;
+         :FetchXmlParameterParser.ParseParameters(syntax,original,supplied).Text;
       XElement root=before.Count==0?parsed
          :ReadXml(resolved,"Resolved FetchXML");
       // Taking two entities is enough to tell exactly one from several. The pattern below then
