@@ -61,7 +61,7 @@ internal sealed class FetchXmlQueryClient {
                 }
                 return new FetchXmlRun(
                     input.Xml,
-                    500,
+                    FetchXmlRun.DefaultPageSize,
                     (string xml, CancellationToken ct) =>
                         this.FetchPageAsync(entitySet, xml, ct),
                     true);
