@@ -20,8 +20,7 @@ namespace BraneNia.FetchXml {
       if (caret <= 0 || caret > text.Length || text[caret - 1] != '>' || (caret > 1 && text[caret - 2] == '/'))
         return null;
 
-      var parseResult = Parser.ParseText(text);
-      var root = parseResult.RootSyntax?.AsNode;
+      var root = Parser.ParseText(text).RootSyntax?.AsNode;
       if (root == null)
         return null;
 

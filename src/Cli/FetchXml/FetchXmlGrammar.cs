@@ -91,7 +91,7 @@ internal static class FetchXmlGrammar
         // A link-entity directly inside a filter takes the filter link types, and anywhere else it
         // takes the join types. Condition operators come from the keys of the operator table, so
         // every registered operator is offered.
-        IEnumerable<string> values = (elementName, attribute) switch
+        return (elementName, attribute) switch
         {
             ("link-entity", "link-type") => element.Parent?.NameNode.FullName == "filter"
                 ? FilterLinkTypes
@@ -99,7 +99,6 @@ internal static class FetchXmlGrammar
             ("condition", "operator") => Operators.Keys,
             _ => GetLiteralValues(elementName, attribute) ?? [],
         };
-        return values;
     }
 
     /// <summary>
