@@ -57,7 +57,7 @@ namespace BraneNia.Cli
                 || Environment.GetEnvironmentVariable("BRANENIA_VS_HOST") != "1") return value;
             // Visual Studio does not refresh its long-lived startup process after IT
             // changes a user environment variable. Reload just this value from the
-            // persistent user profile only for the Host it owns (issue #187).
+            // persistent user profile only for the Host it owns.
             try { return Environment.GetEnvironmentVariable(name, EnvironmentVariableTarget.User); }
             catch (SecurityException) { return null; }
         }

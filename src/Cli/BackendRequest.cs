@@ -3,7 +3,7 @@ using BraneNia.Connections;
 
 namespace BraneNia.Cli
 {
-    /// <summary>A newline-delimited JSON command from the WPF client (#51).</summary>
+    /// <summary>A newline-delimited JSON command from the WPF client.</summary>
     internal sealed record BackendRequest
     {
         public Guid Id { get; init; }
@@ -20,7 +20,7 @@ namespace BraneNia.Cli
         public string? ExpectedPrincipal { get; init; }
         public long? OwnerWindow { get; init; }
 
-        /// <summary>Raw Web API request, performed with this connection's session (#174).</summary>
+        /// <summary>Raw Web API request, performed with this connection's session.</summary>
         public string? Method { get; init; }
         public string? Path { get; init; }
         public string? Table { get; init; }

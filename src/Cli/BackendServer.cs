@@ -168,7 +168,7 @@ internal sealed class BackendServer(
         return new(id, Kinds.Catalog) { Catalog = await profiles.ReadCatalogAsync(token) };
     }
 
-    /// <summary>The raw Web API request (#174): its upload and response bodies travel over a local pipe, never through this channel.</summary>
+    /// <summary>The raw Web API request: its upload and response bodies travel over a local pipe, never through this channel.</summary>
     private async Task<BackendEvent> SendAsync(BackendRequest request, CancellationToken token)
     {
         var profile = await FindProfileAsync(request, token);
