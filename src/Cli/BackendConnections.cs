@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -53,7 +54,7 @@ namespace BraneNia.Cli
         {
             var response = await new DataverseWebApi(_http, this)
                 .SendAsync(profile, request, cancellationToken, expectedPrincipal, readyToSend);
-            if ((int)response.StatusCode == 401 && _sessions.TryGetValue(profile, out Session? session))
+            if (response.StatusCode == HttpStatusCode.Unauthorized && _sessions.TryGetValue(profile, out Session? session))
                 InvalidateTokenIfCurrent(session, request.Headers.Authorization?.Parameter);
             return response;
 
