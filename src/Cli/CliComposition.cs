@@ -69,8 +69,7 @@ internal sealed class CliComposition : IDisposable
     private async Task ServeODataAsync(CommandContext context)
     {
         using var input = Console.OpenStandardInput();
-        var output = Console.OpenStandardOutput();
-        await using var _ = output;
+        await using var output = Console.OpenStandardOutput();
         Lazy<IEnvironmentProfileStore> profiles = new(CreateProfileStore);
         Lazy<BackendConnections> connections = new(() => new(
             http.Value, profile => CreateAuthentication(profile)));
@@ -137,8 +136,7 @@ internal sealed class CliComposition : IDisposable
     private async Task ServeFetchXmlAsync(CommandContext context)
     {
         using var input = Console.OpenStandardInput();
-        var output = Console.OpenStandardOutput();
-        await using var _ = output;
+        await using var output = Console.OpenStandardOutput();
         await FetchXml.FetchXmlLanguageServer.RunAsync(input, output,
             new Lazy<IEnvironmentProfileStore>(CreateProfileStore),
             new Lazy<BackendConnections>(() => new(http.Value, profile => CreateAuthentication(profile))),
@@ -148,8 +146,7 @@ internal sealed class CliComposition : IDisposable
     private async Task ServeAsync(CommandContext context)
     {
         using var input = new StreamReader(Console.OpenStandardInput());
-        var output = new StreamWriter(Console.OpenStandardOutput());
-        await using var _ = output;
+        await using var output = new StreamWriter(Console.OpenStandardOutput());
         var server = new BackendServer(
             CreateProfileStore(),
             new BackendConnections(http.Value, profile => CreateAuthentication(profile)),
