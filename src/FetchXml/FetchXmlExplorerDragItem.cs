@@ -163,16 +163,16 @@ internal sealed record FetchXmlExplorerDragItem
         if (data.GetData(Format, false) is not string raw) return null;
         // string.Join in WriteTo turns null fields into empty strings, so a payload from WriteTo
         // always splits into six fields, e.g. a column drag is "account\tname\t\t\t\t".
-        var f = raw.Split('\t');
+        var fields = raw.Split('\t');
         // Table is required, and every other field must be empty or a logical name.
-        if (f.Length != 6 || !IsLogicalName(f[0])
-                || f.Any(field => field.Length > 0 && !IsLogicalName(field)))
+        if (fields.Length != 6 || !IsLogicalName(fields[0])
+                || fields.Any(field => field.Length > 0 && !IsLogicalName(field)))
             return null;
         // Patterns are tried in order: a column alone, then a table with or without a primary
         // column (empty becomes null), then a full join. Mixed or partial shapes, such as a column
         // plus a join or a join missing From, return null. For example, "account\t\t\t\t\t" yields
         // a table item whose PrimaryColumn is null.
-        return f switch
+        return fields switch
         {
             [var table, { Length: > 0 } column, "", "", "", ""] => new FetchXmlExplorerDragItem(table, column),
             [var table, "", var primary, "", "", ""] => new FetchXmlExplorerDragItem(table, PrimaryColumn: primary.Length > 0 ? primary : null),

@@ -123,10 +123,10 @@ internal sealed record FetchXmlExplorerDropEdit(int Start, int Length, string Te
                 return InsertChild(source, element, "<link-entity name=\"" + join.Table + "\" from=\"" + join.From + "\" to=\"" + join.To + "\" />", newline, indent);
             // The attribute is skipped when an attribute with the same name already exists,
             // compared case-insensitively, so a repeated drop does nothing.
-            if (item.Column is { } link && !element.Elements.Any(child => child.NameNode.FullName == "attribute"
-                && string.Equals(child.GetAttribute("name")?.Value, link, StringComparison.OrdinalIgnoreCase)))
+            if (item.Column is { } column && !element.Elements.Any(child => child.NameNode.FullName == "attribute"
+                && string.Equals(child.GetAttribute("name")?.Value, column, StringComparison.OrdinalIgnoreCase)))
             {
-                return InsertChild(source, element, "<attribute name=\"" + link + "\" />", newline, indent);
+                return InsertChild(source, element, "<attribute name=\"" + column + "\" />", newline, indent);
             }
         }
 
@@ -233,9 +233,9 @@ internal sealed record FetchXmlExplorerDropEdit(int Start, int Length, string Te
             int insert = end;
             while (insert > nameEnd && source[insert - 1] is '\t' or ' ')
                 insert--;
-            string child2 = ">" + newline + childIndent;
-            string replacement = child2 + child + newline + targetIndent + "</" + empty.NameNode.FullName + ">";
-            return new FetchXmlExplorerDropEdit(insert, empty.SlashGreaterThanToken.Span.End - insert, replacement, child2.Length + caretOffset);
+            string prefix = ">" + newline + childIndent;
+            string replacement = prefix + child + newline + targetIndent + "</" + empty.NameNode.FullName + ">";
+            return new FetchXmlExplorerDropEdit(insert, empty.SlashGreaterThanToken.Span.End - insert, replacement, prefix.Length + caretOffset);
         }
 
         // Tags that are malformed or have mismatched names produce no edit.

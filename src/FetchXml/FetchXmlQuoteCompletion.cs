@@ -43,8 +43,8 @@ internal sealed class FetchXmlQuoteCompletion : IBraceCompletionContextProvider
         // If the value already has an opening quote, pairing is allowed only when that quote is
         // the one just typed and no closing quote exists yet; otherwise a second closing quote
         // would be inserted.
-        bool hasEmptyValue = stringValue.StartQuoteToken.Width > 0;
-        if (hasEmptyValue
+        bool hasOpeningQuote = stringValue.StartQuoteToken.Width > 0;
+        if (hasOpeningQuote
             && (stringValue.StartQuoteToken.SpanStart != quotePosition
                 || stringValue.EndQuoteToken.Width > 0))
             return false;

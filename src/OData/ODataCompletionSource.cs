@@ -55,14 +55,14 @@ namespace BraneNia.OData
             int offset = position - line.Start.Position;
 
             ITextBuffer buffer = triggerLocation.Snapshot.TextBuffer;
-            ODataBufferSession context = ODataBufferSession.Get(buffer);
-            if (!TryGetSpan(triggerLocation, out _, out _) || context is null || context.GetExecutionDocument(triggerLocation.Snapshot.GetText()) is not { } document)
+            ODataBufferSession bufferSession = ODataBufferSession.Get(buffer);
+            if (!TryGetSpan(triggerLocation, out _, out _) || bufferSession is null || bufferSession.GetExecutionDocument(triggerLocation.Snapshot.GetText()) is not { } document)
             {
                 return CompletionContext.Empty;
             }
 
-            ODataCompletionItem[] result = await context.GetRemoteExecution(execution).CompleteAsync(document, line.GetText(), offset, cancellationToken).ConfigureAwait(false);
-            return context.IsExecutionDocumentCurrent(document) && buffer.CurrentSnapshot == triggerLocation.Snapshot ? MakeContext(result) : CompletionContext.Empty;
+            ODataCompletionItem[] result = await bufferSession.GetRemoteExecution(execution).CompleteAsync(document, line.GetText(), offset, cancellationToken).ConfigureAwait(false);
+            return bufferSession.IsExecutionDocumentCurrent(document) && buffer.CurrentSnapshot == triggerLocation.Snapshot ? MakeContext(result) : CompletionContext.Empty;
         }
 
         private CompletionContext MakeContext(System.Collections.Generic.IEnumerable<ODataCompletionItem> entries)

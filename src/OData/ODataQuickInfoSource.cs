@@ -43,16 +43,16 @@ namespace BraneNia.OData
                 return null;
             }
 
-            ODataBufferSession context = ODataBufferSession.Get(buffer);
-            ODataRunDocument document = context?.GetExecutionDocument(text);
+            ODataBufferSession bufferSession = ODataBufferSession.Get(buffer);
+            ODataRunDocument document = bufferSession?.GetExecutionDocument(text);
             if (document is null)
             {
                 return null;
             }
 
-            ODataInspectionPreview preview = await context.GetRemoteExecution(execution).InspectAsync(document, reference.Value.Expression, cancellationToken).ConfigureAwait(false);
+            ODataInspectionPreview preview = await bufferSession.GetRemoteExecution(execution).InspectAsync(document, reference.Value.Expression, cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
-            if (disposed || preview is null || snapshot != buffer.CurrentSnapshot || !context.IsExecutionDocumentCurrent(document))
+            if (disposed || preview is null || snapshot != buffer.CurrentSnapshot || !bufferSession.IsExecutionDocumentCurrent(document))
             {
                 return null;
             }

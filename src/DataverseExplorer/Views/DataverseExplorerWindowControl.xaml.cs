@@ -504,7 +504,7 @@ namespace BraneNia.DataverseExplorer.Views
 			this._restoringBrowseSelection = true;
 			try
 			{
-				var removed = await viewModel.ApplySearchAsync(string.Empty, matchCase);
+				var matches = await viewModel.ApplySearchAsync(string.Empty, matchCase);
 				var path = new Stack<ExplorerNodeBase>();
 				// Pushing from the selected node up to the root makes the pops walk root first.
 				for (var node = selected; node != null; node = node.Parent)
@@ -551,7 +551,7 @@ namespace BraneNia.DataverseExplorer.Views
 					owner = container;
 				}
 
-				return removed;
+				return matches;
 			}
 			finally
 			{

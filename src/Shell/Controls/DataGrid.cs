@@ -21,11 +21,11 @@ namespace BraneNia.Shell.Controls
 
         protected override void OnAutoGeneratingColumn(System.Windows.Controls.DataGridAutoGeneratingColumnEventArgs e)
         {
-            if (e.Column is System.Windows.Controls.DataGridTextColumn tc)
+            if (e.Column is System.Windows.Controls.DataGridTextColumn textColumn)
             {
                 // Each generated text column is replaced by one built from it through CreateFrom;
                 // other column kinds pass through unchanged.
-                e.Column = DataGridTextColumn.CreateFrom(tc);
+                e.Column = DataGridTextColumn.CreateFrom(textColumn);
             }
             base.OnAutoGeneratingColumn(e);
         }
