@@ -203,7 +203,7 @@ internal sealed class ODataLanguageClient : ILanguageClient,
       var process = Process.Start(startInfo)
           ?? throw new InvalidOperationException("Could not start the BraneNia OData language server.");
       var connection = new Connection(process.StandardOutput.BaseStream, process.StandardInput.BaseStream);
-      process.ErrorDataReceived += (_, args) => { var text = args.Data; if (text is not null) Trace.WriteLine(text, Name); };
+      process.ErrorDataReceived += (_, args) => { if (args.Data is { } text) Trace.WriteLine(text, Name); };
       process.BeginErrorReadLine();
       process.Exited += (_, _) => process.Dispose();
       process.EnableRaisingEvents = true;

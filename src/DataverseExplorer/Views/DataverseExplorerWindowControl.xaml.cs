@@ -474,10 +474,9 @@ namespace BraneNia.DataverseExplorer.Views
 		{
 			if (e.OriginalSource is Shell.Controls.TreeViewItem treeViewItem && this.DataContext is DataverseExplorerViewModel viewModel)
 			{
-				var item = treeViewItem.DataContext;
 				// `OriginalSource` is the item that actually expanded, since the event bubbles
 				// through ancestor items.
-				viewModel.NodeExpandedCommand.Execute(item);
+				viewModel.NodeExpandedCommand.Execute(treeViewItem.DataContext);
 			}
 		}
 
