@@ -177,7 +177,7 @@ internal sealed class FetchXmlExplorerDropHandlerProvider : IDropHandlerProvider
                 // The request is limited to five seconds. A timeout surfaces as
                 // OperationCanceledException and is caught below.
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                choices = await session.Item1.InvokeWithParameterObjectAsync<FetchXmlRelationshipChoice[]?>(
+                choices = await session.Connection.InvokeWithParameterObjectAsync<FetchXmlRelationshipChoice[]?>(
                     "branenia/fetchxml/relationships",
                     new { parent, linked },
                     timeout.Token);
