@@ -474,10 +474,9 @@ namespace BraneNia.DataverseExplorer.Views
 		{
 			if (e.OriginalSource is Shell.Controls.TreeViewItem treeViewItem && this.DataContext is DataverseExplorerViewModel viewModel)
 			{
-				var item = treeViewItem.DataContext;
 				// `OriginalSource` is the item that actually expanded, since the event bubbles
 				// through ancestor items.
-				viewModel.NodeExpandedCommand.Execute(item);
+				viewModel.NodeExpandedCommand.Execute(treeViewItem.DataContext);
 			}
 		}
 
@@ -504,7 +503,7 @@ namespace BraneNia.DataverseExplorer.Views
 			this._restoringBrowseSelection = true;
 			try
 			{
-				var removed = await viewModel.ApplySearchAsync(string.Empty, matchCase);
+				var matches = await viewModel.ApplySearchAsync(string.Empty, matchCase);
 				var path = new Stack<ExplorerNodeBase>();
 				// Pushing from the selected node up to the root makes the pops walk root first.
 				for (var node = selected; node != null; node = node.Parent)
@@ -551,7 +550,7 @@ namespace BraneNia.DataverseExplorer.Views
 					owner = container;
 				}
 
-				return removed;
+				return matches;
 			}
 			finally
 			{
