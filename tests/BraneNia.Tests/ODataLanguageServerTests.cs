@@ -6,6 +6,7 @@ using BraneNia.Cli;
 using BraneNia.Connections;
 using Nerdbank.Streams;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 
 namespace BraneNia.Tests;
 
@@ -28,7 +29,7 @@ public sealed class ODataLanguageServerTests
         Assert.Equal("BraneNia OData", (string?)result!["serverInfo"]!["name"]);
         Assert.True((bool)result["capabilities"]!["renameProvider"]!["prepareProvider"]!);
         Assert.Equal(1, (int)result["capabilities"]!["textDocumentSync"]!["change"]!);
-        Assert.Equal(-32600, await lsp.ErrorAsync("initialize", new { capabilities = new { } }));
+        Assert.Equal(JsonRpcErrorCode.InvalidRequest, await lsp.ErrorAsync("initialize", new { capabilities = new { } }));
     }
 
     [Fact]
@@ -155,7 +156,7 @@ public sealed class ODataLanguageServerTests
             textDocument = new { uri = LspClient.Uri }, position = new { line = 4, character = 20 }, newName = "rows",
         });
         Assert.Equal([1, 4], request!["changes"]![LspClient.Uri]!.AsArray().Select(edit => (int)edit!["range"]!["start"]!["line"]!));
-        Assert.Equal(-32602, await lsp.ErrorAsync("textDocument/rename", new
+        Assert.Equal(JsonRpcErrorCode.InvalidParams, await lsp.ErrorAsync("textDocument/rename", new
         {
             textDocument = new { uri = LspClient.Uri }, position = new { line = 0, character = 2 }, newName = "1x",
         }));
@@ -352,8 +353,8 @@ public sealed class ODataLanguageServerTests
 
         public Task<JsonNode?> RequestAsync(string method, object? parameters) => rpc.InvokeWithParameterObjectAsync<JsonNode?>(method, parameters, Soon());
 
-        public async Task<int> ErrorAsync(string method, object? parameters)
-            => (int)(await Assert.ThrowsAnyAsync<RemoteRpcException>(() => RequestAsync(method, parameters))).ErrorCode!;
+        public async Task<JsonRpcErrorCode?> ErrorAsync(string method, object? parameters)
+            => (await Assert.ThrowsAnyAsync<RemoteRpcException>(() => RequestAsync(method, parameters))).ErrorCode;
 
         public Task NotifyAsync(string method, object? parameters) => rpc.NotifyWithParameterObjectAsync(method, parameters);
 
