@@ -52,7 +52,7 @@ public static class FetchXml
                     $"<cookie pagenumber=\"{number + 1}\" pagingcookie=\"{Uri.EscapeDataString(Uri.EscapeDataString(inner))}\" istracking=\"False\" />";
             }
         }
-        result["value"] = new JsonArray(page.Select(row => (JsonNode)row).ToArray());
+        result["value"] = new JsonArray(page.ToArray());
         return new(200, result);
     }
 

@@ -53,7 +53,7 @@ public static class Metadata
     // EntityDefinitions[(key)][/Nav[(key)]][/Microsoft.Dynamics.CRM.Cast]... with $select and $expand at each level.
     public static ApiResponse Definitions(Store store, ApiRequest request)
     {
-        JsonNode current = new JsonArray(store.Tables.Select(table => (JsonNode)Definition(store, table)).ToArray());
+        JsonNode current = new JsonArray(store.Tables.Select(table => Definition(store, table)).ToArray());
         string context = $"https://{request.Host}{Dataverse.Root}/$metadata#EntityDefinitions";
         foreach (var segment in request.Path.Split('/'))
         {
@@ -70,7 +70,7 @@ public static class Metadata
                 ?? throw Records.NotFound($"Could not find the metadata item with {field} = {value}.");
         }
         var body = current is JsonArray list
-            ? new JsonObject { ["value"] = new JsonArray(list.Select(item => (JsonNode)Shape((JsonObject)item!, request.Query)).ToArray()) }
+            ? new JsonObject { ["value"] = new JsonArray(list.Select(item => Shape((JsonObject)item!, request.Query)).ToArray()) }
             : Shape((JsonObject)current, request.Query);
         body.Insert(0, "@odata.context", context);
         return new(200, body);
@@ -91,7 +91,7 @@ public static class Metadata
             if (!Navigations.Contains(name) || !full.ContainsKey(name)) throw new ApiException(400, "0x80060888", $"Could not find a property named '{name}'.");
             result[name] = full[name] switch
             {
-                JsonArray array => new JsonArray(array.Select(element => (JsonNode)Shape((JsonObject)element!, nested)).ToArray()),
+                JsonArray array => new JsonArray(array.Select(element => Shape((JsonObject)element!, nested)).ToArray()),
                 JsonObject single => Shape(single, nested),
                 _ => null,
             };
@@ -108,8 +108,8 @@ public static class Metadata
             ["LogicalName"] = table.LogicalName, ["SchemaName"] = table.Schema, ["EntitySetName"] = table.EntitySetName,
             ["PrimaryIdAttribute"] = table.PrimaryIdAttribute, ["PrimaryNameAttribute"] = table.PrimaryNameAttribute, ["IsCustomEntity"] = table.IsCustomEntity, ["TableType"] = "Standard",
             ["DisplayName"] = Label(table.DisplayName), ["Description"] = Label(table.Description),
-            ["Attributes"] = new JsonArray(table.Attributes.Select(column => (JsonNode)Attribute(table, column)).ToArray()),
-            ["Keys"] = new JsonArray(table.Keys.Select(key => (JsonNode)new JsonObject
+            ["Attributes"] = new JsonArray(table.Attributes.Select(column => Attribute(table, column)).ToArray()),
+            ["Keys"] = new JsonArray(table.Keys.Select(key => new JsonObject
             {
                 ["LogicalName"] = key.LogicalName,
                 ["SchemaName"] = key.SchemaName ?? Column.Pascal(key.LogicalName), ["EntityLogicalName"] = table.LogicalName,
@@ -120,7 +120,7 @@ public static class Metadata
             ["ManyToManyRelationships"] = new JsonArray(navs.Where(nav => nav.Link is not null).Select(nav =>
             {
                 var (one, two) = nav.IsEntity1 ? (nav.Owner, nav.Target) : (nav.Target, nav.Owner);
-                return (JsonNode)new JsonObject
+                return new JsonObject
                 {
                     ["SchemaName"] = nav.Relationship,
                     ["Entity1LogicalName"] = one.LogicalName, ["Entity2LogicalName"] = two.LogicalName, ["IntersectEntityName"] = nav.Link!.IntersectEntityName,
@@ -133,7 +133,7 @@ public static class Metadata
     private static JsonArray Relationships(IEnumerable<Nav> navs) => new(navs.Select(nav =>
     {
         var (referenced, referencing) = nav.Single ? (nav.Target, nav.Owner) : (nav.Owner, nav.Target);
-        return (JsonNode)new JsonObject
+        return new JsonObject
         {
             ["SchemaName"] = nav.Relationship,
             ["ReferencedEntity"] = referenced.LogicalName, ["ReferencedAttribute"] = referenced.PrimaryIdAttribute,
@@ -163,7 +163,7 @@ public static class Metadata
             var set = new JsonObject
             {
                 ["Name"] = column.GlobalOptionSet ?? $"{table.LogicalName}_{column.LogicalName}", ["IsGlobal"] = column.GlobalOptionSet is not null, ["OptionSetType"] = column.AttributeType,
-                ["Options"] = new JsonArray(options.Select(option => (JsonNode)new JsonObject { ["Value"] = int.Parse(option.Key), ["Label"] = Label(option.Value) }).ToArray()),
+                ["Options"] = new JsonArray(options.Select(option => new JsonObject { ["Value"] = int.Parse(option.Key), ["Label"] = Label(option.Value) }).ToArray()),
             };
             attribute["OptionSet"] = set;
             attribute["GlobalOptionSet"] = column.GlobalOptionSet is null ? null : set.DeepClone();

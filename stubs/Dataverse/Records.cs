@@ -119,7 +119,7 @@ public static partial class Records
         var page = query.TryGetValue("$top", out var top) ? all.Take(int.Parse(top, CultureInfo.InvariantCulture)) : all;
         var result = new JsonObject { ["@odata.context"] = $"https://{request.Host}{Dataverse.Root}/$metadata#{table.EntitySetName}" };
         if (query.GetValueOrDefault("$count") == "true") result["@odata.count"] = all.Count;
-        result["value"] = new JsonArray(page.Select(row => (JsonNode)Shape(store, table, row, query, request)).ToArray());
+        result["value"] = new JsonArray(page.Select(row => Shape(store, table, row, query, request)).ToArray());
         return new(200, result);
     }
 

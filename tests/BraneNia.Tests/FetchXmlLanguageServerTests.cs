@@ -276,7 +276,7 @@ public sealed class FetchXmlLanguageServerTests : IAsyncDisposable
             var query = System.Web.HttpUtility.ParseQueryString(request.RequestUri.Query);
             JsonNode? answer = null;
             if (path == "EntityDefinitions")
-                answer = new JsonObject { ["value"] = new JsonArray(Tables.Keys.Select(name => (JsonNode)new JsonObject { ["LogicalName"] = name }).ToArray()) };
+                answer = new JsonObject { ["value"] = new JsonArray(Tables.Keys.Select(name => new JsonObject { ["LogicalName"] = name }).ToArray()) };
             else if (path == "EntityDefinitions(LogicalName='account')/Attributes(LogicalName='statecode')/Microsoft.Dynamics.CRM.StateAttributeMetadata")
                 answer = new JsonObject { ["OptionSet"] = new JsonObject { ["Options"] = new JsonArray(
                     new JsonObject { ["Value"] = 0, ["Label"] = Label("Active") }, new JsonObject { ["Value"] = 1, ["Label"] = Label("Inactive") }) } };

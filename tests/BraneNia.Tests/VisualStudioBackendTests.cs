@@ -21,7 +21,7 @@ public sealed class VisualStudioBackendTests
             ["profiles"] = new JArray(new JObject { ["name"] = "dev", ["organizationUrl"] = "https://contoso.crm.example.test" }),
             ["current"] = "dev",
         }, CancellationToken.None);
-        var catalog = (JObject)(await backend.SendAsync(new JObject { ["operation"] = "catalog" }, CancellationToken.None))["catalog"]!;
+        var catalog = (await backend.SendAsync(new JObject { ["operation"] = "catalog" }, CancellationToken.None))["catalog"]!;
 
         Assert.Equal("dev", (string?)catalog["current"]);
         Assert.Equal("https://contoso.crm.example.test", (string?)catalog["profiles"]![0]!["organizationUrl"]);
