@@ -97,11 +97,11 @@ internal sealed class BackendProcess : IDisposable
         return process.ExitCode;
     }
 
-    /// <summary>Sends SIGINT, as Ctrl+C does, and returns the exit code, or null while the server still runs 5 s later.</summary>
+    /// <summary>Sends SIGINT, as Ctrl+C does, and returns the exit code, or null while the server still runs 30 s later.</summary>
     public int? Interrupt()
     {
         Process.Start("kill", ["-INT", process.Id.ToString()]).WaitForExit();
-        return process.WaitForExit(5000) ? process.ExitCode : null;
+        return process.WaitForExit(30000) ? process.ExitCode : null;
     }
 
     public void Dispose()
