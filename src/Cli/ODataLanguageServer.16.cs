@@ -149,6 +149,7 @@ namespace BraneNia.Cli
 		private JsonRpc? _rpc;
 		private readonly Dictionary<string, string> _documents = new(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<string, int> _documentVersions = new(StringComparer.OrdinalIgnoreCase);
+		private readonly Dictionary<string, OData.TrackedDocument> _trackedDocuments = new(StringComparer.OrdinalIgnoreCase);
 
 		public async Task RunAsync(string workspaceRoot)
 		{
@@ -211,6 +212,7 @@ namespace BraneNia.Cli
 
 			_documents.Remove(doc.Uri);
 			_documentVersions.Remove(doc.Uri);
+			_trackedDocuments.Remove(doc.Uri);
 			Log($"Document released: {doc.Uri}");
 			await SendNotificationAsync(VsLspMethods.PublicDiagnostics, new DiagnosticsNotification(new DocumentIdentifier(doc.Uri), []));
 		}
@@ -245,6 +247,7 @@ namespace BraneNia.Cli
 			if (doc?.TextDocument is null) return;
 			_documents[doc.TextDocument.Uri] = doc.TextDocument.Text;
 			_documentVersions[doc.TextDocument.Uri] = doc.TextDocument.Version;
+			_trackedDocuments[doc.TextDocument.Uri] = doc.TextDocument;
 			Log($"Document opened: {doc.TextDocument.Uri}");
 			await PublishDiagnosticsAsync(doc.TextDocument.Uri);
 		}
@@ -260,6 +263,7 @@ namespace BraneNia.Cli
 			{
 				_documents[uri] = change.ContentChanges[^1].Text;
 				_documentVersions[uri] = change.TextDocument.Version;
+				_trackedDocuments[uri] = change.TextDocument;
 			}
 			Log($"Document changed: {uri}");
 			await PublishDiagnosticsAsync(uri);
@@ -287,7 +291,7 @@ namespace BraneNia.Cli
 				return new CompletionList(false, []);
 
 			string? currentSet = null;
-			if (req.TextDocument is OData.TrackedDocument td)
+			if (_trackedDocuments.TryGetValue(req.TextDocument.Uri, out var td))
 			{
 				currentSet = _analyzer?.GetCurrentEntitySet(
 					td.EntityUriRange,
